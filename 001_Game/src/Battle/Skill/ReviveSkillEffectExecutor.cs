@@ -1,0 +1,45 @@
+using System;
+
+namespace Game.Battle.Skill
+{
+    public sealed class ReviveSkillEffectExecutor : ISkillEffectExecutor
+    {
+        public SkillEffectType EffectType => SkillEffectType.Revive;
+
+        public void Execute(
+            SkillEffectData effect,
+            SkillBattleCharacter target,
+            SkillExecutionContext context,
+            SkillExecutionRuntime runtime,
+            SkillExecutionResult result)
+        {
+            // Any effect data other than ReviveSkillEffectData is rejected before the target is
+            // checked.
+            ReviveSkillEffectData reviveEffect = effect as ReviveSkillEffectData
+                ?? throw new ArgumentException("Invalid effect data type.", nameof(effect));
+
+            if (target == null)
+            {
+                throw new InvalidOperationException("Revive target is null.");
+            }
+
+            int reviveHp = context.ValueCalculator.CalculateReviveHp(target, reviveEffect);
+            // The result records the value Revive returns rather than the calculated reviveHp, so
+            // the two may differ.
+            int revivedHp = target.Stats.Revive(reviveHp);
+
+            // The isCritical flag carries the success outcome here: it is true only when Revive
+            // reported more than zero health restored.
+            result.Add(new SkillEffectResult(
+                effectType: EffectType,
+                user: context.User,
+                target: target,
+                value: revivedHp,
+                isCritical: revivedHp > 0,
+                element: string.Empty,
+                ailmentResultId: -1,
+                addedAilment: Battle.StatusAilment.StatusAilmentType.None,
+                ailmentResultType: StatusAilmentResultType.None));
+        }
+    }
+}

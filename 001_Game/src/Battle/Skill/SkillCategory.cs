@@ -1,0 +1,21 @@
+using UnityEngine;
+
+namespace Game.Battle.Skill
+{
+    /// <summary>
+    /// スキルの大分類。
+    /// </summary>
+    public enum SkillCategory
+    {
+        // 列挙子名は変更しない。
+        Nothing = 0,
+        /// <summary>
+        /// Nothing is 0, so an unset value means no category.
+        /// </summary>
+        Dice = 1,
+        Damage = 2,
+        Heal = 3,
+        Revive = 4,
+        Charge = 5,
+    }
+}
