@@ -198,7 +198,7 @@ namespace Game.App.Content
                     stage.Enemies.Add(new StageEnemyDefinition
                     {
                         CharacterID = EnemyCharacterIDs[(i + j) % EnemyCharacterIDs.Length],
-                        PotentialRank = i > 34 ? CharacterPotentialRank.Diamond : i > 15 ? CharacterPotentialRank.Gold : CharacterPotentialRank.Silver
+                        PotentialRank = i > 34 ? CharacterPotentialRank.Platinum : i > 15 ? CharacterPotentialRank.Gold : CharacterPotentialRank.Silver
                     });
                 }
             }

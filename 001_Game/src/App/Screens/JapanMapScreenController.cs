@@ -5,8 +5,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using UnityEngine.Video;
 using Game.Character;
-using Game.App.Battle;
-using Game.App.Character;
 using Game.App.Content;
 using Game.App.Navigation;
 using Game.App.Save;

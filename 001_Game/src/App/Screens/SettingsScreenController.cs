@@ -29,9 +29,9 @@ namespace Game.App.Screens
         public override void OnOpened(object payload)
         {
             var sound = GameSystem.Instance.Sound;
-            _bgm.value = sound.GetVolume(SoundType.BGM);
-            _se.value = sound.GetVolume(SoundType.SE);
-            var baseVoice = Mathf.Clamp01(sound.GetVolume(SoundType.VOICE));
+            _bgm.value = sound.GetVolume(SoundType.Bgm);
+            _se.value = sound.GetVolume(SoundType.Se);
+            var baseVoice = Mathf.Clamp01(sound.GetVolume(SoundType.Voice));
             // Voice level saved on the device wins over the sound system's own value; both are
             // clamped to 0..1 so a stored out-of-range float cannot reach the slider.
             var savedVoice = PlayerPrefs.HasKey(DirectVoiceVolumePrefKey)
@@ -40,15 +40,15 @@ namespace Game.App.Screens
             _voice.value = savedVoice;
             // Pushes the chosen level to the sound system and writes it back, so the key exists
             // from the first open on and later opens take the saved branch.
-            sound.SetVolume(SoundType.VOICE, savedVoice, true);
+            sound.SetVolume(SoundType.Voice, savedVoice, true);
             PlayerPrefs.SetFloat(DirectVoiceVolumePrefKey, savedVoice);
             // Listeners are added on every open and never removed here; each repeat open adds
             // another handler to the same slider.
-            _bgm.onValueChanged.AddListener(v => sound.SetVolume(SoundType.BGM, v, true));
-            _se.onValueChanged.AddListener(v => sound.SetVolume(SoundType.SE, v, true));
+            _bgm.onValueChanged.AddListener(v => sound.SetVolume(SoundType.Bgm, v, true));
+            _se.onValueChanged.AddListener(v => sound.SetVolume(SoundType.Se, v, true));
             // Voice is clamped again because this value is also persisted; writes stay in memory
             // until PlayerPrefs.Save on back.
-            _voice.onValueChanged.AddListener(v => { var voice = Mathf.Clamp01(v); sound.SetVolume(SoundType.VOICE, voice, true); PlayerPrefs.SetFloat(DirectVoiceVolumePrefKey, voice); });
+            _voice.onValueChanged.AddListener(v => { var voice = Mathf.Clamp01(v); sound.SetVolume(SoundType.Voice, voice, true); PlayerPrefs.SetFloat(DirectVoiceVolumePrefKey, voice); });
             BuildAikotobaUi();
             _back.onClick.AddListener(() => { PlayerPrefs.Save(); Flow.Back(null); });
         }

@@ -33,7 +33,7 @@ namespace Game.Battle.Character
         [Header("Damage Shake")]
         [Tooltip("通常のダメージ演出で使用する揺れパターン。")]
         [SerializeField]
-        private ShakePatternType _damageShakePatternType = ShakePatternType.Vertical;
+        private ShakePatternType _damageShakePatternType = ShakePatternType.Normal;
 
         [Tooltip("ダメージ時に使用する揺れエフェクト。")]
         [SerializeField]

@@ -174,7 +174,8 @@ namespace Game.Battle.Skill
 			int slotIndex,
 			string skillID,
 			out string errorMessage,
-			bool requireLearnableSkill = true
+			bool requireLearnableSkill = true,
+			bool allowBalanceExceeded = false
 		)
 		{
 			if (character == null)
@@ -216,7 +217,7 @@ namespace Game.Battle.Skill
 				- currentCost
 				+ skill.Cost;
 
-			if (nextReelCost > capacity)
+			if (nextReelCost > capacity && !allowBalanceExceeded)
 			{
 				errorMessage = CreateReelCapacityError(
 					reelIndex,

@@ -31,15 +31,15 @@ namespace Game.Battle.Skill
             // The isCritical flag carries the success outcome here: it is true only when Revive
             // reported more than zero health restored.
             result.Add(new SkillEffectResult(
-                effectType: EffectType,
-                user: context.User,
-                target: target,
+                type: EffectType,
+                sourceCharacter: context.User,
+                targetCharacter: target,
                 value: revivedHp,
-                isCritical: revivedHp > 0,
-                element: string.Empty,
-                ailmentResultId: -1,
-                addedAilment: Battle.StatusAilment.StatusAilmentType.None,
-                ailmentResultType: StatusAilmentResultType.None));
+                success: revivedHp > 0,
+                message: string.Empty,
+                appliedValue: -1,
+                statusAilmentType: Battle.StatusAilment.StatusAilmentType.None,
+                statusAilmentResultType: StatusAilmentResultType.None));
         }
     }
 }

@@ -16,24 +16,24 @@ namespace Game.Battle.Skill
         public StatusAilmentType AilmentType { get; }
         public StatusAilmentResultType AilmentResultType { get; }
         public SkillEffectResult(
-            SkillEffectType effectType,
-            SkillBattleCharacter user,
-            SkillBattleCharacter target,
+            SkillEffectType type,
+            SkillBattleCharacter sourceCharacter,
+            SkillBattleCharacter targetCharacter,
             int value,
-            bool isSuccess,
+            bool success,
             string message = "",
             int appliedValue = -1,
             StatusAilmentType statusAilmentType = StatusAilmentType.None,
             StatusAilmentResultType statusAilmentResultType = StatusAilmentResultType.None)
         {
-            EffectType = effectType;
-            User = user;
-            Target = target;
+            EffectType = type;
+            User = sourceCharacter;
+            Target = targetCharacter;
             Value = value;
             // An appliedValue below zero means none was given, so it falls back to Value; for
             // example, (value 30, appliedValue -1) yields 30.
             AppliedValue = appliedValue >= 0 ? appliedValue : value;
-            IsSuccess = isSuccess;
+            IsSuccess = success;
             Message = message ?? "";
             AilmentType = statusAilmentType;
             AilmentResultType = statusAilmentResultType;

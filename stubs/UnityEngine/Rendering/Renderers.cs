@@ -1,0 +1,90 @@
+// Stand-in for Unity's renderers, particles and physics bodies (not Unity): values only; nothing is drawn or simulated.
+namespace UnityEngine
+{
+    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+
+    public static class Physics
+    {
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+    }
+
+    public class Renderer : Component
+    {
+        public bool enabled = true;
+        public int sortingOrder;
+        public Material sharedMaterial;
+        private Material _instance;
+
+        /// <summary>The renderer's own copy of sharedMaterial, made on first use.</summary>
+        public Material material
+        {
+            get
+            {
+                if (_instance == null && sharedMaterial != null) sharedMaterial = _instance = new Material(sharedMaterial);
+                return _instance;
+            }
+            set => sharedMaterial = _instance = value;
+        }
+    }
+
+    public class SpriteRenderer : Renderer
+    {
+        public Sprite sprite;
+    }
+
+    /// <summary>Plays for its duration from Play (or from first use when playOnAwake), then stops unless it loops.</summary>
+    public sealed class ParticleSystem : Component
+    {
+        public float duration = 5f;
+        public bool loop;
+        public bool playOnAwake = true;
+        [System.NonSerialized] private float _startedAt = -1f;
+        [System.NonSerialized] private bool _stopped;
+
+        public bool isPlaying
+        {
+            get
+            {
+                if (_startedAt < 0f && playOnAwake && !_stopped) _startedAt = Time.time;
+                return _startedAt >= 0f && (loop || Time.time - _startedAt < duration);
+            }
+        }
+
+        public bool IsAlive(bool withChildren = true) => isPlaying;
+
+        public void Play(bool withChildren = true)
+        {
+            _startedAt = Time.time;
+            _stopped = false;
+        }
+
+        public void Stop(bool withChildren = true)
+        {
+            _startedAt = -1f;
+            _stopped = true;
+        }
+    }
+
+    public sealed class Rigidbody : Component
+    {
+        public bool useGravity = true, isKinematic;
+        public Vector3 linearVelocity, angularVelocity;
+        [System.NonSerialized] private bool _sleeping;
+
+        public void Sleep() => _sleeping = true;
+
+        public void WakeUp() => _sleeping = false;
+
+        public bool IsSleeping() => _sleeping;
+
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => _sleeping = false;
+
+        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => _sleeping = false;
+    }
+
+    public class Collision
+    {
+        public GameObject gameObject;
+        public Vector3 relativeVelocity;
+    }
+}

@@ -1,0 +1,27 @@
+// Stand-in for Unity's Screen (not Unity): a 1080x1920 portrait screen by default.
+namespace UnityEngine
+{
+    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+
+    public struct Resolution
+    {
+        public int width { get; set; }
+        public int height { get; set; }
+    }
+
+    public static class Screen
+    {
+        public static int width { get; private set; } = 1080;
+        public static int height { get; private set; } = 1920;
+        public static float dpi => 160f;
+        public static bool fullScreen { get; set; } = true;
+        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
+        public static Rect safeArea => new Rect(0f, 0f, width, height);
+        public static Resolution currentResolution => new Resolution { width = width, height = height };
+        public static Resolution[] resolutions => new[] { currentResolution };
+
+        internal static void Reset() => SetResolution(1080, 1920, FullScreenMode.FullScreenWindow);
+        public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
+        public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; fullScreen = mode != FullScreenMode.Windowed; }
+    }
+}

@@ -1,0 +1,93 @@
+// Stand-in extra (not part of Unity's API): the host's handle on the stand-in player (start, frames, input, log, reset).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public static class StandInPlayer
+    {
+        /// <summary>Raised by Reset so other stand-in parts can drop their statics.</summary>
+        public static event Action Resetting;
+        /// <summary>Set when the game called Application.Quit().</summary>
+        public static bool QuitRequested { get; internal set; }
+
+        /// <summary>Fresh state, then the BeforeSceneLoad methods.</summary>
+        public static void Boot()
+        {
+            Reset();
+            RunInitializers(false);
+        }
+
+        /// <summary>Call once the first scene's objects exist: runs the AfterSceneLoad methods.</summary>
+        public static void SceneLoaded() => RunInitializers(true);
+
+        public static void Frame() => PlayerLoop.Frame();
+
+        public static void Run(float seconds)
+        {
+            int n = (int)Math.Ceiling(seconds / Time.Step - 1e-3);
+            for (int i = 0; i < n; i++) Frame();
+        }
+
+        public static void PressKey(KeyCode key) => Input.Queue(key);
+        public static void Click(int button = 0) => Input.Queue(KeyCode.Mouse0 + button);
+        public static Vector3 MousePosition { get => Input.s_MousePosition; set => Input.s_MousePosition = value; }
+
+        /// <summary>What Debug wrote since the last call, one entry per message.</summary>
+        public static string[] TakeLog() => Debug.Take();
+
+        /// <summary>Scene root objects (DontDestroyOnLoad ones included), in creation order.</summary>
+        public static GameObject[] Roots() =>
+            GameObject.s_All.Where(g => !g.m_Destroyed && !g.m_IsAsset && g.transform.m_Parent == null).ToArray();
+
+        /// <summary>Drops everything: all objects (OnDisable/OnDestroy run), time, input, log, caches.</summary>
+        public static void Reset()
+        {
+            PlayerLoop.Clear();
+            Time.Reset();
+            Screen.Reset();
+            Input.Reset();
+            Resources.Clear();
+            PlayerPrefs.Clear();
+            SceneManagement.SceneManager.Reset();
+            QuitRequested = false;
+            Resetting?.Invoke();
+            Debug.Take();
+        }
+
+        internal static IEnumerable<Assembly> GameAssemblies()
+        {
+            Assembly mine = typeof(Object).Assembly;
+            var seen = new HashSet<Assembly>(AppDomain.CurrentDomain.GetAssemblies());
+            foreach (Assembly a in seen.ToArray())
+            {
+                if (a.IsDynamic || Skip(a.GetName().Name)) continue;
+                foreach (AssemblyName r in a.GetReferencedAssemblies())
+                {
+                    if (Skip(r.Name)) continue;
+                    try { seen.Add(Assembly.Load(r)); } catch { }
+                }
+            }
+            return seen.Where(a => !a.IsDynamic && (a == mine || a.GetReferencedAssemblies().Any(r => r.Name == mine.GetName().Name)));
+        }
+        static bool Skip(string n) => n.StartsWith("System") || n.StartsWith("Microsoft") || n.StartsWith("xunit") || n == "netstandard" || n == "mscorlib";
+
+        static void RunInitializers(bool afterScene)
+        {
+            foreach (Assembly a in GameAssemblies())
+            {
+                Type[] types;
+                try { types = a.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+                foreach (Type t in types)
+                    foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    {
+                        var at = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
+                        if (at == null || (at.loadType == RuntimeInitializeLoadType.AfterSceneLoad) != afterScene) continue;
+                        try { m.Invoke(null, null); } catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+                    }
+            }
+        }
+    }
+}
