@@ -1,4 +1,4 @@
-// Stand-in for Unity's Screen (not Unity): a 1080x1920 portrait screen by default.
+// Stand-in for Unity's Screen (not Unity): a 1080x1920 portrait display; the game window starts full screen on it.
 namespace UnityEngine
 {
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
@@ -17,7 +17,8 @@ namespace UnityEngine
         public static bool fullScreen { get; set; } = true;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
         public static Rect safeArea => new Rect(0f, 0f, width, height);
-        public static Resolution currentResolution => new Resolution { width = width, height = height };
+        // The display's resolution: in a window it is the desktop's, not the window's size.
+        public static Resolution currentResolution => new Resolution { width = 1080, height = 1920 };
         public static Resolution[] resolutions => new[] { currentResolution };
 
         internal static void Reset() => SetResolution(1080, 1920, FullScreenMode.FullScreenWindow);

@@ -1,5 +1,4 @@
 using System.Collections;
-using System.Collections.Generic;
 using Game.App.Content;
 using Game.App.Navigation;
 using Game.App.Save;
@@ -17,8 +16,6 @@ namespace Game.App
     /// </summary>
     public sealed class GameAppBootstrap : MonoBehaviour
     {
-        private static readonly string[] StarterSkillIDs = { "こうげき", "こうげき", "ミス", "こうげき", "ダイス+1", "こうげき" };
-
         private IEnumerator Start()
         {
             // The required components come with it; its Awake readies the save-load system.
@@ -46,7 +43,7 @@ namespace Game.App
         }
 
         /// <summary>
-        /// Three starters in 編成 1, a few items, and Tokyo, where the demo route begins.
+        /// Three starters in 編成 1, the items each fusion recipe needs, and Tokyo, where the demo route begins.
         /// </summary>
         private static InitialGameDataConfig CreateInitialGameData()
         {
@@ -57,12 +54,15 @@ namespace Game.App
                 {
                     CharacterID = characterID,
                     PotentialRank = CharacterPotentialRank.Silver,
-                    SkillIDs = new List<string>(StarterSkillIDs),
+                    // No list: each starts with its own InitialSkillIDs.
+                    SkillIDs = null,
                 });
             }
             initial.StarterItems.Add(new StarterItemDefinition { ItemID = "slime_jelly", Count = 3 });
             initial.StarterItems.Add(new StarterItemDefinition { ItemID = "magic_stone", Count = 2 });
             initial.StarterItems.Add(new StarterItemDefinition { ItemID = "dogonjo_omamori", Count = 1 });
+            initial.StarterItems.Add(new StarterItemDefinition { ItemID = "knight_emblem", Count = 1 });
+            initial.StarterItems.Add(new StarterItemDefinition { ItemID = "dark_fragment", Count = 1 });
             initial.FirstUnlockedStageID = "Tokyo";
             return initial;
         }

@@ -1,0 +1,91 @@
+// Team setup and formation select (issue 4), played through the player from the Title.
+using Game.App.Navigation;
+using Game.App.Screens;
+using Xunit;
+using static Game.Tests.MapScreensTests;
+
+namespace Game.Tests
+{
+    public class FormationScreenTests
+    {
+        [Fact]
+        public void TeamSetupEditsAndAddsFormationsSavesThemAndTheMapBattlesWithTheActiveOne()
+        {
+            using var player = new PlayerDriver();
+            string shown = FromHome(player, "編成");
+            Assert.Contains("Text: ▶ 編成 1", shown);
+            Assert.Contains("Text: ▶ 1. 少女騎士", shown);
+
+            shown = player.Run("tap 編成を追加", "tap ▶ 1. (空き)", "tap ダークエルフ  Lv1", "tap 3. (空き)", "tap スライム  Lv1", "screen");
+            Assert.Contains("Text: ▶ 編成 2", shown);
+            Assert.Contains("Text: 1. ダークエルフ\n", shown);
+            Assert.Contains("Text: ▶ 3. スライム\n", shown);
+            shown = player.Run("tap 外す", "screen");
+            Assert.Contains("Text: ▶ 3. (空き)", shown);
+
+            player.Restart();
+            var active = Ctx.Save.GetActiveFormation();
+            Assert.Equal("編成 2", active.Name);
+            Assert.Equal(new[] { "DarkElf", "", "" }, active.CharacterInstanceIDs.ConvertAll(id => Ctx.Save.FindOwned(id)?.CharacterID ?? ""));
+
+            using var battle = new BattleViewRecorder();
+            FromHome(player, "ステージ", "日本巡礼編");
+            player.Run("tap 東京", "tap 出撃");
+            Assert.Equal(active.ID, Assert.IsType<BattleLaunchPayload>(battle.Payload).FormationID);
+        }
+
+        [Fact]
+        public void ACharacterStandsOnceInAFormationAndPickingAFormationMakesItActive()
+        {
+            using var player = new PlayerDriver();
+            FromHome(player, "編成");
+            string shown = player.Run("tap 2. ダークエルフ", "tap 少女騎士  Lv1", "screen");
+            Assert.Contains("Text: 1. (空き)\n", shown);
+            Assert.Contains("Text: ▶ 2. 少女騎士\n", shown);
+            Assert.Contains("Text: 3. スライム\n", shown);
+
+            player.Run("tap 編成を追加", "tap 編成 1");
+            Assert.Equal("編成 1", Ctx.Save.GetActiveFormation().Name);
+            Assert.Equal(2, Ctx.Save.Current.Formations.Count);
+        }
+
+        [Fact]
+        public void OnlineModeStaysBehindTheTrialRule()
+        {
+            using var player = new PlayerDriver();
+            player.Run("tap タップしてスタート", "wait 0.5");
+            Ctx.Flow.Push(GameScreenType.Formation, new FormationScreenPayload(true));
+            string shown = player.Run("tap 編成を追加", "screen");
+
+            Assert.Contains("Text: ▶ 編成 2", shown);
+            Assert.DoesNotContain("オンライン編成", shown);
+            Assert.Single(Ctx.Save.Current.OnlineFormations);
+        }
+
+        [Fact]
+        public void FormationSelectPicksAFormationSavesItAndReplacesItselfWithTheBattle()
+        {
+            using var player = new PlayerDriver();
+            player.Run("tap タップしてスタート", "wait 0.5");
+            var second = Ctx.Save.AddFormation();
+            var chapter = Ctx.Config.ChapterCatalog.Chapters[0];
+            var stage = chapter.JapanStages.Find(s => s.StageID == "Tokyo");
+            using var battle = new BattleViewRecorder();
+            Ctx.Flow.Push(GameScreenType.FormationSelect, new FormationSelectPayload(chapter, stage));
+
+            string shown = player.Run("screen");
+            Assert.Contains("Selected: 編成 1", shown);
+            Assert.Contains("Text: 編成 2", shown);
+            Assert.Contains("Selected: 編成 2", player.Run("tap 編成 2", "screen"));
+            player.Run("tap 出撃");
+
+            var payload = Assert.IsType<BattleLaunchPayload>(battle.Payload);
+            Assert.Equal((chapter, stage, second.ID, BattleDifficulty.Take), (payload.Chapter, payload.Stage, payload.FormationID, payload.Difficulty));
+            Assert.Equal(second.ID, Ctx.Save.Current.ActiveFormationID);
+            player.Run("wait 0.1");
+            Assert.Equal("Battle", player.Screen);
+            player.Restart();
+            Assert.Equal(second.ID, Ctx.Save.Current.ActiveFormationID);
+        }
+    }
+}

@@ -1,0 +1,75 @@
+// Issue 3's Home jobs through the player: a button and Back, the trial's online message, the tutorial guide; the trial rule.
+using Game.App;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class HomeTests
+    {
+        private static PlayerDriver AtHome()
+        {
+            var game = new PlayerDriver();
+            game.Run("tap タップしてスタート");
+            return game;
+        }
+
+        [Fact]
+        public void SettingsButtonOpensSettingsAndBackComesHomeWithItsButtonsBoundOnce()
+        {
+            using var game = AtHome();
+
+            game.Run("tap 設定");
+            Assert.Equal("Settings", game.Screen);
+            Assert.DoesNotContain("Canvas/Home", game.Run("screen"));
+            game.Run("tap 戻る");
+            Assert.Equal("Home", game.Screen);
+
+            // Uncovered Home binds again: one tap still opens one screen, and Back comes home.
+            game.Run("tap 設定", "tap 戻る");
+            Assert.Equal("Home", game.Screen);
+            Assert.DoesNotContain("Canvas/Settings", game.Run("screen"));
+        }
+
+        [Fact]
+        public void OnlineShowsTheTrialMessageAndATapClosesIt()
+        {
+            using var game = AtHome();
+
+            game.Run("tap オンライン");
+            Assert.Contains("Canvas/Home/OnlineBlockedMessage/Panel/Message: このバージョンでは行けません", game.Run("screen"));
+            Assert.Equal("Home", game.Screen);
+
+            game.Run("tap OnlineBlockedMessage");
+            Assert.DoesNotContain("このバージョンでは行けません", game.Run("screen"));
+        }
+
+        [Fact]
+        public void TutorialButtonOpensTheCharacterListGuideAndItsCloseButtonClosesIt()
+        {
+            using var game = AtHome();
+
+            game.Run("tap チュートリアル", "wait 0.1");
+            string screen = game.Run("screen");
+            Assert.Contains("Canvas/Home/CharacterListGuide/CharacterListGuideScroll/Viewport/Content/GuideImage [button]", screen);
+            Assert.Contains("Canvas/Home/CharacterListGuide/CloseButton/Text: 閉じる", screen);
+            Assert.Empty(game.Run("log"));
+
+            game.Run("tap 閉じる");
+            Assert.DoesNotContain("CharacterListGuide", game.Run("screen"));
+            Assert.Contains("Canvas/Home/TutorialButton [button]", game.Run("screen"));
+        }
+
+        [Fact]
+        public void TrialHasNoOnlineBattleAndPlaysTheKantoStagesOnly()
+        {
+            Assert.False(DemoBuildRules.CanUseOnlineBattle);
+            foreach (string kanto in new[] { "Ibaraki", "Tochigi", "Gunma", "Saitama", "Chiba", "Tokyo", "Kanagawa" })
+            {
+                Assert.True(DemoBuildRules.CanPlayStage(kanto), kanto);
+            }
+            Assert.False(DemoBuildRules.CanPlayStage("Yamanashi"));
+            Assert.False(DemoBuildRules.CanPlayStage("tokyo"));
+            Assert.False(DemoBuildRules.CanPlayStage(null));
+        }
+    }
+}

@@ -1,0 +1,214 @@
+// Route select, Japan map and encyclopedia (issue 4), played through the player from the Title.
+using System;
+using System.IO;
+using Game.App;
+using Game.App.Navigation;
+using Game.App.Screens;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class MapScreensTests
+    {
+        internal static GameRuntimeContext Ctx => GameRuntimeContext.Instance;
+
+        /// <summary>Title, then Home, then the given Home buttons; returns what the last screen shows.</summary>
+        internal static string FromHome(PlayerDriver player, params string[] taps)
+        {
+            player.Run("tap タップしてスタート", "wait 0.5");
+            foreach (string tap in taps) player.Run("tap " + tap);
+            return player.Run("screen");
+        }
+
+        private static bool CanPress(string label) => Player.Find(label).GetComponent<Button>().interactable;
+
+        [Fact]
+        public void RouteSelectListsTheChaptersAndOpensTheMapOfTheTappedOne()
+        {
+            using var player = new PlayerDriver();
+            Assert.Contains("Content/Item(Clone)/Text: 日本巡礼編", FromHome(player, "ステージ"));
+
+            player.Run("tap 日本巡礼編");
+            Assert.Equal("JapanMap", player.Screen);
+            player.Run("tap 戻る");
+            Assert.Equal("RouteSelect", player.Screen);
+        }
+
+        [Fact]
+        public void MapShowsTheStageStatesAndTheSelectedStage()
+        {
+            using var player = new PlayerDriver();
+            FromHome(player, "ステージ", "日本巡礼編");
+            Assert.True(CanPress("東京"));
+            Assert.False(CanPress("× 茨城"));
+            Assert.True(CanPress("× 北海道"));
+
+            string tokyo = player.Run("tap 東京", "screen");
+            Assert.Contains("Info/Title: 東京\nCanvas/JapanMap/Info/Body: 旅の始まりの大都会。\n未攻略", tokyo);
+            Assert.Contains("EnemyText: 1. スライム\n2. ダークエルフ\n3. まおう", tokyo);
+            Assert.Contains("BattleButton [button]", tokyo);
+
+            string hokkaido = player.Run("tap × 北海道", "screen");
+            Assert.Contains("Info/Title: 【体験版はここまで！】", hokkaido);
+            Assert.DoesNotContain("BattleButton", hokkaido);
+        }
+
+        [Fact]
+        public void DifficultyButtonsSaveTheChoiceForTheNextStart()
+        {
+            using var player = new PlayerDriver();
+            FromHome(player, "ステージ", "日本巡礼編");
+            player.Run("tap 松");
+            Assert.Equal(BattleDifficulty.Matsu, Ctx.Save.Current.BattleDifficulty);
+
+            player.Restart();
+            Assert.Equal(BattleDifficulty.Matsu, Ctx.Save.Current.BattleDifficulty);
+            FromHome(player, "ステージ", "日本巡礼編");
+            player.Run("tap 梅");
+            Assert.Equal(BattleDifficulty.Ume, Ctx.Save.Current.BattleDifficulty);
+        }
+
+        [Fact]
+        public void PanAndZoomAreKeptInPlayerPrefsAndTheResetButtonRestoresThem()
+        {
+            using var player = new PlayerDriver();
+            FromHome(player, "ステージ", "日本巡礼編");
+            player.Run("tap 拡大率を戻す");
+            GameObject map = Player.Find("JapanMap/Map");
+            PointerInput.Drag(map, new Vector2(100f, 50f));
+            PointerInput.Scroll(map, new Vector2(0f, 2f));
+            player.Run("tap 戻る", "tap 日本巡礼編");
+
+            RectTransform content = (RectTransform)Player.Find("JapanMap/Map/Content").transform;
+            Assert.Equal(new Vector2(100f, 50f), content.anchoredPosition);
+            Assert.Equal(0.62f, content.localScale.x, 3);
+            player.Restart();
+            Assert.Equal(0.62f, PlayerPrefs.GetFloat("Game.JapanMap.View.Japan.Scale"), 3);
+            Assert.Equal(100f, PlayerPrefs.GetFloat("Game.JapanMap.View.Japan.PositionX"));
+
+            FromHome(player, "ステージ", "日本巡礼編");
+            player.Run("tap 拡大率を戻す");
+            content = (RectTransform)Player.Find("JapanMap/Map/Content").transform;
+            Assert.Equal(Vector2.zero, content.anchoredPosition);
+            Assert.Equal(0.38f, content.localScale.x, 3);
+            Assert.Equal(0.38f, PlayerPrefs.GetFloat("Game.JapanMap.View.Japan.Scale"), 3);
+        }
+
+        [Fact]
+        public void BattleButtonPushesTheBattleWithTheMapsChoicesOnlyWithSomeoneInTheFormation()
+        {
+            using var player = new PlayerDriver();
+            using var battle = new BattleViewRecorder();
+            FromHome(player, "ステージ", "日本巡礼編");
+            player.Run("tap 竹", "tap 東京", "tap 出撃");
+
+            var payload = Assert.IsType<BattleLaunchPayload>(battle.Payload);
+            Assert.Same(Ctx.Config.ChapterCatalog.Chapters[0], payload.Chapter);
+            Assert.Equal("Tokyo", payload.Stage.StageID);
+            Assert.Equal(Ctx.Save.Current.ActiveFormationID, payload.FormationID);
+            Assert.Equal(BattleDifficulty.Take, payload.Difficulty);
+            Assert.Equal("Battle", player.Screen);
+
+            player.Restart();
+            battle.Payload = null;
+            var slots = Ctx.Save.GetActiveFormation().CharacterInstanceIDs;
+            for (int i = 0; i < slots.Count; i++) slots[i] = "";
+            FromHome(player, "ステージ", "日本巡礼編");
+            string refused = player.Run("tap 東京", "tap 出撃", "screen");
+            Assert.Null(battle.Payload);
+            Assert.Contains("Info/Title: 出撃できません", refused);
+        }
+
+        [Fact]
+        public void TrialRuleOutranksAnUnlockedStage()
+        {
+            using var player = new PlayerDriver();
+            Ctx.Save.GetStageProgress("Hokkaido").IsUnlocked = true;
+            FromHome(player, "ステージ", "日本巡礼編");
+
+            string shown = player.Run("tap 北海道", "screen");
+            Assert.Contains("Info/Title: 【体験版はここまで！】", shown);
+            Assert.DoesNotContain("BattleButton", shown);
+        }
+
+        [Fact]
+        public void ClearingAStageMarksItAndUnlocksItsNeighbours()
+        {
+            using var player = new PlayerDriver();
+            var tokyo = Ctx.Config.ChapterCatalog.Chapters[0].JapanStages.Find(s => s.StageID == "Tokyo");
+            Ctx.Save.MarkStageCleared("Tokyo", tokyo.NeighborStageIDs);
+            FromHome(player, "ステージ", "日本巡礼編");
+
+            Assert.True(CanPress("★ 東京"));
+            Assert.True(CanPress("埼玉"));
+            Assert.True(CanPress("千葉"));
+            Assert.True(CanPress("神奈川"));
+            Assert.False(CanPress("× 茨城"));
+            Assert.Contains("Info/Body: 旅の始まりの大都会。\n攻略済み", player.Run("tap ★ 東京", "screen"));
+            // Yamanashi is a neighbour outside the trial: unlocked, still the trial's end.
+            Assert.Contains("Info/Title: 【体験版はここまで！】", player.Run("tap 山梨", "screen"));
+        }
+
+        [Fact]
+        public void EncyclopediaPagesThroughTheCharactersAndBackReturns()
+        {
+            using var player = new PlayerDriver();
+            string first = FromHome(player, "図鑑");
+            Assert.Contains("Page: 1 / 2", first);
+            Assert.Contains("Text: 少女騎士", first);
+
+            Assert.Contains("Page: 2 / 2", player.Run("tap 次へ", "screen"));
+            Assert.Contains("Page: 2 / 2", player.Run("tap 次へ", "screen"));
+            Assert.Contains("Page: 1 / 2", player.Run("tap 前へ", "tap 前へ", "screen"));
+            player.Run("tap 戻る");
+            Assert.Equal("Home", player.Screen);
+        }
+
+        [Fact]
+        public void EncyclopediaRevealsUnknownDiscoveredAndAcquiredOrDefeatedCharacters()
+        {
+            using var player = new PlayerDriver();
+            Ctx.Save.DiscoverCharacter("Mimic");
+            Ctx.Save.RegisterCharacterDefeated("Terun");
+            FromHome(player, "図鑑");
+
+            Assert.Contains("Detail/Title: ???\nCanvas/Encyclopedia/Detail/Body: \n", player.Run("tap ???", "screen"));
+            Assert.Contains("Detail/Title: ミミック\nCanvas/Encyclopedia/Detail/Body: \n", player.Run("tap ミミック", "screen"));
+            Assert.Contains("Detail/Title: テルン\nCanvas/Encyclopedia/Detail/Body: 晴れを願うてるてる坊主の子。\nドロップアイテム\n", player.Run("tap テルン", "screen"));
+            Assert.Contains("Detail/Body: 見習いの女の子の騎士。\nドロップアイテム\n・騎士の紋章", player.Run("tap 少女騎士", "screen"));
+        }
+    }
+
+    /// <summary>
+    /// Puts a view holding only a payload-keeping screen at Resources/Screens/Battle while a test
+    /// runs (the battle screen is another issue's), then puts back what was there.
+    /// </summary>
+    internal sealed class BattleViewRecorder : IDisposable
+    {
+        private static readonly string ViewPath = Path.Combine(AppContext.BaseDirectory, "Resources", "Screens", "Battle.prefab.json");
+        private readonly string _saved = File.Exists(ViewPath) ? File.ReadAllText(ViewPath) : null;
+        public static object LastPayload;
+
+        public BattleViewRecorder()
+        {
+            LastPayload = null;
+            File.WriteAllText(ViewPath, "{\"name\": \"Battle\", \"components\": [{\"type\": \"Game.Tests.RecordingScreen\"}]}");
+        }
+
+        public object Payload { get => LastPayload; set => LastPayload = value; }
+
+        public void Dispose()
+        {
+            if (_saved != null) File.WriteAllText(ViewPath, _saved);
+            else File.Delete(ViewPath);
+        }
+    }
+
+    public sealed class RecordingScreen : UIScreenBase
+    {
+        public override void OnOpened(object payload) => BattleViewRecorder.LastPayload = payload;
+    }
+}
