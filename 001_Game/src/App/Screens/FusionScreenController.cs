@@ -78,6 +78,7 @@ namespace Game.App.Screens
         public override void OnOpened(object payload)
         {
             EnsureRecipeUI();
+            foreach (Button button in new[] { _fuse, _back, _charPrev, _charNext, _itemPrev, _itemNext, _slotAClear, _slotBClear }) if (button != null) button.onClick.RemoveAllListeners();
             _fuse?.onClick.AddListener(Fuse);
             if (_back != null)
             {
@@ -821,7 +822,7 @@ namespace Game.App.Screens
                 var item = Context.Save.Current.Inventory[i];
                 // Returns the first matching stack only, comparing IDs with ordinal comparison.
                 // Returns 0 when the item is missing or there is no save data.
-                if (item != null && string.Equals(item.ItemID, itemID, StringComparison.Ordinal)) return item.Count;
+                if (item != null && string.Equals(item.ItemID, itemID, StringComparison.Ordinal)) return Math.Max(0, item.Count - Context.Save.GetEquippedItemCount(itemID));
             }
             return 0;
         }
