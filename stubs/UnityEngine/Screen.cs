@@ -16,12 +16,13 @@ namespace UnityEngine
         public static float dpi => 160f;
         public static bool fullScreen { get; set; } = true;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-        public static Rect safeArea => new Rect(0f, 0f, width, height);
+        internal static Rect? s_SafeArea;
+        public static Rect safeArea => s_SafeArea ?? new Rect(0f, 0f, width, height);
         // The display's resolution: in a window it is the desktop's, not the window's size.
         public static Resolution currentResolution => new Resolution { width = 1080, height = 1920 };
         public static Resolution[] resolutions => new[] { currentResolution };
 
-        internal static void Reset() => SetResolution(1080, 1920, FullScreenMode.FullScreenWindow);
+        internal static void Reset() { SetResolution(1080, 1920, FullScreenMode.FullScreenWindow); s_SafeArea = null; }
         public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
         public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; fullScreen = mode != FullScreenMode.Windowed; }
     }

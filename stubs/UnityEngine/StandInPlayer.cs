@@ -34,6 +34,8 @@ namespace UnityEngine
         public static void PressKey(KeyCode key) => Input.Queue(key);
         public static void Click(int button = 0) => Input.Queue(KeyCode.Mouse0 + button);
         public static Vector3 MousePosition { get => Input.s_MousePosition; set => Input.s_MousePosition = value; }
+        /// <summary>The device's safe area in pixels (the screen less a notch); null: the whole screen.</summary>
+        public static Rect? SafeArea { get => Screen.s_SafeArea; set => Screen.s_SafeArea = value; }
 
         /// <summary>What Debug wrote since the last call, one entry per message.</summary>
         public static string[] TakeLog() => Debug.Take();

@@ -18,6 +18,8 @@ namespace Game.App
     {
         private IEnumerator Start()
         {
+            // The main camera, kept at 9:16 whatever shape the window takes.
+            new GameObject("Main Camera", typeof(Camera), typeof(AspectRatioLocker)).tag = "MainCamera";
             // The required components come with it; its Awake readies the save-load system.
             new GameObject("GameSystem", typeof(GameSystem));
 

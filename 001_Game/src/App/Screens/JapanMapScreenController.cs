@@ -288,7 +288,26 @@ namespace Game.App.Screens
                 // Buttons are drawn at 40% of _stageButtonSize, e.g. 220×84 becomes 88×33.6 before
                 // the pan/zoom scale applies.
                 button.RectTransform.localScale = Vector3.one * 0.4f;
+                if (_editPlacement)
+                {
+                    // A dragged button's new place is kept on its stage for Dump Stage Positions.
+                    button.gameObject.AddComponent<StagePlacementDragger>().Init(position => stage.MapPosition = position);
+                }
             }
+        }
+
+        /// <summary>
+        /// Logs every stage's map position as a line of RuntimeDefaultContentFactory's stage list.
+        /// </summary>
+        [ContextMenu("Dump Stage Positions")]
+        private void DumpStagePositions()
+        {
+            var lines = new System.Text.StringBuilder();
+            foreach (JapanStageDefinition stage in _chapter.JapanStages)
+            {
+                lines.AppendLine(FormattableString.Invariant($"Add(stages, \"{stage.StageID}\", {stage.MapPosition.x:0.#}f, {stage.MapPosition.y:0.#}f);"));
+            }
+            Debug.Log(lines.ToString());
         }
         private void Select(JapanStageDefinition stage)
         {
