@@ -421,6 +421,7 @@ namespace Game.Battle
 
             _request = request;
             _skillDatabase = request.SkillDatabase;
+            _itemDataDatabase ??= request.ItemDatabase;
             _escapeRequested = false;
             ApplyStageName(request);
             // Each random stream gets its own derived seed from the one request seed, so extra
@@ -721,7 +722,7 @@ namespace Game.Battle
                     SkillData skill = _skillDatabase.GetRequiredData(command.SkillID);
                     SkillBattleCharacter selectedTarget = FindSkillCharacter(command.SelectedTargetInstanceID);
                     bool forceAllEnemyTargets = command.ForceAllEnemyTargets;
-                    AddBattleLog($"{actor.Name} の {skill.SlotName}！", command.IsSpecialSkill ? BattleLogType.Special : BattleLogType.Attack);
+                    AddBattleLog($"{actor.Name} の {skill.SlotName}！", command.IsSpecialSkill ? BattleLogType.SpecialSkill : BattleLogType.Normal);
 
                     // A skill that needs a chosen target and has none is logged as failing and
                     // ends the turn, with no reroll.
@@ -754,7 +755,7 @@ namespace Game.Battle
                     yield return PlaySkillEffectTask(skill, presentationTargets);
                     // Alive states are captured just before execution so HandleNewDeaths reports
                     // only units killed by this skill and its triggers.
-                    Dictionary<BattleUnit, bool> wasAlive = CaptureAliveStates();
+                    wasAlive = CaptureAliveStates();
                     SkillExecutionResult result = _skillExecutor.Execute(skill, CreateEquipmentAwareSkillContext(actor.SkillCharacter, skill, selectedTarget, UsesConfusionTargetOverride(actor.SkillCharacter, skill), forceAllEnemyTargets));
 
                     // With no presentation targets no effect was played on targets, so a

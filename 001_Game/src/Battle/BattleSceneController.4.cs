@@ -5,6 +5,7 @@ using Game.App.Content;
 using Game.Battle.Skill;
 using Game.Battle.Dice;
 using Game.Battle.UI;
+using BattleLogUI = Game.Battle.UI.BattleLogUI;
 using Game.Battle.Skill.Change;
 using Game.Character;
 using SimpleGameFramework;

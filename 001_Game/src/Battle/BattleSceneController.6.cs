@@ -2,16 +2,10 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using TMPro;
-using Game.App.Scene;
 using Game.CardGame.FX;
+using PointFX = Game.CardGame.FX.PointFX;
 using Game.Character;
 using Game.Battle.Character;
-using Game.Battle.Critical;
-using Game.Battle.Critical.UI;
-using Game.Battle.Encounter;
-using Game.Battle.Equipment;
-using Game.Battle.Item;
-using Game.Battle.Score;
 using Game.Battle.Skill;
 using Game.Battle.StatusAilment;
 using Game.Battle.UI;
@@ -546,7 +540,7 @@ namespace Game.Battle
 
             // Bounce effects store the position they return to; they are captured after the Y
             // offset is applied so they return to the offset position, not the prefab origin.
-            var bounceEffects = instance.GetComponentsInChildren<TransformScrollBounceEffect>(true);
+            var bounceEffects = instance.GetComponentsInChildren<RectTransformScrollBounceEffect>(true);
             foreach (var eff in bounceEffects)
             {
                 eff.CaptureCurrentPositionAsOriginal();
@@ -587,7 +581,7 @@ namespace Game.Battle
         }
         private BattleCharacterPlacement GetPlacement(BattleUnit unit)
         {
-            List<BattleCharacterPlacement> placements = unit.Team == BattleTeam.Player ? _playerPlacements : _enemyPlacements;
+            BattleCharacterPlacement[] placements = unit.Team == BattleTeam.Player ? _playerPlacements : _enemyPlacements;
             // SlotIndex must be a valid index into the team's placement list, otherwise this
             // throws ArgumentOutOfRangeException before the check below.
             BattleCharacterPlacement placement = placements[unit.SlotIndex];

@@ -1,18 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Game.Audio;
 using Game.Battle.Character;
 using Game.Battle.Dice;
 using Game.Battle.Skill;
 using Game.Battle.Skill.Change;
 using Game.Battle.StatusAilment;
 using Game.Battle.UI.BattleLogUI;
-using Game.Battle.UI.PlayerChoice;
 using Game.Character;
 using Game.Item;
-using SimpleGameFramework.Addressables.ListAssets;
-using SimpleGameFramework.Data;
 using UnityEngine;
 
 namespace Game.Battle

@@ -5,6 +5,7 @@ using Game.Battle.Skill;
 using DG.Tweening;
 using Game.Character;
 using Game.Battle.UI;
+using BattleLogUI = Game.Battle.UI.BattleLogUI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
@@ -12,6 +13,45 @@ namespace Game.Battle
 {
     public partial class BattleSceneController
     {
+        [Header("Dice Display")]
+        [SerializeField] private BattleSpineDiceRoller _spineDiceRoller;
+        [SerializeField] private Transform _spineDiceRollerDefaultParent;
+        [SerializeField] private GameObject _diceOverlayRoot;
+        [Tooltip("ダイス演出を重ねる画面。未設定時はオーバーレイを移動しない。")]
+        [SerializeField] private RectTransform _diceScreen;
+        [SerializeField] private BattleFieldHighlightController _fieldHighlightController;
+        [SerializeField, Min(0f)] private float _enemyDiceRollDisplayDuration = 0.6f;
+        [SerializeField, Min(0f)] private float _diceRotationDuration = 0.8f;
+        [SerializeField, Min(0f)] private float _diceResultConfirmDelay = 0.3f;
+
+        private RectTransform GetSpineRootDiceScreenParent() => _diceScreen;
+
+        /// <summary>
+        /// Shows the dice screen and the background of the roller's own display.
+        /// </summary>
+        private void ActivateDiceScreen()
+        {
+            if (_diceScreen != null)
+            {
+                _diceScreen.gameObject.SetActive(true);
+            }
+
+            _spineDiceRollerDefaultParent.GetComponent<BattleDiceSpineDisplay>()?.SetLocalBackgroundEnabled(true);
+        }
+
+        private void ShowEscapeButton()
+        {
+            _escapeButtonUI?.SetVisible(true);
+        }
+
+        /// <summary>
+        /// The player's roll, escape and auto battle take input only in this state.
+        /// </summary>
+        private void BeginStandbyState()
+        {
+            _isWaitingForPlayerDiceRollInput = true;
+        }
+
         /// <summary>
         /// Reparents the dice overlay into the spine dice screen, then waits for player input or a
         /// fixed enemy delay. It then animates the roll and calls completed exactly once, with

@@ -1,23 +1,18 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Game.Application;
-using Game.Equipment;
 using Game.Battle.Character;
 using Game.Battle.Dice;
-using Game.Battle.Field;
 using Game.Battle.Skill;
 using Game.Battle.StatusAilment;
 using Game.Battle.UI;
+using BattleLogUI = Game.Battle.UI.BattleLogUI;
 using Game.Battle.UI.SkillChange;
 using Game.Battle.UI.SkillSlot;
 using Game.CardGame.FX;
-using Game.CardGame.FX.ItemDispenser;
+using PointFX = Game.CardGame.FX.PointFX;
 using Game.Character;
 using Game.Item;
-using Game.UI;
-using SimpleGameFramework.Audio;
-using SimpleGameFramework.Storage;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -669,7 +664,7 @@ namespace Game.Battle
             }
 
             if (actor.SkillCharacter.CanActivateEchoBell(skill, forceAllEnemyTargets) &&
-                _session.GetOutcome() == BattleOutcome.Ongoing)
+                _session.GetOutcome() == BattleOutcome.None)
             {
                 SkillBattleCharacter echoTarget = FindLowestHpLivingEnemy(actor.SkillCharacter);
                 if (echoTarget != null)
@@ -689,7 +684,7 @@ namespace Game.Battle
                 }
             }
 
-            if (actor.IsDead || _session.GetOutcome() != BattleOutcome.Ongoing)
+            if (actor.IsDead || _session.GetOutcome() != BattleOutcome.None)
             {
                 yield break;
             }
@@ -741,7 +736,7 @@ namespace Game.Battle
             float damageMultiplier)
         {
             if (actor == null || actor.IsDead || skill == null || _session == null ||
-                _session.GetOutcome() != BattleOutcome.Ongoing)
+                _session.GetOutcome() != BattleOutcome.None)
             {
                 yield break;
             }
@@ -788,7 +783,7 @@ namespace Game.Battle
                 yield break;
             }
 
-            ShowSkillResultPointFXs(damageResult);
+            ShowSkillResultPointFXs(damageResult, false);
             ShowSkillResultLogs(damageResult);
             // Banners are flushed before and after death handling, so activations caused by
             // deaths, such as Rescue Whistle, are shown in order.

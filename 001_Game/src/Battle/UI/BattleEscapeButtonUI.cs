@@ -108,6 +108,17 @@ namespace Game.Battle.UI
 
         public void Hide() => SetVisible(false);
 
+        /// <summary>
+        /// While suppressed, the shown button can't be pressed.
+        /// </summary>
+        public void SetInputSuppressed(bool suppressed)
+        {
+            if (_openButton != null)
+            {
+                _openButton.interactable = !suppressed && _openButton.gameObject.activeSelf;
+            }
+        }
+
         private void OpenConfirm()
         {
             EnsureRuntimeConfirmOverlay();

@@ -33,6 +33,8 @@ namespace Game.Battle.UI.SkillSlot
         private Vector2 _spacing = new Vector2(0f, 0f);
 
         [SerializeField] private UIImageAlphaFadeController _backgroundCoverFade;
+        [Tooltip("ダイス待機中だけ表示する、技スロットの見方を示すグループ。")]
+        [SerializeField] private GameObject _skillReferenceGroup;
 
         [Header("Timing")]
         [Tooltip("出目確定後、点灯状態を見せてからダイス削除へ進むまでの秒数。")]
@@ -116,6 +118,14 @@ namespace Game.Battle.UI.SkillSlot
             }
 
             _backgroundCoverFade.FadeToEnd();
+        }
+
+        public void SetSkillReferenceGroupActive(bool active)
+        {
+            if (_skillReferenceGroup != null)
+            {
+                _skillReferenceGroup.SetActive(active);
+            }
         }
 
         /// <summary>選択スロットを光らせ、他スロットを降格させる。</summary>

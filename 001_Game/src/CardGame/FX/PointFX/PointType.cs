@@ -10,6 +10,7 @@ namespace Game.CardGame.FX.PointFX
         /// </summary>
         Normal,
         Heal,
-        Critical
+        Critical,
+        Attack
     }
 }

@@ -1,0 +1,277 @@
+// The battle (issue 6): one test a job, played through the player on the battle views, then the rules it rests on.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Game.Battle;
+using Game.Battle.Skill;
+using Game.Character;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+namespace Game.Tests
+{
+    public sealed class BattleSceneTests
+    {
+        private static readonly string[] KnightSkills = { "ミス", "こうげき", "切り裂く", "かばう", "ためる", "てあて" };
+
+        private static OwnedCharacterSaveData Unit(string id, string skill = null, int level = 1)
+        {
+            CharacterData data = Shipped.Characters.GetRequiredData(id);
+            var unit = CharacterStatsFactory.CreateOwnedCharacter(data, CharacterPotentialRank.Gold);
+            for (int i = 0; i < unit.SkillCount; i++)
+            {
+                unit.SetSkillID(i, skill ?? KnightSkills[i % KnightSkills.Length]);
+            }
+            if (level > 1)
+            {
+                CharacterLevelUpCalculator.AddExperience(unit, data, new CharacterLevelUpSettings().GetRequiredTotalExpForLevel(level), new CharacterLevelUpSettings());
+            }
+            return unit;
+        }
+
+        private static BattleStartRequest Request(OwnedCharacterSaveData[] players, OwnedCharacterSaveData[] enemies, int seed) =>
+            new BattleStartRequest(players, enemies, Shipped.Characters, Shipped.Skills, Shipped.Traits, Shipped.Items, "Tokyo", seed, true, "東京");
+
+        /// <summary>The battle view, then BattleSceneController.StartBattle, as the battle screen starts it.</summary>
+        private static PlayerDriver Start(BattleStartRequest request, out BattleSceneController controller, Action<BattleSceneController> setup = null)
+        {
+            var driver = new PlayerDriver("Battle/BattleView");
+            controller = UnityEngine.Object.FindObjectOfType<BattleSceneController>();
+            setup?.Invoke(controller);
+            controller.StartBattle(request);
+            return driver;
+        }
+
+        /// <summary>Runs game time in small steps, collecting every screen seen, until the condition holds.</summary>
+        private static string Watch(PlayerDriver driver, float seconds, Func<string, bool> until = null)
+        {
+            var seen = new StringBuilder();
+            for (float t = 0f; t < seconds; t += 0.1f)
+            {
+                string screen = driver.Run("wait 0.1", "screen");
+                seen.Append(screen);
+                if (until != null && until(screen)) break;
+            }
+            return seen.ToString();
+        }
+
+        /// <summary>Waits for the player's roll, then clicks; a single-target skill gets the first marker tapped.</summary>
+        private static string PlayTurn(PlayerDriver driver, BattleSceneController controller)
+        {
+            string seen = Watch(driver, 60f, _ => controller.IsWaitingForPlayerDiceRollInput || !controller.IsBattleRunning);
+            if (!controller.IsBattleRunning) return seen;
+            driver.Run("wait 0.6", "click");
+            seen += Watch(driver, 30f, s => s.Contains("ねらう") || !controller.IsWaitingForPlayerDiceRollInput);
+            return seen + driver.Run("tap ねらう") + Watch(driver, 1f);
+        }
+
+        [Fact]
+        public void TheTestViewStartsABattleOfSixWithTheFirstActorsTurn()
+        {
+            using var driver = new PlayerDriver("Battle/BattleTestView");
+            string seen = Watch(driver, 20f, s => s.Contains("の出目"));
+
+            Assert.Equal(6, driver.Run("screen").Split('\n').Count(l => l.Contains("CharacterStatus(Clone)/Name: ")));
+            Assert.Contains("TurnUI: Turn 01", seen);
+            Assert.Contains("が あらわれた！", seen);
+            Assert.Contains("の出目", seen);
+        }
+
+        [Fact]
+        public void AClickRollsTheDiceWhoseTotalPicksTheSkillAndATappedMarkerTakesTheHit()
+        {
+            using var driver = Start(Request(new[] { Unit("GirlKnight") }, new[] { Unit("Mao", "ミス"), Unit("Slime_Blue", "ミス") }, 3), out var controller);
+            var commands = new List<BattleCommand>();
+            controller.CommandResolved += c => { if (c.ActorInstanceID == controller.Session.PlayerUnits[0].InstanceID) commands.Add(c); };
+
+            string seen = "";
+            for (int turn = 0; turn < 8 && !commands.Any(c => c.SkillID == "こうげき" || c.SkillID == "切り裂く"); turn++)
+            {
+                seen += PlayTurn(driver, controller);
+            }
+
+            Assert.Contains("SkillSlots/SkillSlot(Clone)/Name: 切り裂く", seen);
+            Assert.All(commands, c => Assert.Equal(KnightSkills[c.DiceTotal - 1], c.SkillID));
+            Assert.Contains("対象を選択してください。", seen);
+            Assert.Contains("まおう に ", seen);
+        }
+
+        [Fact]
+        public void EnemyTurnsPlayOnTheirOwnWithAilmentsAndTraitBanners()
+        {
+            using var driver = Start(Request(new[] { Unit("GirlKnight", "ミス") }, new[] { Unit("DarkElf", "どくぎり") }, 1), out var controller);
+            string seen = "";
+            for (int turn = 0; turn < 4; turn++)
+            {
+                seen += PlayTurn(driver, controller);
+            }
+
+            Assert.Contains("ダークエルフ の どくぎり！", seen);
+            Assert.Contains("Ailment: 猛毒", seen);
+            Assert.Contains("少女騎士 は 猛毒で ", seen);
+            Assert.Contains("Banner/Detail: 「加速」が発動した！", seen);
+        }
+
+        [Fact]
+        public void TheSpecialSkillButtonSpendsThePartyDiceOnTheSpecialSkill()
+        {
+            using var driver = Start(Request(new[] { Unit("GirlKnight", "ためる") }, new[] { Unit("Mao", "ミス") }, 1), out var controller);
+            string seen = "";
+            for (int turn = 0; turn < 6 && !seen.Contains("超技"); turn++)
+            {
+                seen += Watch(driver, 60f, _ => controller.IsWaitingForPlayerDiceRollInput);
+                if (driver.Run("screen").Contains("SpecialSkillButton [button]"))
+                {
+                    driver.Run("tap 聖なる剣  3");
+                    seen += Watch(driver, 10f, s => s.Contains("ねらう")) + driver.Run("tap ねらう", "wait 2", "screen");
+                }
+                else
+                {
+                    driver.Run("wait 0.6", "click");
+                    seen += Watch(driver, 5f, _ => !controller.IsWaitingForPlayerDiceRollInput);
+                }
+            }
+
+            Assert.Contains("少女騎士 は 超技を くりだした！", seen);
+            Assert.Contains("少女騎士 の 聖なる剣！", seen);
+        }
+
+        [Fact]
+        public void EscapeAsksFirstAndEndsTheBattleAsEscapedWithoutRewards()
+        {
+            using var driver = Start(Request(new[] { Unit("GirlKnight") }, new[] { Unit("Slime_Blue", "ミス") }, 1), out var controller);
+            BattleResult result = null;
+            controller.BattleFinished += r => result = r;
+            Watch(driver, 60f, _ => controller.IsWaitingForPlayerDiceRollInput);
+
+            Assert.Contains("Escape/Button_Escape [button]", driver.Run("screen"));
+            Assert.Contains("CancelEscape [button]", driver.Run("tap 逃げる", "screen"));
+            Assert.Contains("Escape/Button_Escape [button]", driver.Run("tap やめる", "screen"));
+            string seen = driver.Run("tap 逃げる", "tap 逃げる", "wait 1", "screen");
+            driver.Run("click", "wait 2");
+
+            Assert.Contains("逃げ出した！", seen);
+            Assert.Equal(BattleOutcome.Escaped, result.Outcome);
+            Assert.Equal(0, result.ExperienceReward);
+            Assert.Empty(result.DroppedItemIDs);
+        }
+
+        [Fact]
+        public void TheAutoButtonPlaysThePlayersTurns()
+        {
+            using var driver = Start(Request(new[] { Unit("GirlKnight") }, new[] { Unit("Mao", "ミス") }, 1), out var controller);
+            string seen = driver.Run("wait 1", "tap オート", "screen") + Watch(driver, 60f, s => s.Contains("少女騎士 の出目"));
+
+            Assert.Contains("オートを開始しました。", seen);
+            Assert.Contains("AutoButton/Text: オート中", seen);
+            Assert.Contains("少女騎士 の出目", seen);
+        }
+
+        [Fact]
+        public void AVictoryLevelsUpChangesASkillRecruitsAndNamesTheDrops()
+        {
+            using var driver = Start(Request(new[] { Unit("Mao", "こうげき", 3) }, new[] { Unit("Slime_Blue", "ミス") }, 2), out var controller,
+                c => c.SetBattleDifficulty(BattleDifficulty.Ume));
+            BattleResult result = null;
+            controller.BattleFinished += r => result = r;
+            string seen = "";
+            bool dropShown = false;
+            for (int step = 0; step < 40 && result == null; step++)
+            {
+                seen += PlayTurn(driver, controller) + Watch(driver, 3f);
+                foreach (string answer in new[] { "この技に決める", "仲間にする" })
+                {
+                    if (driver.Run("screen").Contains(answer)) seen += driver.Run("tap " + answer) + Watch(driver, 2f);
+                }
+                dropShown |= UnityEngine.Object.FindObjectOfType<BattleDroppedItemView>() != null;
+                driver.Run("click");
+            }
+
+            Assert.Contains("勝利！", seen);
+            Assert.Contains("スライム は スライムゼリー を落とした！", seen);
+            Assert.True(dropShown);
+            Assert.Contains("まおう のレベルが", seen);
+            Assert.Contains("に変更した！", seen);
+            Assert.Contains("仲間になりたいようだ", seen);
+            Assert.Contains("スライム を仲間に迎えた！", seen);
+            Assert.Equal(BattleOutcome.PlayerVictory, result.Outcome);
+            Assert.Equal(20, result.ExperienceReward);
+            Assert.Contains("slime_jelly", result.DroppedItemIDs);
+        }
+
+        [Fact]
+        public void TheBattleLogComesToTheFrontScrollsBackAndReturns()
+        {
+            using var driver = Start(Request(new[] { Unit("GirlKnight") }, new[] { Unit("Mao", "ミス") }, 1), out var controller);
+            PlayTurn(driver, controller);
+            PlayTurn(driver, controller);
+            var log = UnityEngine.Object.FindObjectOfType<Game.Battle.UI.BattleLogUI.BattleLogUI>();
+            string before = driver.Run("screen");
+
+            driver.Run("tap BattleLog");
+            Assert.True(log.GetComponent<Canvas>().overrideSorting);
+            PointerInput.Scroll(log.gameObject, new Vector2(0f, -1f));
+            Assert.NotEqual(before, driver.Run("wait 0.1", "screen"));
+            driver.Run("tap BattleLog");
+            Assert.False(log.GetComponent<Canvas>().overrideSorting);
+        }
+
+        [Fact]
+        public void FasterUnitsActFirstAndTiesGoToThePlayersInSlotOrder()
+        {
+            var request = Request(new[] { Unit("Slime_Blue"), Unit("Slime_Blue") }, new[] { Unit("Slime_Blue"), Unit("Mao") }, 1);
+            foreach (var unit in request.PlayerCharacters.Concat(request.EnemyCharacters)) unit.Stats.SetStats(50, 5, 5, 10, 6, 0, 0, 0);
+            request.EnemyCharacters[1].Stats.SetStats(50, 5, 5, 30, 6, 0, 0, 0);
+            using var session = new BattleSession(request);
+
+            List<BattleUnit> order = session.CreateActionOrder();
+
+            Assert.Equal(new[] { session.EnemyUnits[1], session.PlayerUnits[0], session.PlayerUnits[1], session.EnemyUnits[0] }, order);
+        }
+
+        [Fact]
+        public void TheEnemyWipeDecidesFirstAndTheDicePoolNeverGoesBelowItsCost()
+        {
+            using var session = new BattleSession(Request(new[] { Unit("GirlKnight") }, new[] { Unit("Slime_Blue") }, 1));
+            session.AddAccumulatedDice(BattleTeam.Player, 5);
+            session.AddAccumulatedDice(BattleTeam.Player, -3);
+
+            Assert.False(session.TryConsumeAccumulatedDice(BattleTeam.Player, 6));
+            Assert.True(session.TryConsumeAccumulatedDice(BattleTeam.Player, 3));
+            Assert.Equal(2, session.PlayerAccumulatedDice);
+            Assert.Equal(BattleOutcome.None, session.GetOutcome());
+            while (!session.PlayerUnits[0].IsDead) session.PlayerUnits[0].SkillCharacter.TakeDamage(9999);
+            Assert.Equal(BattleOutcome.PlayerDefeat, session.GetOutcome());
+            while (!session.EnemyUnits[0].IsDead) session.EnemyUnits[0].SkillCharacter.TakeDamage(9999);
+            Assert.Equal(BattleOutcome.PlayerVictory, session.GetOutcome());
+        }
+
+        [Fact]
+        public void EachActorIsAskedForACommandWithItsRollAndItsOwnSpecialSkillCost()
+        {
+            var requests = new List<BattleCommandRequest>();
+            using var driver = Start(Request(new[] { Unit("Mimic", "ミス") }, new[] { Unit("GirlKnight", "ミス") }, 1), out var controller,
+                c => c.SetCommandProvider(new RecordingProvider(requests)));
+            for (int turn = 0; turn < 2; turn++) PlayTurn(driver, controller);
+
+            Assert.Contains(requests, r => r.Actor.Character.CharacterID == "Mimic" && r.SpecialSkillDiceCost == 4);
+            Assert.Contains(requests, r => r.Actor.Character.CharacterID == "GirlKnight" && r.SpecialSkillDiceCost == 3);
+            Assert.All(requests, r => Assert.Equal(r.Actor.Character.DiceCount, r.DiceRoll.Count));
+            Assert.Throws<InvalidOperationException>(() => controller.SetCommandProvider(null));
+        }
+
+        private sealed class RecordingProvider : IBattleCommandProvider
+        {
+            private readonly List<BattleCommandRequest> _requests;
+            public RecordingProvider(List<BattleCommandRequest> requests) { _requests = requests; }
+            public bool TryGetCommand(BattleCommandRequest request, out BattleCommand command)
+            {
+                _requests.Add(request);
+                command = null;
+                return false;
+            }
+        }
+    }
+}
