@@ -1,8 +1,12 @@
 // Components placed in the game's views (issue 8), and those with no place, run through the stand-in's player loop.
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
+using Common.Animation;
 using Game.App.Screens;
 using Game.App.UI;
+using Game.Battle;
+using Game.Battle.UI.BattleLogUI;
 using SimpleGameFramework;
 using SimpleGameFramework.Sprite_;
 using UnityEngine;
@@ -126,6 +130,73 @@ namespace Game.Tests
             // The stand-in's material keeps the values set on it (it has no GetFloat, which the game never calls).
             var floats = (Dictionary<int, float>)typeof(Material).GetField("_floats", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(image.material);
             Assert.Equal(2f, floats[Shader.PropertyToID("_AspectRatio")]);
+        }
+
+        [Fact]
+        public void ABattleEffectPlaysItsSoundAndRemovesItselfWhenItsParticlesStop()
+        {
+            using var player = new PlayerDriver("Battle/BattleTestView");
+            // The test battle's クモ娘 opens with 開幕全力: the Power effect appears on her.
+            AutoDestroyWhenParticlesStopped effect = null;
+            for (int i = 0; i < 200 && effect == null; i++)
+            {
+                player.Run("wait 0.05");
+                effect = Object.FindObjectOfType<AutoDestroyWhenParticlesStopped>();
+            }
+            Assert.True(effect.transform.IsChildOf(Player.Find("EnemiesArea/Enemy3").transform));
+
+            player.Run("wait 0.05");
+            var clip = Resources.Load<AudioClip>("Battle/Effect/PowerSe");
+            Assert.Contains(Object.FindObjectsOfType<AudioSource>(), s => s.clip == clip && s.isPlaying);
+            // Its particles last 1 s, the battle would remove it at 1.5 s.
+            player.Run("wait 0.7");
+            Assert.True(effect != null);
+            player.Run("wait 0.4");
+            Assert.True(effect == null);
+        }
+
+        [Fact]
+        public void ACharactersHpColourFollowsItsHp()
+        {
+            using var player = new PlayerDriver("Battle/BattleTestView");
+            player.Run("wait 3");
+            var controller = Object.FindObjectOfType<BattleSceneController>();
+            var knight = controller.Session.PlayerUnits[0].Character;
+            Text hp = Player.Find("PartyArea/Player1/CharacterStatus(Clone)/Hp").GetComponent<Text>();
+            Assert.Equal(Color.white, hp.color);
+
+            // 94 HP: 44 left is under half, 14 left under a quarter.
+            knight.TakeDamage(50);
+            Assert.Equal(new Color(1f, 0.8f, 0f, 1f), hp.color);
+            knight.TakeDamage(30);
+            Assert.Equal(new Color(1f, 0.2f, 0.2f, 1f), hp.color);
+            knight.Heal(80);
+            Assert.Equal(Color.white, hp.color);
+        }
+
+        [Fact]
+        public void BattleLogUITesterAddsItsLinesToTheBattleLog()
+        {
+            using var player = new PlayerDriver("Battle/BattleTestView");
+            player.Run("wait 3");
+            var tester = new GameObject("Tester").AddComponent<BattleLogUITester>();
+            // The inspector's buttons call the methods they name.
+            void Press(string field)
+            {
+                var button = typeof(BattleLogUITester).GetField(field).GetCustomAttribute<ButtonAttribute>();
+                typeof(BattleLogUITester).GetMethod(button.methodName, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tester, null);
+            }
+
+            Press("SendLogButton");
+            Random.InitState(0);
+            Press("SendRandomLogButton");
+            // The newest line comes first: the random candidate, then the free input.
+            string[] lines = player.Run("screen").Split('\n').Where(l => l.Contains("BattleLogText(Clone): ")).ToArray();
+            Assert.EndsWith("スライムを倒した！", lines[0]);
+            Assert.EndsWith("スライムに100ダメージ！", lines[1]);
+
+            Press("ClearAllLogsButton");
+            Assert.DoesNotContain("BattleLogText(Clone)", player.Run("wait 0.02", "screen"));
         }
     }
 }
