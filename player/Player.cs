@@ -88,7 +88,9 @@ public static class Player
 
     private static void PrintScreen(TextWriter output)
     {
-        output.WriteLine($"window {Screen.width}x{Screen.height}{(Screen.fullScreen ? " fullscreen" : "")}");
+        Camera camera = Camera.main;
+        string view = camera != null ? FormattableString.Invariant($", camera rect {camera.rect}") : "";
+        output.WriteLine($"window {Screen.width}x{Screen.height}{(Screen.fullScreen ? " fullscreen" : "")}{view}");
         foreach (Transform t in Visible())
         {
             GameObject go = t.gameObject;
