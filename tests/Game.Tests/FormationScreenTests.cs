@@ -1,6 +1,8 @@
 // Team setup and formation select (issue 4), played through the player from the Title.
+using System.Linq;
 using Game.App.Navigation;
 using Game.App.Screens;
+using Game.Battle;
 using Xunit;
 using static Game.Tests.MapScreensTests;
 
@@ -8,6 +10,8 @@ namespace Game.Tests
 {
     public class FormationScreenTests
     {
+        private static BattleSceneController Battle => UnityEngine.Object.FindObjectOfType<BattleSceneController>();
+
         [Fact]
         public void TeamSetupEditsAndAddsFormationsSavesThemAndTheMapBattlesWithTheActiveOne()
         {
@@ -28,10 +32,9 @@ namespace Game.Tests
             Assert.Equal("編成 2", active.Name);
             Assert.Equal(new[] { "DarkElf", "", "" }, active.CharacterInstanceIDs.ConvertAll(id => Ctx.Save.FindOwned(id)?.CharacterID ?? ""));
 
-            using var battle = new BattleViewRecorder();
             FromHome(player, "ステージ", "日本巡礼編");
-            player.Run("tap 東京", "tap 出撃");
-            Assert.Equal(active.ID, Assert.IsType<BattleLaunchPayload>(battle.Payload).FormationID);
+            player.Run("tap 東京", "tap 出撃", "wait 1");
+            Assert.Equal(new[] { "DarkElf" }, Battle.Session.PlayerUnits.Select(u => u.Character.CharacterID));
         }
 
         [Fact]
@@ -68,22 +71,22 @@ namespace Game.Tests
             using var player = new PlayerDriver();
             player.Run("tap タップしてスタート", "wait 0.5");
             var second = Ctx.Save.AddFormation();
+            second.CharacterInstanceIDs[0] = Ctx.Save.Current.OwnedCharacters[2].InstanceID;
             var chapter = Ctx.Config.ChapterCatalog.Chapters[0];
             var stage = chapter.JapanStages.Find(s => s.StageID == "Tokyo");
-            using var battle = new BattleViewRecorder();
             Ctx.Flow.Push(GameScreenType.FormationSelect, new FormationSelectPayload(chapter, stage));
 
             string shown = player.Run("screen");
             Assert.Contains("Selected: 編成 1", shown);
             Assert.Contains("Text: 編成 2", shown);
             Assert.Contains("Selected: 編成 2", player.Run("tap 編成 2", "screen"));
-            player.Run("tap 出撃");
+            player.Run("tap 出撃", "wait 1");
 
-            var payload = Assert.IsType<BattleLaunchPayload>(battle.Payload);
-            Assert.Equal((chapter, stage, second.ID, BattleDifficulty.Take), (payload.Chapter, payload.Stage, payload.FormationID, payload.Difficulty));
-            Assert.Equal(second.ID, Ctx.Save.Current.ActiveFormationID);
-            player.Run("wait 0.1");
             Assert.Equal("Battle", player.Screen);
+            Assert.Equal(new[] { "Slime_Blue" }, Battle.Session.PlayerUnits.Select(u => u.Character.CharacterID));
+            Assert.Equal(new[] { "Slime_Blue", "DarkElf", "Mao" }, Battle.Session.EnemyUnits.Select(u => u.Character.CharacterID));
+            Assert.Contains("[BattleDifficulty] 竹", player.Run("log"));
+            Assert.Equal(second.ID, Ctx.Save.Current.ActiveFormationID);
             player.Restart();
             Assert.Equal(second.ID, Ctx.Save.Current.ActiveFormationID);
         }

@@ -1,9 +1,8 @@
 // Route select, Japan map and encyclopedia (issue 4), played through the player from the Title.
-using System;
-using System.IO;
+using System.Linq;
 using Game.App;
 using Game.App.Navigation;
-using Game.App.Screens;
+using Game.Battle;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -101,24 +100,21 @@ namespace Game.Tests
         public void BattleButtonPushesTheBattleWithTheMapsChoicesOnlyWithSomeoneInTheFormation()
         {
             using var player = new PlayerDriver();
-            using var battle = new BattleViewRecorder();
             FromHome(player, "ステージ", "日本巡礼編");
-            player.Run("tap 竹", "tap 東京", "tap 出撃");
+            player.Run("tap 竹", "tap 東京", "tap 出撃", "wait 1");
 
-            var payload = Assert.IsType<BattleLaunchPayload>(battle.Payload);
-            Assert.Same(Ctx.Config.ChapterCatalog.Chapters[0], payload.Chapter);
-            Assert.Equal("Tokyo", payload.Stage.StageID);
-            Assert.Equal(Ctx.Save.Current.ActiveFormationID, payload.FormationID);
-            Assert.Equal(BattleDifficulty.Take, payload.Difficulty);
+            var battle = UnityEngine.Object.FindObjectOfType<BattleSceneController>();
             Assert.Equal("Battle", player.Screen);
+            Assert.Equal(new[] { "Slime_Blue", "DarkElf", "Mao" }, battle.Session.EnemyUnits.Select(u => u.Character.CharacterID));
+            Assert.Equal(Ctx.Save.GetActiveFormation().CharacterInstanceIDs, battle.Session.PlayerUnits.Select(u => u.Character.SaveData.InstanceID));
+            Assert.Contains("[BattleDifficulty] 竹", player.Run("log"));
 
             player.Restart();
-            battle.Payload = null;
             var slots = Ctx.Save.GetActiveFormation().CharacterInstanceIDs;
             for (int i = 0; i < slots.Count; i++) slots[i] = "";
             FromHome(player, "ステージ", "日本巡礼編");
             string refused = player.Run("tap 東京", "tap 出撃", "screen");
-            Assert.Null(battle.Payload);
+            Assert.Equal("JapanMap", player.Screen);
             Assert.Contains("Info/Title: 出撃できません", refused);
         }
 
@@ -180,35 +176,5 @@ namespace Game.Tests
             Assert.Contains("Detail/Title: テルン\nCanvas/Encyclopedia/Detail/Body: 晴れを願うてるてる坊主の子。\nドロップアイテム\n", player.Run("tap テルン", "screen"));
             Assert.Contains("Detail/Body: 見習いの女の子の騎士。\nドロップアイテム\n・騎士の紋章", player.Run("tap 少女騎士", "screen"));
         }
-    }
-
-    /// <summary>
-    /// Puts a view holding only a payload-keeping screen at Resources/Screens/Battle while a test
-    /// runs (the battle screen is another issue's), then puts back what was there.
-    /// </summary>
-    internal sealed class BattleViewRecorder : IDisposable
-    {
-        private static readonly string ViewPath = Path.Combine(AppContext.BaseDirectory, "Resources", "Screens", "Battle.prefab.json");
-        private readonly string _saved = File.Exists(ViewPath) ? File.ReadAllText(ViewPath) : null;
-        public static object LastPayload;
-
-        public BattleViewRecorder()
-        {
-            LastPayload = null;
-            File.WriteAllText(ViewPath, "{\"name\": \"Battle\", \"components\": [{\"type\": \"Game.Tests.RecordingScreen\"}]}");
-        }
-
-        public object Payload { get => LastPayload; set => LastPayload = value; }
-
-        public void Dispose()
-        {
-            if (_saved != null) File.WriteAllText(ViewPath, _saved);
-            else File.Delete(ViewPath);
-        }
-    }
-
-    public sealed class RecordingScreen : UIScreenBase
-    {
-        public override void OnOpened(object payload) => BattleViewRecorder.LastPayload = payload;
     }
 }
