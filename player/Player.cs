@@ -24,7 +24,8 @@ public static class Player
             new GameObject("GameAppBootstrap", typeof(Game.App.GameAppBootstrap));
         }
         StandInPlayer.SceneLoaded();
-        StandInPlayer.Frame();
+        // The first screen is up after a few frames, as in a Unity player.
+        StandInPlayer.Run(0.1f);
     }
 
     public static void Execute(string line, TextWriter output)
@@ -97,6 +98,10 @@ public static class Player
             string text = TextOf(go, false);
             Selectable selectable = go.GetComponent<Selectable>();
             bool clickable = go.GetComponent<IPointerClickHandler>() != null;
+            if (go.GetComponent<AudioSource>() is AudioSource audio && audio.isPlaying && audio.clip != null)
+            {
+                output.WriteLine($"{PathOf(go)} [playing {audio.clip.name}]");
+            }
             if (text == null && selectable == null && !clickable) continue;
             string mark = selectable != null && !selectable.IsInteractable() ? " [button: can't press]"
                 : clickable ? " [button]" : selectable != null ? $" [{selectable.GetType().Name}]" : "";
