@@ -112,7 +112,11 @@ public static class Player
 
     private static Transform[] Visible() => StandInPlayer.Roots()
         .Where(r => (r.hideFlags & HideFlags.HideInHierarchy) == 0 && r.activeSelf)
-        .SelectMany(r => r.GetComponentsInChildren<Transform>()).ToArray();
+        .SelectMany(r => r.GetComponentsInChildren<Transform>()).Where(t => !Faded(t)).ToArray();
+
+    // Under a CanvasGroup at alpha 0 nothing is seen.
+    private static bool Faded(Transform t) =>
+        t != null && ((t.GetComponent<CanvasGroup>() is CanvasGroup group && group.alpha <= 0f) || Faded(t.parent));
 
     private static string TextOf(GameObject go, bool inChildren)
     {

@@ -88,25 +88,6 @@ namespace DG.Tweening
                 return punch * (s < 0f ? s * elasticity : s);
             });
 
-        public static Tweener DOShakePosition(this Transform t, float duration, float strength = 1f, int vibrato = 10,
-            float randomness = 90f, bool snapping = false, bool fadeOut = true) =>
-            Shake(t, duration, new Vector3(strength, strength, strength), fadeOut);
-
-        public static Tweener DOShakePosition(this Transform t, float duration, Vector3 strength, int vibrato = 10,
-            float randomness = 90f, bool snapping = false, bool fadeOut = true) =>
-            Shake(t, duration, strength, fadeOut);
-
-        private static readonly System.Random Rng = new System.Random();
-
-        private static Tweener Shake(Transform t, float duration, Vector3 strength, bool fadeOut) =>
-            Offset(t, () => t.localPosition, v => t.localPosition = v, duration, e =>
-            {
-                float f = e >= 1f ? 0f : fadeOut ? 1f - e : 1f;
-                return new Vector3(strength.x * R(), strength.y * R(), strength.z * R()) * f;
-            }).SetEase(Ease.Linear);
-
-        private static float R() => (float)(Rng.NextDouble() * 2.0 - 1.0);
-
         private static Tweener Offset(Transform tr, DOGetter<Vector3> get, DOSetter<Vector3> set, float duration, Func<float, Vector3> offset)
         {
             var tw = new Tweener { duration = duration, target = tr };

@@ -58,7 +58,6 @@ namespace DG.Tweening
                 if (loopType == LoopType.Incremental) Increment();
             }
             float p = duration > 0f ? local / duration : 1f;
-            if (loopType == LoopType.Yoyo && loop % 2 == 1) p = 1f - p;
             Apply(p);
             if (!done) return;
             completed = true;

@@ -32,10 +32,10 @@ namespace TMPro
 
     public static class TMP_Settings
     {
-        public static TMP_FontAsset defaultFontAsset { get; set; }
+        public static TMP_FontAsset defaultFontAsset { get; }
     }
 
-    public abstract class TMP_Text : MaskableGraphic
+    public abstract class TMP_Text : Graphic
     {
         public string text = "";
         public TMP_FontAsset font;
@@ -49,13 +49,9 @@ namespace TMPro
         public bool richText = true;
         public Color32 outlineColor = new Color32(0, 0, 0, 255);
         public float outlineWidth;
-
-        public void ForceMeshUpdate() { }
     }
 
     public class TextMeshProUGUI : TMP_Text { }
-
-    public class TextMeshPro : TMP_Text { }
 }
 
 namespace UnityEngine.TextCore.LowLevel

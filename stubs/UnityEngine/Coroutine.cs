@@ -12,15 +12,13 @@ namespace UnityEngine
         internal readonly float m_Seconds;
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
         public object Current => null;
         public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
+        public void Reset() { }
     }
 
     public sealed class WaitForSecondsRealtime : CustomYieldInstruction
@@ -38,7 +36,6 @@ namespace UnityEngine
                 return false;
             }
         }
-        public override void Reset() => m_Until = -1f;
     }
 
     public sealed class WaitUntil : CustomYieldInstruction
@@ -116,10 +113,9 @@ namespace UnityEngine
             Stop();
         }
 
-        bool Ready(bool endOfFrame)
+        bool Ready()
         {
-            if (m_Wait is WaitForEndOfFrame) return endOfFrame;
-            if (endOfFrame || m_WaitFrame >= Time.frameCount) return false;
+            if (m_WaitFrame >= Time.frameCount) return false;
             switch (m_Wait)
             {
                 case WaitForSeconds _: return Time.time >= m_ResumeAt - 1e-4f;
@@ -129,11 +125,11 @@ namespace UnityEngine
             }
         }
 
-        internal static void Tick(bool endOfFrame)
+        internal static void Tick()
         {
             foreach (Coroutine c in s_Running.ToArray())
             {
-                if (c.m_Done || !c.Ready(endOfFrame)) continue;
+                if (c.m_Done || !c.Ready()) continue;
                 if (c.m_Owner.m_Destroyed || !c.m_Owner.gameObject.activeInHierarchy) { c.Stop(); continue; }
                 c.Step();
             }

@@ -7,14 +7,11 @@ namespace UnityEngine
     public static class Debug
     {
         static readonly List<string> s_Log = new List<string>();
-        /// <summary>Stand-in extra: when true every message is also written to standard error.</summary>
-        public static bool EchoToConsole { get; set; }
 
         static void Add(string kind, object message)
         {
             string line = kind + message;
             lock (s_Log) s_Log.Add(line);
-            if (EchoToConsole) Console.Error.WriteLine(line);
         }
         internal static string[] Take() { lock (s_Log) { string[] a = s_Log.ToArray(); s_Log.Clear(); return a; } }
 
@@ -25,6 +22,5 @@ namespace UnityEngine
         public static void LogError(object message) => Add("Error: ", message);
         public static void LogError(object message, Object context) => Add("Error: ", message);
         public static void LogException(Exception exception) => Add("Exception: ", exception);
-        public static void LogException(Exception exception, Object context) => Add("Exception: ", exception);
     }
 }

@@ -32,7 +32,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)m_Components[0];
-        public GameObject gameObject => this;
         public int layer { get => m_Layer; set => m_Layer = value; }
         public string tag { get => m_Tag; set => m_Tag = value; }
         public bool CompareTag(string tag) => m_Tag == tag;
@@ -46,7 +45,7 @@ namespace UnityEngine
                 return !transform.root.gameObject.m_IsAsset;
             }
         }
-        public Scene scene => m_IsAsset ? default : new Scene(transform.root.gameObject.m_DontDestroy ? "DontDestroyOnLoad" : SceneManager.s_Active.name, 0);
+        public Scene scene => new Scene(!m_IsAsset);
 
         public void SetActive(bool value)
         {
@@ -66,25 +65,12 @@ namespace UnityEngine
             return null;
         }
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_Components)
-                if (!c.m_Destroyed && c.GetType().Name == type) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
         public T[] GetComponents<T>() { var l = new List<T>(); Collect(l, false, true, false); return l.ToArray(); }
-        public void GetComponents<T>(List<T> results) { results.Clear(); Collect(results, false, true, false); }
-        public Component[] GetComponents(Type type) { var l = new List<Component>(); CollectType(type, l, false, true); return l.ToArray(); }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) { var l = new List<T>(); Collect(l, true, includeInactive, true); return l.Count > 0 ? l[0] : default; }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) { var l = new List<Component>(); CollectType(type, l, true, includeInactive); return l.Count > 0 ? l[0] : null; }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) { var l = new List<T>(); Collect(l, true, includeInactive, false); return l.ToArray(); }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); Collect(results, true, includeInactive, false); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
@@ -96,13 +82,6 @@ namespace UnityEngine
                 if (c != null) return c;
             }
             return default;
-        }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var l = new List<T>();
-            for (Transform t = transform; t != null; t = t.m_Parent)
-                if (includeInactive || t.m_GameObject.activeInHierarchy) t.m_GameObject.Collect(l, false, true, false);
-            return l.ToArray();
         }
 
         void Collect<T>(List<T> into, bool deep, bool includeInactive, bool firstOnly)
@@ -116,14 +95,6 @@ namespace UnityEngine
                 ch.m_GameObject.Collect(into, true, includeInactive, firstOnly);
                 if (firstOnly && into.Count > 0) return;
             }
-        }
-        void CollectType(Type type, List<Component> into, bool deep, bool includeInactive)
-        {
-            if (!includeInactive && !activeInHierarchy) return;
-            foreach (Component c in m_Components)
-                if (!c.m_Destroyed && type.IsInstanceOfType(c)) into.Add(c);
-            if (deep)
-                foreach (Transform ch in transform.m_Children) ch.m_GameObject.CollectType(type, into, true, includeInactive);
         }
 
         public static GameObject Find(string name)

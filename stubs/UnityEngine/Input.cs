@@ -18,32 +18,26 @@ namespace UnityEngine
 
     public struct Touch
     {
-        public Vector2 position { get; set; }
-        public TouchPhase phase { get; set; }
+        public Vector2 position { get; }
+        public TouchPhase phase { get; }
     }
 
     public static class Input
     {
-        static readonly HashSet<KeyCode> s_Queued = new HashSet<KeyCode>(), s_Down = new HashSet<KeyCode>(), s_Up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> s_Queued = new HashSet<KeyCode>(), s_Down = new HashSet<KeyCode>();
         internal static Vector3 s_MousePosition = new Vector3(540f, 960f, 0f);
 
         internal static void Queue(KeyCode k) => s_Queued.Add(k);
         internal static void BeginFrame()
         {
-            s_Up.Clear();
-            s_Up.UnionWith(s_Down);
             s_Down.Clear();
             s_Down.UnionWith(s_Queued);
             s_Queued.Clear();
         }
-        internal static void Reset() { s_Queued.Clear(); s_Down.Clear(); s_Up.Clear(); s_MousePosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f); }
+        internal static void Reset() { s_Queued.Clear(); s_Down.Clear(); s_MousePosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f); }
 
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
-        public static bool GetKey(KeyCode key) => s_Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
         public static bool GetMouseButtonDown(int button) => s_Down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButton(int button) => s_Down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => s_Up.Contains(KeyCode.Mouse0 + button);
         public static bool anyKeyDown => s_Down.Count > 0;
         public static Vector3 mousePosition => s_MousePosition;
         public static int touchCount => 0;

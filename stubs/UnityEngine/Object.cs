@@ -30,12 +30,9 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !Dead(o);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && m_Destroyed;
         public override int GetHashCode() => m_Id;
         public override string ToString() => Dead(this) ? "null" : name + " (" + GetType().FullName + ")";
-
-        internal Object ShallowClone() => (Object)MemberwiseClone();
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null, null);
@@ -57,7 +54,6 @@ namespace UnityEngine
             PlayerLoop.QueueDestroy(obj);
         }
         public static void DestroyImmediate(Object obj) => PlayerLoop.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => PlayerLoop.DestroyNow(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -79,14 +75,9 @@ namespace UnityEngine
         }
 
         public static T FindObjectOfType<T>() where T : Object => (T)SceneObjects(typeof(T), false).FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)SceneObjects(typeof(T), includeInactive).FirstOrDefault();
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectOfType<T>(inactive == FindObjectsInactive.Include);
         public static T[] FindObjectsOfType<T>() where T : Object => SceneObjects(typeof(T), false).Cast<T>().ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => SceneObjects(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>();
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(inactive == FindObjectsInactive.Include);
-        public static Object FindObjectOfType(Type type) => SceneObjects(type, false).FirstOrDefault();
-        public static Object[] FindObjectsOfType(Type type) => SceneObjects(type, false).ToArray();
     }
 }

@@ -65,8 +65,7 @@ namespace UnityEngine
                 return ReplaceTransform(go);
             }
             foreach (RequireComponent rc in type.GetCustomAttributes<RequireComponent>(true))
-                foreach (Type req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                    if (req != null && !req.IsAbstract && go.GetComponent(req) == null) AddComponent(go, req, live);
+                if (!rc.m_Type0.IsAbstract && go.GetComponent(rc.m_Type0) == null) AddComponent(go, rc.m_Type0, live);
             var c = (Component)Activator.CreateInstance(type, true);
             c.m_GameObject = go;
             go.m_Components.Add(c);
@@ -243,9 +242,8 @@ namespace UnityEngine
             RunStarts();
             Each(c => c.FixedUpdate);
             Each(c => c.Update);
-            Coroutine.Tick(false);
+            Coroutine.Tick();
             Each(c => c.LateUpdate);
-            Coroutine.Tick(true);
             EndOfFrame();
         }
 

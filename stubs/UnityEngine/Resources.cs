@@ -16,7 +16,6 @@ namespace UnityEngine
         public TextAsset(string text) { m_Bytes = Encoding.UTF8.GetBytes(text ?? ""); }
         internal TextAsset(byte[] bytes) { m_Bytes = bytes; }
         public string text => new UTF8Encoding(false).GetString(m_Bytes).TrimStart('\uFEFF');
-        public byte[] bytes => m_Bytes;
         public override string ToString() => text;
     }
 
@@ -89,15 +88,6 @@ namespace UnityEngine
                 if (o != null && !result.Contains(o)) result.Add(o);
             }
             return result.ToArray();
-        }
-
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object => LoadAsync(path, typeof(T));
-        public static ResourceRequest LoadAsync(string path) => LoadAsync(path, typeof(Object));
-        public static ResourceRequest LoadAsync(string path, Type type)
-        {
-            var r = new ResourceRequest { m_Asset = Load(path, type) };
-            r.Complete();
-            return r;
         }
 
         public static T GetBuiltinResource<T>(string path) where T : Object => (T)Cached("builtin:" + path + "|" + typeof(T).FullName, _ =>

@@ -13,14 +13,12 @@ namespace UnityEngine
     {
         public static int width { get; private set; } = 1080;
         public static int height { get; private set; } = 1920;
-        public static float dpi => 160f;
         public static bool fullScreen { get; set; } = true;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
         internal static Rect? s_SafeArea;
         public static Rect safeArea => s_SafeArea ?? new Rect(0f, 0f, width, height);
         // The display's resolution: in a window it is the desktop's, not the window's size.
         public static Resolution currentResolution => new Resolution { width = 1080, height = 1920 };
-        public static Resolution[] resolutions => new[] { currentResolution };
 
         internal static void Reset() { SetResolution(1080, 1920, FullScreenMode.FullScreenWindow); s_SafeArea = null; }
         public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }

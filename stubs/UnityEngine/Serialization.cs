@@ -33,7 +33,7 @@ namespace UnityEngine
         {
             if (f.IsInitOnly || f.IsLiteral || (f.Attributes & FieldAttributes.NotSerialized) != 0) return false;
             bool standIn = f.DeclaringType.Assembly == s_Mine;
-            if (!standIn && !f.IsPublic && f.GetCustomAttribute<SerializeField>() == null && f.GetCustomAttribute<SerializeReference>() == null) return false;
+            if (!standIn && !f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) return false;
             return IsSerializableType(f.FieldType);
         }
 

@@ -8,8 +8,6 @@ namespace UnityEngine
 {
     public static class StandInPlayer
     {
-        /// <summary>Raised by Reset so other stand-in parts can drop their statics.</summary>
-        public static event Action Resetting;
         /// <summary>Set when the game called Application.Quit().</summary>
         public static bool QuitRequested { get; internal set; }
 
@@ -55,7 +53,6 @@ namespace UnityEngine
             PlayerPrefs.Clear();
             SceneManagement.SceneManager.Reset();
             QuitRequested = false;
-            Resetting?.Invoke();
             Debug.Take();
         }
 

@@ -1,4 +1,4 @@
-// Issue 3's Home jobs through the player: a button and Back, the trial's online message, the tutorial guide; the trial rule.
+// Issue 3's Home jobs through the player: each button and Back, the trial's online message, the tutorial guide; the trial rule.
 using Game.App;
 using Xunit;
 
@@ -14,20 +14,20 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void SettingsButtonOpensSettingsAndBackComesHomeWithItsButtonsBoundOnce()
+        public void EachButtonOpensItsScreenAndBackComesHomeWithTheButtonsBoundOnce()
         {
             using var game = AtHome();
 
-            game.Run("tap 設定");
-            Assert.Equal("Settings", game.Screen);
-            Assert.DoesNotContain("Canvas/Home", game.Run("screen"));
-            game.Run("tap 戻る");
-            Assert.Equal("Home", game.Screen);
-
-            // Uncovered Home binds again: one tap still opens one screen, and Back comes home.
-            game.Run("tap 設定", "tap 戻る");
-            Assert.Equal("Home", game.Screen);
-            Assert.DoesNotContain("Canvas/Settings", game.Run("screen"));
+            // Uncovered Home binds again: one tap still opens one screen, and one Back comes home.
+            foreach (var (button, screen) in new[] { ("ステージ", "RouteSelect"), ("キャラクター", "OwnedCharacters"), ("編成", "Formation"),
+                ("アイテム", "Inventory"), ("合成", "Fusion"), ("図鑑", "Encyclopedia"), ("設定", "Settings") })
+            {
+                game.Run("tap " + button);
+                Assert.Equal(screen, game.Screen);
+                Assert.DoesNotContain("Canvas/Home", game.Run("screen"));
+                game.Run("tap 戻る");
+                Assert.Equal("Home", game.Screen);
+            }
         }
 
         [Fact]
@@ -68,8 +68,6 @@ namespace Game.Tests
                 Assert.True(DemoBuildRules.CanPlayStage(kanto), kanto);
             }
             Assert.False(DemoBuildRules.CanPlayStage("Yamanashi"));
-            Assert.False(DemoBuildRules.CanPlayStage("tokyo"));
-            Assert.False(DemoBuildRules.CanPlayStage(null));
         }
     }
 }

@@ -1,10 +1,6 @@
 // Route select, Japan map and encyclopedia (issue 4), played through the player from the Title.
-using System.Linq;
 using Game.App;
-using Game.App.Navigation;
-using Game.Battle;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -75,11 +71,7 @@ namespace Game.Tests
         {
             using var player = new PlayerDriver();
             FromHome(player, "ステージ", "日本巡礼編");
-            player.Run("tap 拡大率を戻す");
-            GameObject map = Player.Find("JapanMap/Map");
-            PointerInput.Drag(map, new Vector2(100f, 50f));
-            PointerInput.Scroll(map, new Vector2(0f, 2f));
-            player.Run("tap 戻る", "tap 日本巡礼編");
+            player.Run("tap 拡大率を戻す", "drag JapanMap/Map 100 50", "scroll JapanMap/Map 2", "tap 戻る", "tap 日本巡礼編");
 
             RectTransform content = (RectTransform)Player.Find("JapanMap/Map/Content").transform;
             Assert.Equal(new Vector2(100f, 50f), content.anchoredPosition);
@@ -97,19 +89,10 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void BattleButtonPushesTheBattleWithTheMapsChoicesOnlyWithSomeoneInTheFormation()
+        public void BattleButtonOpensNoBattleWithAnEmptyFormation()
         {
+            // The battle it opens with someone in the formation is BattleScreenTests' first job.
             using var player = new PlayerDriver();
-            FromHome(player, "ステージ", "日本巡礼編");
-            player.Run("tap 竹", "tap 東京", "tap 出撃", "wait 1");
-
-            var battle = UnityEngine.Object.FindObjectOfType<BattleSceneController>();
-            Assert.Equal("Battle", player.Screen);
-            Assert.Equal(new[] { "Slime_Blue", "DarkElf", "Mao" }, battle.Session.EnemyUnits.Select(u => u.Character.CharacterID));
-            Assert.Equal(Ctx.Save.GetActiveFormation().CharacterInstanceIDs, battle.Session.PlayerUnits.Select(u => u.Character.SaveData.InstanceID));
-            Assert.Contains("[BattleDifficulty] 竹", player.Run("log"));
-
-            player.Restart();
             var slots = Ctx.Save.GetActiveFormation().CharacterInstanceIDs;
             for (int i = 0; i < slots.Count; i++) slots[i] = "";
             FromHome(player, "ステージ", "日本巡礼編");

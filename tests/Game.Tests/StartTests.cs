@@ -1,10 +1,11 @@
-// Issue 3's start: the first and next start, Title, the keys, the save file and its migration, played through the player.
+// Issue 3's start through the player: first and next start, Title, movie voice, click sound, keys, the save file and its migration.
 using System.IO;
 using System.Linq;
 using System.Text;
 using Game.App;
 using Game.App.Save;
 using Game.App.Screens;
+using SimpleGameFramework;
 using UnityEngine;
 using UnityEngine.Video;
 using Xunit;
@@ -69,6 +70,17 @@ namespace Game.Tests
 
             Assert.Single(Object.FindObjectsOfType<Mp4VoiceVolumeRuntime>());
             Assert.Equal(0.4f, movie.GetDirectAudioVolume(0), 3);
+        }
+
+        [Fact]
+        public void AButtonClickPlaysTheClickSound()
+        {
+            using var game = new PlayerDriver();
+
+            // The runtime hooks up new buttons every half second.
+            game.Run("wait 0.5", "tap タップしてスタート");
+
+            Assert.Contains(GameSystem.Instance.Sound.GetComponentsInChildren<AudioSource>(), s => s.isPlaying && s.clip.name == "決定ボタンを押す2");
         }
 
         [Fact]

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace Game.App
@@ -8,7 +7,7 @@ namespace Game.App
     /// </summary>
     public static class DemoBuildRules
     {
-        private static readonly HashSet<string> PlayableStageIDs = new HashSet<string>(StringComparer.Ordinal)
+        private static readonly HashSet<string> PlayableStageIDs = new HashSet<string>
         {
             "Ibaraki", "Tochigi", "Gunma", "Saitama", "Chiba", "Tokyo", "Kanagawa",
         };
@@ -17,7 +16,7 @@ namespace Game.App
 
         public static bool CanPlayStage(string stageID)
         {
-            return stageID != null && PlayableStageIDs.Contains(stageID);
+            return PlayableStageIDs.Contains(stageID);
         }
     }
 }

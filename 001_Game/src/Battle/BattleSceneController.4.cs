@@ -416,7 +416,7 @@ namespace Game.Battle
             {
                 // The dice are deleted before the replacement preview, so the old dice do not stay
                 // on screen behind the result.
-                yield return _battleDiceManager.DeleteDiceTask(cameraTransform: null);
+                yield return _battleDiceManager.DeleteDiceTask();
             }
 
             // The dice total counts from 1, but the slot index counts from 0. A total of 7 selects

@@ -839,7 +839,7 @@ namespace Game.Battle
                             effectResult.Target,
                             isSpecialSkill
                                 ? Game.CardGame.FX.PointFX.PointType.Critical
-                                : Game.CardGame.FX.PointFX.PointType.Attack,
+                                : Game.CardGame.FX.PointFX.PointType.Normal,
                             effectResult.Value);
                         break;
 

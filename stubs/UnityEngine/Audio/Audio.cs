@@ -1,5 +1,4 @@
 // Stand-in for Unity's audio (not Unity): nothing is heard; a source plays for its clip's length in game time.
-using System.Collections.Generic;
 using UnityEngine.Audio;
 
 namespace UnityEngine
@@ -28,16 +27,6 @@ namespace UnityEngine
 
         public bool isPlaying =>
             (_playing && !_paused && (loop || Elapsed < Length)) || Time.unscaledTime < _oneShotEnd;
-
-        public float time
-        {
-            get => Length > 0f ? (loop ? Elapsed % Length : Mathf.Min(Elapsed, Length)) : 0f;
-            set
-            {
-                _offset = value;
-                _from = Time.unscaledTime;
-            }
-        }
 
         public void Play()
         {
@@ -90,22 +79,11 @@ namespace UnityEngine
 
 namespace UnityEngine.Audio
 {
-    public class AudioMixerGroup : Object
-    {
-        public AudioMixer audioMixer;
-    }
+    public class AudioMixerGroup : Object { }
 
-    /// <summary>Keeps the values set; every parameter counts as exposed.</summary>
+    /// <summary>Every parameter counts as exposed.</summary>
     public class AudioMixer : Object
     {
-        private readonly Dictionary<string, float> _values = new Dictionary<string, float>();
-
-        public bool SetFloat(string name, float value)
-        {
-            _values[name] = value;
-            return true;
-        }
-
-        public bool GetFloat(string name, out float value) => _values.TryGetValue(name, out value);
+        public bool SetFloat(string name, float value) => true;
     }
 }

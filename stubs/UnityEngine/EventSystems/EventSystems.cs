@@ -31,8 +31,6 @@ namespace UnityEngine.EventSystems
 
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
 
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
 
     public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
@@ -58,9 +56,5 @@ namespace UnityEngine.EventSystems
         }
     }
 
-    public abstract class BaseRaycaster : UIBehaviour { }
-
-    public abstract class BaseInputModule : UIBehaviour { }
-
-    public class StandaloneInputModule : BaseInputModule { }
+    public class StandaloneInputModule : UIBehaviour { }
 }

@@ -5,7 +5,7 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+        public static Vector3 gravity { get; } = new Vector3(0f, -9.81f, 0f);
     }
 
     public class Renderer : Component
@@ -23,7 +23,6 @@ namespace UnityEngine
                 if (_instance == null && sharedMaterial != null) sharedMaterial = _instance = new Material(sharedMaterial);
                 return _instance;
             }
-            set => sharedMaterial = _instance = value;
         }
     }
 
@@ -32,37 +31,24 @@ namespace UnityEngine
         public Sprite sprite;
     }
 
-    /// <summary>Plays for its duration from Play (or from first use when playOnAwake), then stops unless it loops.</summary>
+    /// <summary>Plays for its duration from first use when playOnAwake, then stops unless it loops.</summary>
     public sealed class ParticleSystem : Component
     {
         public float duration = 5f;
         public bool loop;
         public bool playOnAwake = true;
         [System.NonSerialized] private float _startedAt = -1f;
-        [System.NonSerialized] private bool _stopped;
 
         public bool isPlaying
         {
             get
             {
-                if (_startedAt < 0f && playOnAwake && !_stopped) _startedAt = Time.time;
+                if (_startedAt < 0f && playOnAwake) _startedAt = Time.time;
                 return _startedAt >= 0f && (loop || Time.time - _startedAt < duration);
             }
         }
 
         public bool IsAlive(bool withChildren = true) => isPlaying;
-
-        public void Play(bool withChildren = true)
-        {
-            _startedAt = Time.time;
-            _stopped = false;
-        }
-
-        public void Stop(bool withChildren = true)
-        {
-            _startedAt = -1f;
-            _stopped = true;
-        }
     }
 
     public sealed class Rigidbody : Component

@@ -16,9 +16,8 @@ namespace UnityEngine.UI
         public virtual void SetAllDirty() { }
     }
 
-    public abstract class MaskableGraphic : Graphic { }
 
-    public class Image : MaskableGraphic
+    public class Image : Graphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
 
@@ -27,12 +26,12 @@ namespace UnityEngine.UI
         public bool preserveAspect;
     }
 
-    public class RawImage : MaskableGraphic
+    public class RawImage : Graphic
     {
         public Texture texture;
     }
 
-    public class Text : MaskableGraphic
+    public class Text : Graphic
     {
         public string text = "";
         public Font font;

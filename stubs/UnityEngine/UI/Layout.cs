@@ -29,7 +29,7 @@ namespace UnityEngine.UI
     }
 
     [RequireComponent(typeof(Canvas))]
-    public class GraphicRaycaster : BaseRaycaster { }
+    public class GraphicRaycaster : UIBehaviour { }
 
     public class AspectRatioFitter : UIBehaviour
     {

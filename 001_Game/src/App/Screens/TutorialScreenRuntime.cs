@@ -17,7 +17,7 @@ namespace Game.App.Screens
         /// </summary>
         public static void EnsureHomeButton(Transform homeRoot)
         {
-            if (homeRoot == null || homeRoot.Find(ButtonName) != null) return;
+            if (homeRoot.Find(ButtonName) != null) return;
             Button button = CreateButton(homeRoot, ButtonName, "チュートリアル", new Vector2(-20f, -20f));
             button.onClick.AddListener(() => OpenGuide(homeRoot));
         }

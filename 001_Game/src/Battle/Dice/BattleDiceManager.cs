@@ -328,10 +328,7 @@ namespace Game.Battle.Dice
             return new DiceRollResult(numbers);
         }
 
-        /// <summary>
-        /// With a camera transform, the dice also fly to the camera while they shrink.
-        /// </summary>
-        public IEnumerator DeleteDiceTask(Action onCompleted = null, Transform cameraTransform = null)
+        public IEnumerator DeleteDiceTask(Action onCompleted = null)
         {
             StopRandomRotateSound();
             // The list is emptied before the tween starts, so a new roll can begin while the old
@@ -366,10 +363,6 @@ namespace Game.Battle.Dice
                 // Join runs every shrink at the same time, so the whole delete takes
                 // _deleteDuration rather than that time multiplied by the die count.
                 deleteSequence.Join(tween);
-                if (cameraTransform != null)
-                {
-                    deleteSequence.Join(instance.transform.DOMove(cameraTransform.position, _deleteDuration).SetEase(_deleteEase));
-                }
             }
 
             yield return deleteSequence.WaitForCompletion();

@@ -25,7 +25,7 @@ namespace UniqueLib.Excel2
             return (T)Activator.CreateInstance(typeof(T), ParseCsv(asset.text));
         }
 
-        public static string[,] ParseCsv(string text)
+        private static string[,] ParseCsv(string text)
         {
             var rows = new List<List<string>>();
             var row = new List<string>();

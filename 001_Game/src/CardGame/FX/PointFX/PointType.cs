@@ -10,7 +10,6 @@ namespace Game.CardGame.FX.PointFX
         /// </summary>
         Normal,
         Heal,
-        Critical,
-        Attack
+        Critical
     }
 }
