@@ -43,9 +43,9 @@ public static class Player
                 StandInPlayer.MousePosition = new Vector3(-10000f, -10000f, 0f);
                 StandInPlayer.Click();
                 break;
-            case "tap": Act(arg, output, go => PointerInput.Click(go)); break;
-            case "press": Act(arg, output, go => PointerInput.Down(go)); break;
-            case "release": Act(arg, output, go => PointerInput.Up(go)); break;
+            case "tap": Act(arg, output, PointerInput.Click); break;
+            case "press": Act(arg, output, PointerInput.Down); break;
+            case "release": Act(arg, output, PointerInput.Up); break;
             case "type":
                 string[] typed = arg.Split(' ', 2);
                 Act(typed[0], output, go => PointerInput.Type(go, typed.Length > 1 ? typed[1] : ""));

@@ -12,9 +12,6 @@ namespace DG.Tweening
         public static Tweener To(DOGetter<Vector2> getter, DOSetter<Vector2> setter, Vector2 endValue, float duration) =>
             Tweener.Make(getter, setter, endValue, duration, (a, b, t) => a + (b - a) * t, (a, b) => a + b, (a, b) => a - b);
 
-        public static Tweener To(DOGetter<Vector3> getter, DOSetter<Vector3> setter, Vector3 endValue, float duration) =>
-            Tweener.Make(getter, setter, endValue, duration, (a, b, t) => a + (b - a) * t, (a, b) => a + b, (a, b) => a - b);
-
         public static Sequence Sequence()
         {
             var s = new Sequence();
@@ -45,7 +42,7 @@ namespace DG.Tweening
         {
             foreach (var t in Tweens.ToArray())
             {
-                if (t.active && !t.sequenced) t.Step(t.unscaled ? Time.unscaledDeltaTime : Time.deltaTime);
+                if (t.active && !t.sequenced) t.Step(Time.deltaTime);
             }
         }
     }

@@ -3,13 +3,13 @@ using UnityEngine;
 
 namespace DG.Tweening
 {
-    public enum Ease { Unset, Linear, InOutSine, OutQuad, OutCubic, InBack, OutBack }
+    public enum Ease { Linear, InOutSine, OutQuad, OutCubic, InBack, OutBack }
 
     public enum LoopType { Restart, Incremental }
 
     public enum UpdateType { Normal }
 
-    public enum RotateMode { Fast, FastBeyond360 }
+    public enum RotateMode { FastBeyond360 }
 
     internal static class EaseCurve
     {

@@ -15,9 +15,10 @@ namespace DG.Tweening
             return t;
         }
 
-        public static T SetUpdate<T>(this T t, bool isIndependentUpdate) where T : Tween { t.unscaled = isIndependentUpdate; return t; }
+        /// <summary>Unscaled time is game time here (Time), so both updates are the same.</summary>
+        public static T SetUpdate<T>(this T t, bool isIndependentUpdate) where T : Tween => t;
 
-        public static T SetUpdate<T>(this T t, UpdateType updateType, bool isIndependentUpdate = false) where T : Tween => t.SetUpdate(isIndependentUpdate);
+        public static T SetUpdate<T>(this T t, UpdateType updateType, bool isIndependentUpdate) where T : Tween => t;
 
         public static T SetRelative<T>(this T t, bool isRelative = true) where T : Tween { t.isRelative = isRelative; return t; }
 
@@ -30,11 +31,12 @@ namespace DG.Tweening
 
     public static class TweenExtensions
     {
-        public static void Kill(this Tween t, bool complete = false) => t?.DoKill(complete);
+        /// <summary>complete is not honoured: the game never passes true.</summary>
+        public static void Kill(this Tween t, bool complete = false) => t?.DoKill();
 
         public static bool IsActive(this Tween t) => t != null && t.active;
 
-        public static bool IsPlaying(this Tween t) => t != null && t.active && t.playing;
+        public static bool IsPlaying(this Tween t) => t != null && t.active;
 
         public static CustomYieldInstruction WaitForCompletion(this Tween t) => new WaitUntil(() => t == null || !t.active || t.completed);
     }
@@ -55,16 +57,16 @@ namespace DG.Tweening
             return m > 0f ? new Quaternion(x / m, y / m, z / m, w / m) : b;
         }
 
-        public static Tweener DOMove(this Transform t, Vector3 endValue, float duration, bool snapping = false) =>
+        public static Tweener DOMove(this Transform t, Vector3 endValue, float duration) =>
             V3(t, () => t.position, v => t.position = v, endValue, duration);
 
-        public static Tweener DOLocalMove(this Transform t, Vector3 endValue, float duration, bool snapping = false) =>
+        public static Tweener DOLocalMove(this Transform t, Vector3 endValue, float duration) =>
             V3(t, () => t.localPosition, v => t.localPosition = v, endValue, duration);
 
         public static Tweener DOScale(this Transform t, Vector3 endValue, float duration) =>
             V3(t, () => t.localScale, v => t.localScale = v, endValue, duration);
 
-        public static Tweener DORotate(this Transform t, Vector3 endValue, float duration, RotateMode mode = RotateMode.Fast) =>
+        public static Tweener DORotate(this Transform t, Vector3 endValue, float duration, RotateMode mode) =>
             V3(t, () => t.eulerAngles, v => t.eulerAngles = v, endValue, duration);
 
         public static Tweener DORotateQuaternion(this Transform t, Quaternion endValue, float duration) =>
@@ -73,15 +75,13 @@ namespace DG.Tweening
         public static Tweener DOLocalRotateQuaternion(this Transform t, Quaternion endValue, float duration) =>
             Rot(t, () => t.localRotation, v => t.localRotation = v, endValue, duration);
 
-        public static Tweener DOAnchorPosX(this RectTransform t, float endValue, float duration, bool snapping = false) =>
-            Tweener.Make(() => t.anchoredPosition.x, x => t.anchoredPosition = new Vector2(x, t.anchoredPosition.y), endValue, duration,
-                (a, b, p) => a + (b - a) * p, (a, b) => a + b, (a, b) => a - b, t);
+        public static Tweener DOAnchorPosX(this RectTransform t, float endValue, float duration) =>
+            DOTween.To(() => t.anchoredPosition.x, x => t.anchoredPosition = new Vector2(x, t.anchoredPosition.y), endValue, duration).SetTarget(t);
 
-        public static Tweener DOAnchorPosY(this RectTransform t, float endValue, float duration, bool snapping = false) =>
-            Tweener.Make(() => t.anchoredPosition.y, y => t.anchoredPosition = new Vector2(t.anchoredPosition.x, y), endValue, duration,
-                (a, b, p) => a + (b - a) * p, (a, b) => a + b, (a, b) => a - b, t);
+        public static Tweener DOAnchorPosY(this RectTransform t, float endValue, float duration) =>
+            DOTween.To(() => t.anchoredPosition.y, y => t.anchoredPosition = new Vector2(t.anchoredPosition.x, y), endValue, duration).SetTarget(t);
 
-        public static Tweener DOPunchScale(this Transform t, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f) =>
+        public static Tweener DOPunchScale(this Transform t, Vector3 punch, float duration, int vibrato, float elasticity) =>
             Offset(t, () => t.localScale, v => t.localScale = v, duration, e =>
             {
                 float s = (float)Math.Sin(e * Math.PI * Math.Max(1, vibrato)) * (1f - e);

@@ -18,7 +18,7 @@ namespace DG.Tweening
         internal Ease ease = Ease.OutQuad;
         internal int loops = 1, completedLoops;
         internal LoopType loopType;
-        internal bool isRelative, unscaled, active = true, playing = true, started, completed, sequenced;
+        internal bool isRelative, active = true, started, completed, sequenced;
         internal TweenCallback onComplete, onKill;
 
         internal float FullDuration => duration * Math.Max(loops, 1);
@@ -33,25 +33,24 @@ namespace DG.Tweening
         {
             if (target is UnityEngine.Object o && o == null)
             {
-                DoKill(false);
+                DoKill();
                 return;
             }
-            if (playing) Goto(position + dt);
+            Goto(position + dt);
         }
 
         internal void Goto(float time)
         {
             if (completed) return;
             position = time;
-            float t = time;
             if (!started)
             {
                 started = true;
                 Begin();
             }
-            bool done = loops >= 0 && t >= duration * loops;
-            int loop = done ? Math.Max(loops - 1, 0) : duration > 0f ? (int)(t / duration) : 0;
-            float local = done ? duration : t - loop * duration;
+            bool done = loops >= 0 && time >= duration * loops;
+            int loop = done ? Math.Max(loops - 1, 0) : duration > 0f ? (int)(time / duration) : 0;
+            float local = done ? duration : time - loop * duration;
             while (completedLoops < loop)
             {
                 completedLoops++;
@@ -62,22 +61,13 @@ namespace DG.Tweening
             if (!done) return;
             completed = true;
             onComplete?.Invoke();
-            if (!sequenced) DoKill(false);
+            if (!sequenced) DoKill();
         }
 
-        internal void DoKill(bool complete)
+        internal void DoKill()
         {
             if (!active) return;
-            if (complete && !completed)
-            {
-                if (loops < 0) loops = completedLoops + 1;
-                bool wasSequenced = sequenced;
-                sequenced = true;
-                Goto(FullDuration);
-                sequenced = wasSequenced;
-            }
             active = false;
-            playing = false;
             DOTweenRunner.Tweens.Remove(this);
             OnKilled();
             onKill?.Invoke();
@@ -156,7 +146,7 @@ namespace DG.Tweening
 
         internal override void OnKilled()
         {
-            foreach (var (_, tween) in _items) tween.DoKill(false);
+            foreach (var (_, tween) in _items) tween.DoKill();
         }
     }
 }

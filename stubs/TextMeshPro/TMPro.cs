@@ -5,19 +5,15 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
+    public enum FontStyles { Normal = 0, Bold = 1 }
 
-    public enum TextAlignmentOptions
-    {
-        TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100
-    }
+    public enum TextAlignmentOptions { TopLeft = 257, Center = 514, MidlineLeft = 4097 }
 
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+    public enum TextWrappingModes { NoWrap, Normal }
 
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
 
-    public enum AtlasPopulationMode { Static, Dynamic, DynamicOS }
+    public enum AtlasPopulationMode { Dynamic }
 
     public class TMP_FontAsset : ScriptableObject
     {
@@ -56,5 +52,5 @@ namespace TMPro
 
 namespace UnityEngine.TextCore.LowLevel
 {
-    public enum GlyphRenderMode { SMOOTH_HINTED = 4121, SMOOTH = 4117, RASTER_HINTED = 4122, RASTER = 4118, SDF = 4134, SDF8 = 8230, SDF16 = 16422, SDF32 = 32806, SDFAA_HINTED = 4169, SDFAA = 4165 }
+    public enum GlyphRenderMode { SDFAA = 4165 }
 }

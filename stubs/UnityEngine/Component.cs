@@ -11,7 +11,6 @@ namespace UnityEngine
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.transform;
         public override string name { get => m_GameObject != null ? m_GameObject.name : base.name; set { if (m_GameObject != null) m_GameObject.name = value; else base.name = value; } }
-        public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
@@ -44,13 +43,9 @@ namespace UnityEngine
         [NonSerialized] internal bool m_Awoken, m_Started, m_StartQueued, m_OnEnableDone;
         [NonSerialized] internal PlayerLoop.Callbacks m_Cb;
 
-
         public Coroutine StartCoroutine(IEnumerator routine) => Coroutine.Start(this, routine);
         public void StopCoroutine(Coroutine routine) => routine?.Stop();
-        public void StopCoroutine(IEnumerator routine) => Coroutine.StopEnumerator(this, routine);
         public void StopAllCoroutines() => Coroutine.StopAll(this);
-
-
     }
 
     public class ScriptableObject : Object

@@ -23,14 +23,14 @@ namespace UnityEngine
 
     public sealed class WaitForSecondsRealtime : CustomYieldInstruction
     {
+        readonly float m_Seconds;
         float m_Until = -1f;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
+        public WaitForSecondsRealtime(float time) { m_Seconds = time; }
         public override bool keepWaiting
         {
             get
             {
-                if (m_Until < 0f) m_Until = Time.realtimeSinceStartup + waitTime;
+                if (m_Until < 0f) m_Until = Time.realtimeSinceStartup + m_Seconds;
                 if (Time.realtimeSinceStartup < m_Until) return true;
                 m_Until = -1f;
                 return false;
@@ -57,13 +57,12 @@ namespace UnityEngine
         static readonly List<Coroutine> s_Running = new List<Coroutine>();
         readonly MonoBehaviour m_Owner;
         readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
-        readonly IEnumerator m_Root;
         internal bool m_Done;
         object m_Wait;
         float m_ResumeAt;
         int m_WaitFrame;
 
-        Coroutine(MonoBehaviour owner, IEnumerator routine) { m_Owner = owner; m_Root = routine; m_Stack.Push(routine); }
+        Coroutine(MonoBehaviour owner, IEnumerator routine) { m_Owner = owner; m_Stack.Push(routine); }
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
@@ -83,10 +82,6 @@ namespace UnityEngine
         internal static void StopAll(MonoBehaviour owner)
         {
             foreach (Coroutine c in s_Running.ToArray()) if (ReferenceEquals(c.m_Owner, owner)) c.Stop();
-        }
-        internal static void StopEnumerator(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine c in s_Running.ToArray()) if (ReferenceEquals(c.m_Owner, owner) && ReferenceEquals(c.m_Root, routine)) c.Stop();
         }
         internal static void Clear() => s_Running.Clear();
 

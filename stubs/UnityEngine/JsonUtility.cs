@@ -28,7 +28,7 @@ namespace UnityEngine
             {
                 object v = f.GetValue(obj);
                 if (v == null && f.FieldType != typeof(string)) v = SerializedFields.DefaultFor(f.FieldType, depth + 1);
-                if (v == null && SerializedFields.IsPlainClass(f.FieldType) && f.FieldType != typeof(string)) continue;
+                if (v == null && SerializedFields.IsPlainClass(f.FieldType)) continue;
                 w.WritePropertyName(f.Name);
                 WriteValue(w, v, depth + 1);
             }
@@ -45,12 +45,10 @@ namespace UnityEngine
                 case float f: w.WriteNumberValue(f); return;
                 case double d: w.WriteNumberValue(d); return;
                 case Enum e: w.WriteNumberValue(System.Convert.ToInt64(e)); return;
-                case ulong u: w.WriteNumberValue(u); return;
-                case char c: w.WriteNumberValue(c); return;
                 case Object o: w.WriteStartObject(); w.WriteNumber("instanceID", o.GetInstanceID()); w.WriteEndObject(); return;
             }
             Type t = v.GetType();
-            if (t.IsPrimitive || v is decimal) { w.WriteNumberValue(System.Convert.ToInt64(v)); return; }
+            if (t.IsPrimitive) { w.WriteNumberValue(System.Convert.ToInt64(v)); return; }
             if (v is IList list)
             {
                 w.WriteStartArray();
@@ -61,18 +59,16 @@ namespace UnityEngine
             WriteObject(w, v, depth);
         }
 
-        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-        public static object FromJson(string json, Type type)
+        public static T FromJson<T>(string json)
         {
-            if (string.IsNullOrEmpty(json)) return type.IsValueType ? Activator.CreateInstance(type) : null;
-            object o = Activator.CreateInstance(type, true);
-            FromJsonOverwrite(json, o);
-            return o;
+            if (string.IsNullOrEmpty(json)) return default;
+            object o = Activator.CreateInstance(typeof(T), true);
+            Overwrite(json, o);
+            return (T)o;
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
+        static void Overwrite(string json, object objectToOverwrite)
         {
-            if (string.IsNullOrEmpty(json)) return;
             try
             {
                 using JsonDocument doc = JsonDocument.Parse(json, ViewLoader.JsonOptions);
@@ -95,12 +91,11 @@ namespace UnityEngine
             if (t == typeof(string)) return v.ValueKind == JsonValueKind.String ? v.GetString() : v.GetRawText();
             if (t == typeof(bool)) return v.ValueKind == JsonValueKind.True || (v.ValueKind == JsonValueKind.Number && v.GetDouble() != 0);
             if (t.IsEnum) return v.ValueKind == JsonValueKind.String ? Enum.Parse(t, v.GetString(), true) : Enum.ToObject(t, v.GetInt64());
-            if (t.IsPrimitive || t == typeof(decimal))
+            if (t.IsPrimitive)
             {
                 if (t == typeof(float)) return v.GetSingle();
                 if (t == typeof(double)) return v.GetDouble();
                 if (t == typeof(long)) return v.TryGetInt64(out long l) ? l : (long)v.GetDouble();
-                if (t == typeof(ulong)) return v.GetUInt64();
                 return System.Convert.ChangeType(v.GetDouble(), t);
             }
             if (t.IsArray && v.ValueKind == JsonValueKind.Array)

@@ -1,4 +1,4 @@
-// Stand-in for Unity's player loop (not Unity): lifecycle messages, frames in game time, destroys, invokes.
+// Stand-in for Unity's player loop (not Unity): lifecycle messages, frames in game time, destroys.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,7 +11,7 @@ namespace UnityEngine
     {
         internal sealed class Callbacks
         {
-            public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnDisable, OnDestroy, OnApplicationQuit;
+            public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnDisable, OnDestroy;
             public int Order;
         }
 
@@ -29,7 +29,7 @@ namespace UnityEngine
             {
                 Awake = Find(type, "Awake"), OnEnable = Find(type, "OnEnable"), Start = Find(type, "Start"),
                 Update = Find(type, "Update"), LateUpdate = Find(type, "LateUpdate"), FixedUpdate = Find(type, "FixedUpdate"),
-                OnDisable = Find(type, "OnDisable"), OnDestroy = Find(type, "OnDestroy"), OnApplicationQuit = Find(type, "OnApplicationQuit"),
+                OnDisable = Find(type, "OnDisable"), OnDestroy = Find(type, "OnDestroy"),
                 Order = type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0,
             };
             return s_Callbacks[type] = cb;

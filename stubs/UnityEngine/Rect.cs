@@ -20,7 +20,6 @@ namespace UnityEngine
         public Vector2 size { get => new Vector2(m_Width, m_Height); set { m_Width = value.x; m_Height = value.y; } }
         public Vector2 center { get => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f); set { m_XMin = value.x - m_Width / 2f; m_YMin = value.y - m_Height / 2f; } }
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-        public bool Contains(Vector3 p) => Contains((Vector2)p);
         public static bool operator ==(Rect a, Rect b) => a.Equals(b);
         public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
         public bool Equals(Rect o) => m_XMin == o.m_XMin && m_YMin == o.m_YMin && m_Width == o.m_Width && m_Height == o.m_Height;
@@ -34,15 +33,14 @@ namespace UnityEngine
     {
         [SerializeField] int m_Mask;
         public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask m) => m.m_Mask;
         public static implicit operator LayerMask(int i) => new LayerMask { m_Mask = i };
     }
 
     [Serializable]
     public struct Keyframe
     {
-        public float time, value, inTangent, outTangent;
-        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = outTangent = 0f; }
+        public float time, value;
+        public Keyframe(float time, float value) { this.time = time; this.value = value; }
     }
 
     [Serializable]
@@ -51,7 +49,7 @@ namespace UnityEngine
         [SerializeField] Keyframe[] m_Keys = new Keyframe[0];
         public AnimationCurve() { }
         public AnimationCurve(params Keyframe[] keys) { m_Keys = keys ?? new Keyframe[0]; }
-        /// <summary>Hermite between keys using their tangents.</summary>
+        /// <summary>Hermite between keys with flat tangents (the only keys made here).</summary>
         public float Evaluate(float t)
         {
             if (m_Keys.Length == 0) return 0f;
@@ -64,9 +62,8 @@ namespace UnityEngine
                 if (t > b.time) continue;
                 float dt = b.time - a.time;
                 if (dt <= 0f) return b.value;
-                float s = (t - a.time) / dt, s2 = s * s, s3 = s2 * s;
-                return (2f * s3 - 3f * s2 + 1f) * a.value + (s3 - 2f * s2 + s) * dt * a.outTangent
-                     + (-2f * s3 + 3f * s2) * b.value + (s3 - s2) * dt * b.inTangent;
+                float s = (t - a.time) / dt;
+                return a.value + (b.value - a.value) * s * s * (3f - 2f * s);
             }
             return last.value;
         }

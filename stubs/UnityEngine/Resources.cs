@@ -12,8 +12,6 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         readonly byte[] m_Bytes;
-        public TextAsset() : this("") { }
-        public TextAsset(string text) { m_Bytes = Encoding.UTF8.GetBytes(text ?? ""); }
         internal TextAsset(byte[] bytes) { m_Bytes = bytes; }
         public string text => new UTF8Encoding(false).GetString(m_Bytes).TrimStart('\uFEFF');
         public override string ToString() => text;
@@ -28,7 +26,6 @@ namespace UnityEngine
         internal static void Clear() => s_Cache.Clear();
 
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type type)
         {
             if (string.IsNullOrEmpty(path)) return null;
@@ -42,7 +39,7 @@ namespace UnityEngine
             }
             if (type == typeof(Object) || type == typeof(TextAsset))
                 foreach (string ext in TextExtensions)
-                    if (File.Exists(b + ext) && !(b + ext).EndsWith(".prefab.json") && !(b + ext).EndsWith(".asset.json"))
+                    if (File.Exists(b + ext))
                         return Cached(b + ext, f => new TextAsset(File.ReadAllBytes(f)) { name = Path.GetFileName(path) });
             if (File.Exists(b + ".asset.json"))
             {
@@ -74,8 +71,7 @@ namespace UnityEngine
         }
 
         public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path, typeof(T)).Cast<T>().ToArray();
-        public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
-        public static Object[] LoadAll(string path, Type type)
+        static Object[] LoadAll(string path, Type type)
         {
             string dir = Path.Combine(Root, (path ?? "").Replace('\\', '/').TrimStart('/'));
             if (!Directory.Exists(dir)) { Object one = Load(path, type); return one != null ? new[] { one } : new Object[0]; }

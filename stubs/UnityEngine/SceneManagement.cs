@@ -1,10 +1,10 @@
-// Stand-in for Unity's SceneManagement (not Unity): no scene files; a Single load destroys the objects
+// Stand-in for Unity's SceneManagement (not Unity): no scene files; a load (Single, the game's only mode) destroys the objects
 // not kept by DontDestroyOnLoad at the end of the frame.
 using System.Collections.Generic;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public struct Scene
     {
@@ -15,13 +15,13 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        static readonly List<(LoadSceneMode mode, AsyncOperation op)> s_Pending = new List<(LoadSceneMode, AsyncOperation)>();
+        static readonly List<AsyncOperation> s_Pending = new List<AsyncOperation>();
 
-        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => s_Pending.Add((mode, null));
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
+        public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadSceneAsync(sceneName, mode);
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
             var op = new AsyncOperation();
-            s_Pending.Add((mode, op));
+            s_Pending.Add(op);
             return op;
         }
 
@@ -29,12 +29,11 @@ namespace UnityEngine.SceneManagement
         {
             while (s_Pending.Count > 0)
             {
-                var (mode, op) = s_Pending[0];
+                AsyncOperation op = s_Pending[0];
                 s_Pending.RemoveAt(0);
-                if (mode == LoadSceneMode.Single)
-                    foreach (GameObject go in StandInPlayer.Roots())
-                        if (!go.m_DontDestroy) Object.DestroyImmediate(go);
-                op?.Complete();
+                foreach (GameObject go in StandInPlayer.Roots())
+                    if (!go.m_DontDestroy) Object.DestroyImmediate(go);
+                op.Complete();
             }
         }
 

@@ -1,7 +1,7 @@
 // Stand-in for Unity's Screen (not Unity): a 1080x1920 portrait display; the game window starts full screen on it.
 namespace UnityEngine
 {
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum FullScreenMode { FullScreenWindow, Windowed }
 
     public struct Resolution
     {
@@ -14,14 +14,13 @@ namespace UnityEngine
         public static int width { get; private set; } = 1080;
         public static int height { get; private set; } = 1920;
         public static bool fullScreen { get; set; } = true;
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
         internal static Rect? s_SafeArea;
         public static Rect safeArea => s_SafeArea ?? new Rect(0f, 0f, width, height);
         // The display's resolution: in a window it is the desktop's, not the window's size.
         public static Resolution currentResolution => new Resolution { width = 1080, height = 1920 };
 
-        internal static void Reset() { SetResolution(1080, 1920, FullScreenMode.FullScreenWindow); s_SafeArea = null; }
+        internal static void Reset() { SetResolution(1080, 1920, true); s_SafeArea = null; }
         public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
-        public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; fullScreen = mode != FullScreenMode.Windowed; }
+        public static void SetResolution(int w, int h, FullScreenMode mode) => SetResolution(w, h, mode != FullScreenMode.Windowed);
     }
 }

@@ -106,15 +106,10 @@ namespace UnityEngine
             if (s_Types == null || (s_AssemblyCount != count && !s_Types.ContainsKey(name)))
             {
                 var d = new Dictionary<string, Type>();
-                foreach (Assembly a in StandInPlayer.GameAssemblies().OrderBy(a => a == typeof(Object).Assembly ? 0 : 1))
+                foreach (Type t in StandInPlayer.GameTypes())
                 {
-                    Type[] types;
-                    try { types = a.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
-                    foreach (Type t in types)
-                    {
-                        d[t.FullName] = t;
-                        d.TryAdd(t.Name, t);
-                    }
+                    d[t.FullName] = t;
+                    d.TryAdd(t.Name, t);
                 }
                 s_Types = d;
                 s_AssemblyCount = count;

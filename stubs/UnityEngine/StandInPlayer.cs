@@ -56,7 +56,8 @@ namespace UnityEngine
             Debug.Take();
         }
 
-        internal static IEnumerable<Assembly> GameAssemblies()
+        /// <summary>The stand-in's types, then those of the assemblies that use it.</summary>
+        internal static IEnumerable<Type> GameTypes()
         {
             Assembly mine = typeof(Object).Assembly;
             var seen = new HashSet<Assembly>(AppDomain.CurrentDomain.GetAssemblies());
@@ -69,24 +70,23 @@ namespace UnityEngine
                     try { seen.Add(Assembly.Load(r)); } catch { }
                 }
             }
-            return seen.Where(a => !a.IsDynamic && (a == mine || a.GetReferencedAssemblies().Any(r => r.Name == mine.GetName().Name)));
+            return seen.Where(a => !a.IsDynamic && (a == mine || a.GetReferencedAssemblies().Any(r => r.Name == mine.GetName().Name)))
+                .OrderBy(a => a == mine ? 0 : 1).SelectMany(a =>
+                {
+                    try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); }
+                });
         }
         static bool Skip(string n) => n.StartsWith("System") || n.StartsWith("Microsoft") || n.StartsWith("xunit") || n == "netstandard" || n == "mscorlib";
 
         static void RunInitializers(bool afterScene)
         {
-            foreach (Assembly a in GameAssemblies())
-            {
-                Type[] types;
-                try { types = a.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
-                foreach (Type t in types)
-                    foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    {
-                        var at = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
-                        if (at == null || (at.loadType == RuntimeInitializeLoadType.AfterSceneLoad) != afterScene) continue;
-                        try { m.Invoke(null, null); } catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
-                    }
-            }
+            foreach (Type t in GameTypes())
+                foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    var at = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
+                    if (at == null || (at.loadType == RuntimeInitializeLoadType.AfterSceneLoad) != afterScene) continue;
+                    try { m.Invoke(null, null); } catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+                }
         }
     }
 }

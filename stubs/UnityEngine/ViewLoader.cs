@@ -114,7 +114,7 @@ namespace UnityEngine
             if (t == typeof(string)) return v.ValueKind == JsonValueKind.String ? v.GetString() : v.GetRawText();
             if (t == typeof(bool)) return v.GetBoolean();
             if (t.IsEnum) return v.ValueKind == JsonValueKind.String ? Enum.Parse(t, v.GetString(), true) : Enum.ToObject(t, v.GetInt64());
-            if (t.IsPrimitive || t == typeof(decimal)) return System.Convert.ChangeType(v.GetDouble(), t, CultureInfo.InvariantCulture);
+            if (t.IsPrimitive) return System.Convert.ChangeType(v.GetDouble(), t, CultureInfo.InvariantCulture);
             if (t == typeof(LayerMask)) return (LayerMask)v.GetInt32();
             if (t == typeof(Color) && v.ValueKind == JsonValueKind.String)
             {
@@ -166,8 +166,7 @@ namespace UnityEngine
             if (path == null || root == null) throw new FormatException("expected {\"ref\":...} or {\"resource\":...}");
             Transform tr = path.Length == 0 ? root.transform : root.transform.Find(path);
             if (tr == null) { Debug.LogWarning("View " + root.name + ": no object at " + path); return null; }
-            if (t == typeof(GameObject)) return tr.gameObject;
-            if (t == typeof(Object)) return tr.gameObject;
+            if (t == typeof(GameObject) || t == typeof(Object)) return tr.gameObject;
             object c = tr.gameObject.GetComponent(t);
             if (c == null) Debug.LogWarning("View " + root.name + ": no " + t.Name + " on " + path);
             return c;

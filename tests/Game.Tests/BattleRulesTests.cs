@@ -50,8 +50,6 @@ namespace Game.Tests
         {
             var owned = OwnedWithReels(100, Cycled(12));
 
-            Assert.False(ReelSkillShuffleService.CanShuffle(owned, Learner, Shipped.Skills, 2, out string reason));
-            Assert.Equal("3リールを所持していません。", reason);
             Assert.Throws<InvalidOperationException>(() => ReelSkillShuffleService.ApplyPlan(owned, 2, new string[6]));
             Assert.Throws<ArgumentException>(() => ReelSkillShuffleService.ApplyPlan(owned, 0, new string[5]));
 

@@ -6,24 +6,23 @@ using Game.Battle;
 using Game.Character;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.PlayerDriver;
 
 namespace Game.Tests
 {
     public class BattleScreenTests
     {
-        private static Game.App.GameRuntimeContext Ctx => MapScreensTests.Ctx;
-
         /// <summary>The game started with the random source fixed, so the starters and every battle come out the same.</summary>
-        internal static PlayerDriver Started(int seed)
+        private static PlayerDriver Started(int seed)
         {
             Random.InitState(seed);
             return new PlayerDriver();
         }
 
         /// <summary>Home, the map, a difficulty, Tokyo and 出撃, with the party at the given level.</summary>
-        internal static void Sortie(PlayerDriver player, string difficulty, int level = 1)
+        private static void Sortie(PlayerDriver player, string difficulty, int level = 1)
         {
-            MapScreensTests.FromHome(player, "ステージ", "日本巡礼編");
+            player.FromHome("ステージ", "日本巡礼編");
             var settings = new CharacterLevelUpSettings();
             foreach (OwnedCharacterSaveData unit in Party())
             {
@@ -36,14 +35,14 @@ namespace Game.Tests
             player.Run("tap " + difficulty, "tap 東京", "tap 出撃");
         }
 
-        internal static List<OwnedCharacterSaveData> Party() =>
-            Ctx.Save.GetActiveFormation().CharacterInstanceIDs.Select(Ctx.Save.FindOwned).Where(c => c != null).ToList();
+        private static List<OwnedCharacterSaveData> Party() =>
+            Save.GetActiveFormation().CharacterInstanceIDs.Select(Save.FindOwned).Where(c => c != null).ToList();
 
         /// <summary>
         /// Plays until the map is back: taps what the battle offers (the recruit answer given), else clicks;
         /// returns every battle log line seen.
         /// </summary>
-        internal static string PlayToTheEnd(PlayerDriver player, string recruitAnswer = "仲間にする", bool escape = false)
+        private static string PlayToTheEnd(PlayerDriver player, string recruitAnswer = "仲間にする", bool escape = false)
         {
             var seen = new List<string>();
             for (int step = 0; step < 3000 && player.Screen == "Battle"; step++)
@@ -64,10 +63,6 @@ namespace Game.Tests
             return string.Join("\n", seen);
         }
 
-        private static BattleSceneController Battle => Object.FindObjectOfType<BattleSceneController>();
-
-        private static bool CanPress(string label) => Player.Find(label).GetComponent<UnityEngine.UI.Button>().interactable;
-
         [Fact]
         public void TheBattleButtonFightsTheActiveFormationAgainstTokyosEnemiesAtTheChosenDifficulty()
         {
@@ -76,44 +71,48 @@ namespace Game.Tests
             string shown = player.Run("wait 3", "screen");
 
             Assert.Equal("Battle", player.Screen);
-            Assert.Equal(Party(), Battle.Session.PlayerUnits.Select(u => u.Character.SaveData));
+            Assert.Equal(Party(), BattleScene.Session.PlayerUnits.Select(u => u.Character.SaveData));
             Assert.Contains("Player1/CharacterStatus(Clone)/Name: 少女騎士", shown);
             Assert.Contains("Enemy1/CharacterStatus(Clone)/Name: スライム", shown);
             Assert.Contains("Enemy2/CharacterStatus(Clone)/Name: ダークエルフ", shown);
             Assert.Contains("Enemy3/CharacterStatus(Clone)/Name: まおう", shown);
             Assert.Contains("TurnUI: Turn 01", shown);
             // The menu camera rests while the battle's own camera is the main one.
-            Assert.Same(Battle.GetComponentInChildren<Camera>(), Camera.main);
+            Assert.Same(BattleScene.GetComponentInChildren<Camera>(), Camera.main);
             Assert.Contains("[BattleDifficulty] 松", player.Run("log"));
         }
 
         [Fact]
-        public void AWinClearsTokyoUnlocksItsNeighboursAndKeepsLevelsFoesAndDropsForTheNextStart()
+        public void AWinClearsTokyoUnlocksItsNeighboursAndKeepsLevelsFoesDropsAndTheRecruitForTheNextStart()
         {
             using var player = Started(2);
             Sortie(player, "梅", 15);
             BattleResult result = null;
-            Battle.BattleFinished += r => result = r;
-            Dictionary<string, int> before = Ctx.Save.Current.Inventory.ToDictionary(i => i.ItemID, i => i.Count);
+            BattleScene.BattleFinished += r => result = r;
+            Dictionary<string, int> before = Save.Current.Inventory.ToDictionary(i => i.ItemID, i => i.Count);
             int[] exp = Party().Select(c => c.Stats.Exp).ToArray();
+            int owned = Save.Current.OwnedCharacters.Count;
             string seen = PlayToTheEnd(player);
 
             Assert.Contains("勝利！", seen);
             Assert.Contains("経験値を ", seen);
+            Assert.Contains("スライム を仲間に迎えた！", seen);
             Assert.Contains("Info/Body: 旅の始まりの大都会。\n攻略済み", player.Run("tap ★ 東京", "screen"));
             Assert.True(CanPress("埼玉") && CanPress("千葉") && CanPress("神奈川"));
             Assert.NotEmpty(result.DroppedItemIDs);
             player.Restart();
             Assert.All(Party().Zip(exp), c => Assert.True(c.First.Stats.Exp > c.Second));
             Assert.All(result.DroppedItemIDs.Distinct(), id =>
-                Assert.Equal(before.GetValueOrDefault(id) + result.DroppedItemIDs.Count(d => d == id), Ctx.Save.GetItemCount(id)));
-            Assert.True(Ctx.Save.GetStageProgress("Tokyo").IsCleared);
-            string mao = MapScreensTests.FromHome(player, "図鑑", "次へ", "まおう");
+                Assert.Equal(before.GetValueOrDefault(id) + result.DroppedItemIDs.Count(d => d == id), Save.GetItemCount(id)));
+            Assert.True(Save.GetStageProgress("Tokyo").IsCleared);
+            Assert.Equal(owned + 1, Save.Current.OwnedCharacters.Count);
+            Assert.Equal("Slime_Blue", Save.Current.OwnedCharacters.Last().CharacterID);
+            string mao = player.FromHome("図鑑", "次へ", "まおう");
             Assert.Contains("Detail/Title: まおう\nCanvas/Encyclopedia/Detail/Body: 小さいけれど魔界の王。\nドロップアイテム", mao);
         }
 
         [Fact]
-        public void AnEscapeOrADefeatBringsBackTheMapWithTokyoNotCleared()
+        public void AnEscapeBringsBackTheMapWithTokyoNotClearedAndNoFoeRegistered()
         {
             using var player = Started(1);
             Sortie(player, "梅");
@@ -121,32 +120,19 @@ namespace Game.Tests
             Assert.Equal("JapanMap", player.Screen);
             Assert.NotNull(Camera.main.GetComponent<AspectRatioLocker>());
             Assert.Contains("未攻略", player.Run("tap 東京", "screen"));
-            Assert.Empty(Ctx.Save.Current.DefeatedCharacterIDs);
-
-            Random.InitState(1);
-            player.Run("tap 出撃");
-            Assert.Contains("敗北……", PlayToTheEnd(player));
-            Assert.Equal("JapanMap", player.Screen);
-            Assert.Contains("未攻略", player.Run("tap 東京", "screen"));
-            Assert.False(CanPress("× 埼玉"));
+            Assert.Empty(Save.Current.DefeatedCharacterIDs);
         }
 
         [Fact]
-        public void AnAcceptedRecruitJoinsTheOwnedCharactersAndADeclinedOneDoesNot()
+        public void ADeclinedRecruitDoesNotJoinTheOwnedCharacters()
         {
-            foreach (string answer in new[] { "仲間にする", "見送る" })
-            {
-                using var player = Started(2);
-                Sortie(player, "梅", 15);
-                int owned = Ctx.Save.Current.OwnedCharacters.Count;
-                string seen = PlayToTheEnd(player, answer);
+            using var player = Started(2);
+            Sortie(player, "梅", 15);
+            int owned = Save.Current.OwnedCharacters.Count;
 
-                bool accepted = answer == "仲間にする";
-                Assert.Contains(accepted ? "スライム を仲間に迎えた！" : "スライム を見送った。", seen);
-                player.Restart();
-                Assert.Equal(owned + (accepted ? 1 : 0), Ctx.Save.Current.OwnedCharacters.Count);
-                if (accepted) Assert.Equal("Slime_Blue", Ctx.Save.Current.OwnedCharacters.Last().CharacterID);
-            }
+            Assert.Contains("スライム を見送った。", PlayToTheEnd(player, "見送る"));
+            player.Restart();
+            Assert.Equal(owned, Save.Current.OwnedCharacters.Count);
         }
 
         [Fact]
@@ -164,8 +150,8 @@ namespace Game.Tests
             Sortie(player, "松", 10);
             player.Run("wait 1");
 
-            IEnumerable<CharacterSaveStats> enemies = Battle.Session.EnemyUnits.Select(u => u.Character.SaveData.Stats);
-            Assert.Equal(new[] { "Mao", "Terun" }, Battle.Session.EnemyUnits.Select(u => u.Character.CharacterID));
+            IEnumerable<CharacterSaveStats> enemies = BattleScene.Session.EnemyUnits.Select(u => u.Character.SaveData.Stats);
+            Assert.Equal(new[] { "Mao", "Terun" }, BattleScene.Session.EnemyUnits.Select(u => u.Character.CharacterID));
             Assert.Equal(new[] { CharacterPotentialRank.Gold, CharacterPotentialRank.Bronze }, enemies.Select(s => s.PotentialRank));
             Assert.All(enemies, s => Assert.Equal(5, s.Level));
             string[] log = player.Run("log").Split('\n');
@@ -174,22 +160,25 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ADefeatWritesTheSaveOnceAtTheEndRegisteringOnlyTheFallenFoes()
+        public void ADefeatBringsBackTheMapWithTokyoNotClearedAndWritesTheSaveOnceRegisteringOnlyTheFallenFoes()
         {
             using var player = Started(1);
             var writes = new CountingRepository();
-            Ctx.Save.SetRepository(writes);
+            Save.SetRepository(writes);
             Sortie(player, "梅");
             int atStart = writes.Count;
             List<BattleUnit> enemies = null;
-            Battle.CommandResolved += _ => enemies ??= Battle.Session.EnemyUnits.ToList();
+            BattleScene.CommandResolved += _ => enemies ??= BattleScene.Session.EnemyUnits.ToList();
             string seen = PlayToTheEnd(player);
 
             Assert.Contains("敗北……", seen);
             Assert.Equal(atStart + 1, writes.Count);
             string[] fallen = enemies.Where(e => e.IsDead).Select(e => e.Character.CharacterID).ToArray();
             Assert.InRange(fallen.Length, 1, 2);
-            Assert.Equal(fallen, Ctx.Save.Current.DefeatedCharacterIDs);
+            Assert.Equal(fallen, Save.Current.DefeatedCharacterIDs);
+            Assert.Equal("JapanMap", player.Screen);
+            Assert.Contains("未攻略", player.Run("tap 東京", "screen"));
+            Assert.False(CanPress("× 埼玉"));
         }
 
         private sealed class CountingRepository : Game.App.Save.IGameSaveRepository

@@ -1,32 +1,14 @@
 // Owned characters and the character detail (issue 5), played through the player from the Title.
 using System.Linq;
-using System.Text.RegularExpressions;
-using Game.App;
 using Game.App.Content;
-using Game.App.Save;
 using Game.Character;
 using Xunit;
+using static Game.Tests.PlayerDriver;
 
 namespace Game.Tests
 {
     public class CharacterScreensTests
     {
-        internal static GameSaveService Save => GameRuntimeContext.Instance.Save;
-        internal static GameStaticDataService Data => GameRuntimeContext.Instance.StaticData;
-
-        /// <summary>Title, Home, then the Home button; returns what the opened screen shows.</summary>
-        internal static string Open(PlayerDriver player, string homeButton)
-        {
-            player.Run("tap タップしてスタート", "wait 0.5", "tap " + homeButton);
-            return player.Run("screen");
-        }
-
-        /// <summary>The labels of the shown list rows, in order.</summary>
-        internal static string[] Rows(string shown, string list = "List") =>
-            Regex.Matches(shown, list + "/Content/Item\\(Clone\\)/Text: (.*)").Select(m => m.Groups[1].Value).ToArray();
-
-        internal static OwnedCharacterSaveData Owned(string characterID) => Save.Current.OwnedCharacters.First(c => c.CharacterID == characterID);
-
         [Fact]
         public void TheListPagesTheSortCyclesAndATapShowsTheDetailWithTheMenuVoice()
         {
@@ -36,7 +18,7 @@ namespace Game.Tests
             var formation = Save.GetActiveFormation().CharacterInstanceIDs;
             (formation[0], formation[2]) = (formation[2], formation[0]);
 
-            string shown = Open(player, "キャラクター");
+            string shown = player.FromHome("キャラクター");
             Assert.Contains("Page: 1 / 2", shown);
             Assert.Equal(new[] { "スライム  Lv1", "ダークエルフ  Lv5", "少女騎士  Lv1" }, Rows(shown).Take(3));
             Assert.Equal(8, Rows(shown).Length);
@@ -60,7 +42,7 @@ namespace Game.Tests
             var data = Data.Characters.GetRequiredData("Slime_Blue");
             int reel1Cost = slime.SkillIDs.Take(6).Sum(id => Data.Skills.GetRequiredData(id).Cost);
             string[] traits = data.Traits.Select(t => Data.Traits.GetData(t).Name).ToArray();
-            Open(player, "キャラクター");
+            player.FromHome("キャラクター");
 
             string shown = player.Run("tap スライム  Lv1", "screen");
             Assert.Contains("Info/Level: 1\n", shown);
@@ -101,7 +83,7 @@ namespace Game.Tests
             var before = Data.Characters.GetRequiredData("Slime_Blue");
             var after = Data.Characters.GetRequiredData("Slime_Turquoise");
             var expected = CharacterStatsFactory.CreateEvolutionStats(before, after, slime.Stats, new CharacterLevelUpSettings());
-            Open(player, "キャラクター");
+            player.FromHome("キャラクター");
             Assert.DoesNotContain("進化する", player.Run("tap 少女騎士  Lv1", "screen"));
 
             Assert.Contains("EvolutionConfirmationText: ターコイズスライムに進化しますか？", player.Run("tap スライム  Lv3", "tap 進化する", "screen"));
@@ -123,12 +105,12 @@ namespace Game.Tests
         public void TheStarTogglesTheFavouriteAndSavesIt()
         {
             using var player = new PlayerDriver();
-            Open(player, "キャラクター");
+            player.FromHome("キャラクター");
 
             Assert.Contains("FavoriteCharacterButton/Text: ★", player.Run("tap ダークエルフ  Lv1", "tap ☆", "screen"));
             player.Restart();
             Assert.True(Owned("DarkElf").IsLocked);
-            Open(player, "キャラクター");
+            player.FromHome("キャラクター");
             player.Run("tap ダークエルフ  Lv1", "tap ★");
             Assert.False(Owned("DarkElf").IsLocked);
         }
@@ -138,7 +120,7 @@ namespace Game.Tests
         {
             using var player = new PlayerDriver();
             foreach (string item in new[] { "miss_kakushi", "reverse_clock", "echo_bell", "last_trump" }) Save.AddItem(item, 1);
-            Open(player, "キャラクター");
+            player.FromHome("キャラクター");
 
             string shown = player.Run("tap 少女騎士  Lv1", "tap Detail/Info/Equipment", "tap 装備変更", "screen");
             Assert.Contains("EquipmentOptionButton1/Text: ど根性お守り（残り1）", shown);
@@ -151,7 +133,7 @@ namespace Game.Tests
             player.Restart();
             Assert.Equal("dogonjo_omamori", Owned("GirlKnight").EquippedItemID);
 
-            Open(player, "キャラクター");
+            player.FromHome("キャラクター");
             player.Run("tap 少女騎士  Lv1", "tap Detail/Info/Equipment", "tap 外す");
             Assert.False(Owned("GirlKnight").HasEquipment);
             Assert.Equal(1, Save.GetAvailableItemCount("dogonjo_omamori"));
@@ -161,7 +143,8 @@ namespace Game.Tests
         public void ReleaseRefusesAFavouriteAFormationMemberAndTheLastOneAndOtherwiseRemovesTheCharacter()
         {
             using var player = new PlayerDriver();
-            player.Run("tap タップしてスタート", "wait 0.5", "tap 設定", "type AikotobaInput NAKAMA", "tap AikotobaReceiveButton", "tap 戻る", "tap キャラクター");
+            player.FromHome("設定");
+            player.Run("type AikotobaInput NAKAMA", "tap AikotobaReceiveButton", "tap 戻る", "tap キャラクター");
 
             Assert.Contains("Message: 編成中のキャラクターは逃がせません。", player.Run("tap 少女騎士  Lv1", "tap 逃がす", "screen"));
             string shown = player.Run("tap 閉じる", "tap クモ娘  Lv1", "tap ☆", "tap 逃がす", "screen");
@@ -175,7 +158,7 @@ namespace Game.Tests
             Assert.Equal(3, Save.Current.OwnedCharacters.Count);
 
             Save.Current.OwnedCharacters.RemoveRange(1, 2);
-            Open(player, "キャラクター");
+            player.FromHome("キャラクター");
             Assert.Contains("Message: 最後の1体は逃がせません。", player.Run("tap 少女騎士  Lv1", "tap 逃がす", "screen"));
         }
     }

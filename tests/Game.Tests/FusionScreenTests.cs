@@ -2,7 +2,7 @@
 using System.Linq;
 using Game.Character;
 using Xunit;
-using static Game.Tests.CharacterScreensTests;
+using static Game.Tests.PlayerDriver;
 
 namespace Game.Tests
 {
@@ -12,7 +12,7 @@ namespace Game.Tests
         public void TwoItemsFuseIntoANewCharacterAndTheRecipeIsUnlockedAndListed()
         {
             using var player = new PlayerDriver();
-            Open(player, "合成");
+            player.FromHome("合成");
             Assert.Contains("ほかに見つけたレシピはありません。", player.Run("tap レシピ", "screen"));
 
             string shown = player.Run("tap 閉じる", "tap スライムゼリー x3", "tap 魔力の石 x2", "screen");
@@ -35,7 +35,7 @@ namespace Game.Tests
             var elf = Owned("DarkElf");
             var mao = Data.Characters.GetRequiredData("Mao");
             var expected = CharacterStatsFactory.CreateEvolutionStats(Data.Characters.GetRequiredData("DarkElf"), mao, elf.Stats, new CharacterLevelUpSettings());
-            Open(player, "合成");
+            player.FromHome("合成");
 
             Assert.Contains("PreviewResultName: まおう\n", player.Run("tap ダークエルフ  Lv1", "tap ItemNextButton", "tap 闇の欠片 x1", "screen"));
             Assert.Contains("Result: まおうができた！", player.Run("tap 合体", "screen"));
@@ -54,7 +54,7 @@ namespace Game.Tests
             using var player = new PlayerDriver();
             var knight = Owned("GirlKnight");
             string[] skills = knight.SkillIDs.ToArray();
-            Open(player, "合成");
+            player.FromHome("合成");
 
             Assert.Contains("PreviewResultName: 少女騎士 Lv1 → Lv2", player.Run("tap スライム  Lv1", "tap 少女騎士  Lv1", "screen"));
             Assert.Contains("Result: レベルが1上がった！", player.Run("tap 合体", "screen"));
@@ -69,7 +69,7 @@ namespace Game.Tests
         public void AnUnknownPairAndFavouritesAreRefusedAndNothingIsUsed()
         {
             using var player = new PlayerDriver();
-            Open(player, "合成");
+            player.FromHome("合成");
 
             Assert.Contains("Result: この組み合わせは合体できません", player.Run("tap 少女騎士  Lv1", "tap ダークエルフ  Lv1", "screen"));
             Assert.Contains("Result: この組み合わせは合体できません", player.Run("tap 合体", "screen"));
@@ -89,7 +89,7 @@ namespace Game.Tests
         {
             using var player = new PlayerDriver();
             Save.EquipItem(Owned("GirlKnight").InstanceID, "dogonjo_omamori");
-            Open(player, "合成");
+            player.FromHome("合成");
 
             string shown = player.Run("tap ど根性お守り x1", "tap 魔力の石 x2", "tap 合体", "screen");
             Assert.Contains("Result: 素材が足りません。（ど根性お守り 必要数: 1）", shown);
@@ -100,7 +100,7 @@ namespace Game.Tests
         public void ALongPressOpensTheCharacterDetailAndBackReturnsToTheSameFusion()
         {
             using var player = new PlayerDriver();
-            Open(player, "合成");
+            player.FromHome("合成");
             player.Run("tap スライムゼリー x3", "tap 魔力の石 x2", "press Characters/Content/Item(Clone)", "wait 1");
             Assert.Equal("OwnedCharacters", player.Screen);
             Assert.Contains("Detail/Info/Name: 少女騎士", player.Run("screen"));

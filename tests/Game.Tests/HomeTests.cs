@@ -6,17 +6,11 @@ namespace Game.Tests
 {
     public class HomeTests
     {
-        private static PlayerDriver AtHome()
-        {
-            var game = new PlayerDriver();
-            game.Run("tap タップしてスタート");
-            return game;
-        }
-
         [Fact]
         public void EachButtonOpensItsScreenAndBackComesHomeWithTheButtonsBoundOnce()
         {
-            using var game = AtHome();
+            using var game = new PlayerDriver();
+            game.FromHome();
 
             // Uncovered Home binds again: one tap still opens one screen, and one Back comes home.
             foreach (var (button, screen) in new[] { ("ステージ", "RouteSelect"), ("キャラクター", "OwnedCharacters"), ("編成", "Formation"),
@@ -33,10 +27,9 @@ namespace Game.Tests
         [Fact]
         public void OnlineShowsTheTrialMessageAndATapClosesIt()
         {
-            using var game = AtHome();
+            using var game = new PlayerDriver();
 
-            game.Run("tap オンライン");
-            Assert.Contains("Canvas/Home/OnlineBlockedMessage/Panel/Message: このバージョンでは行けません", game.Run("screen"));
+            Assert.Contains("Canvas/Home/OnlineBlockedMessage/Panel/Message: このバージョンでは行けません", game.FromHome("オンライン"));
             Assert.Equal("Home", game.Screen);
 
             game.Run("tap OnlineBlockedMessage");
@@ -46,7 +39,8 @@ namespace Game.Tests
         [Fact]
         public void TutorialButtonOpensTheCharacterListGuideAndItsCloseButtonClosesIt()
         {
-            using var game = AtHome();
+            using var game = new PlayerDriver();
+            game.FromHome();
 
             game.Run("tap チュートリアル", "wait 0.1");
             string screen = game.Run("screen");

@@ -2,7 +2,7 @@
 using System.Linq;
 using Game.Character;
 using Xunit;
-using static Game.Tests.CharacterScreensTests;
+using static Game.Tests.PlayerDriver;
 
 namespace Game.Tests
 {
@@ -14,11 +14,10 @@ namespace Game.Tests
         public void TheItemsPageWithCountsAndAnItemEquipsAndUnequipsACharacter()
         {
             using var player = new PlayerDriver();
-            player.Run("tap タップしてスタート", "wait 0.5");
             Save.AddItem("miss_kakushi", 1);
             Save.AddItem("reverse_clock", 1);
 
-            string shown = player.Run("tap アイテム", "screen");
+            string shown = player.FromHome("アイテム");
             Assert.Contains("Page: 1 / 2", shown);
             Assert.Equal(new[] { "スライムゼリー  x3", "魔力の石  x2", "ど根性お守り  x1" }, Rows(shown).Take(3));
             Assert.Equal(new[] { "逆さ時計  x1" }, Rows(player.Run("tap 次へ", "screen")));
@@ -42,7 +41,8 @@ namespace Game.Tests
             var knight = Owned("GirlKnight");
             int hpMax = CharacterLevelUpCalculator.GetStatusRangeAtLevel(Data.Characters.GetRequiredData("GirlKnight").Hp, new CharacterLevelUpSettings().HpGrowth, 1).Max;
             knight.Stats.SetStats(hpMax - 1, knight.Stats.PhysicalAttack, knight.Stats.MagicAttack, knight.Stats.Speed, knight.Stats.Reel1SlotCapacity, 0, 0, 0);
-            player.Run("tap タップしてスタート", "wait 0.5", "tap 設定", "type AikotobaInput OTAKARA", "tap AikotobaReceiveButton", "tap 戻る", "tap アイテム");
+            player.FromHome("設定");
+            player.Run("type AikotobaInput OTAKARA", "tap AikotobaReceiveButton", "tap 戻る", "tap アイテム");
 
             string shown = player.Run("tap 極みのエリクサー  x1", "tap 使う", "tap 少女騎士  [強化可能]", "screen");
             Assert.Contains($"Text: HP  {hpMax - 1} → {hpMax}", shown);
@@ -62,7 +62,7 @@ namespace Game.Tests
             using var player = new PlayerDriver();
             var knight = Owned("GirlKnight");
             string[] before = Reel1(knight);
-            player.Run("tap タップしてスタート", "wait 0.5", "tap アイテム", "tap リールシャッフル1  x10", "tap 使う");
+            player.FromHome("アイテム", "リールシャッフル1  x10", "使う");
 
             string shown = player.Run($"tap 少女騎士  [1R {before.Sum(id => Data.Skills.GetRequiredData(id).Cost)}/{knight.Stats.Reel1SlotCapacity}]", "screen");
             Assert.Contains("Window/Title: 少女騎士 のリール", shown);
@@ -77,7 +77,7 @@ namespace Game.Tests
             Assert.Equal(before, Reel1(knight));
             player.Run("tap このワザに変更する");
             string[] accepted = Reel1(knight);
-            Assert.Single(Enumerable.Range(0, 6).Where(i => accepted[i] != before[i]));
+            Assert.Single(Enumerable.Range(0, 6), i => accepted[i] != before[i]);
             Assert.True(accepted.Sum(id => Data.Skills.GetRequiredData(id).Cost) <= knight.Stats.Reel1SlotCapacity);
 
             shown = player.Run("tap 閉じる", "tap Content/Item(Clone)", "tap 1リールの1ワザを変更する", "tap 拒否する", "screen");
@@ -91,9 +91,8 @@ namespace Game.Tests
         public void AReelShuffleIsRefusedForAReelTheCharacterDoesNotHave()
         {
             using var player = new PlayerDriver();
-            player.Run("tap タップしてスタート", "wait 0.5", "tap アイテム");
 
-            string shown = player.Run("tap リールシャッフル2  x10", "tap 使う", "screen");
+            string shown = player.FromHome("アイテム", "リールシャッフル2  x10", "使う");
             Assert.Contains("[button: can't press]\nCanvas/Inventory/List/Content/Item(Clone)/Text: 少女騎士  （2リールを所持していません。）", shown);
         }
     }

@@ -1,30 +1,17 @@
 // Route select, Japan map and encyclopedia (issue 4), played through the player from the Title.
-using Game.App;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
+using static Game.Tests.PlayerDriver;
 
 namespace Game.Tests
 {
     public class MapScreensTests
     {
-        internal static GameRuntimeContext Ctx => GameRuntimeContext.Instance;
-
-        /// <summary>Title, then Home, then the given Home buttons; returns what the last screen shows.</summary>
-        internal static string FromHome(PlayerDriver player, params string[] taps)
-        {
-            player.Run("tap タップしてスタート", "wait 0.5");
-            foreach (string tap in taps) player.Run("tap " + tap);
-            return player.Run("screen");
-        }
-
-        private static bool CanPress(string label) => Player.Find(label).GetComponent<Button>().interactable;
-
         [Fact]
         public void RouteSelectListsTheChaptersAndOpensTheMapOfTheTappedOne()
         {
             using var player = new PlayerDriver();
-            Assert.Contains("Content/Item(Clone)/Text: 日本巡礼編", FromHome(player, "ステージ"));
+            Assert.Contains("Content/Item(Clone)/Text: 日本巡礼編", player.FromHome("ステージ"));
 
             player.Run("tap 日本巡礼編");
             Assert.Equal("JapanMap", player.Screen);
@@ -36,7 +23,7 @@ namespace Game.Tests
         public void MapShowsTheStageStatesAndTheSelectedStage()
         {
             using var player = new PlayerDriver();
-            FromHome(player, "ステージ", "日本巡礼編");
+            player.FromHome("ステージ", "日本巡礼編");
             Assert.True(CanPress("東京"));
             Assert.False(CanPress("× 茨城"));
             Assert.True(CanPress("× 北海道"));
@@ -55,22 +42,22 @@ namespace Game.Tests
         public void DifficultyButtonsSaveTheChoiceForTheNextStart()
         {
             using var player = new PlayerDriver();
-            FromHome(player, "ステージ", "日本巡礼編");
+            player.FromHome("ステージ", "日本巡礼編");
             player.Run("tap 松");
-            Assert.Equal(BattleDifficulty.Matsu, Ctx.Save.Current.BattleDifficulty);
+            Assert.Equal(BattleDifficulty.Matsu, Save.Current.BattleDifficulty);
 
             player.Restart();
-            Assert.Equal(BattleDifficulty.Matsu, Ctx.Save.Current.BattleDifficulty);
-            FromHome(player, "ステージ", "日本巡礼編");
+            Assert.Equal(BattleDifficulty.Matsu, Save.Current.BattleDifficulty);
+            player.FromHome("ステージ", "日本巡礼編");
             player.Run("tap 梅");
-            Assert.Equal(BattleDifficulty.Ume, Ctx.Save.Current.BattleDifficulty);
+            Assert.Equal(BattleDifficulty.Ume, Save.Current.BattleDifficulty);
         }
 
         [Fact]
         public void PanAndZoomAreKeptInPlayerPrefsAndTheResetButtonRestoresThem()
         {
             using var player = new PlayerDriver();
-            FromHome(player, "ステージ", "日本巡礼編");
+            player.FromHome("ステージ", "日本巡礼編");
             player.Run("tap 拡大率を戻す", "drag JapanMap/Map 100 50", "scroll JapanMap/Map 2", "tap 戻る", "tap 日本巡礼編");
 
             RectTransform content = (RectTransform)Player.Find("JapanMap/Map/Content").transform;
@@ -80,7 +67,7 @@ namespace Game.Tests
             Assert.Equal(0.62f, PlayerPrefs.GetFloat("Game.JapanMap.View.Japan.Scale"), 3);
             Assert.Equal(100f, PlayerPrefs.GetFloat("Game.JapanMap.View.Japan.PositionX"));
 
-            FromHome(player, "ステージ", "日本巡礼編");
+            player.FromHome("ステージ", "日本巡礼編");
             player.Run("tap 拡大率を戻す");
             content = (RectTransform)Player.Find("JapanMap/Map/Content").transform;
             Assert.Equal(Vector2.zero, content.anchoredPosition);
@@ -93,33 +80,21 @@ namespace Game.Tests
         {
             // The battle it opens with someone in the formation is BattleScreenTests' first job.
             using var player = new PlayerDriver();
-            var slots = Ctx.Save.GetActiveFormation().CharacterInstanceIDs;
+            var slots = Save.GetActiveFormation().CharacterInstanceIDs;
             for (int i = 0; i < slots.Count; i++) slots[i] = "";
-            FromHome(player, "ステージ", "日本巡礼編");
+            player.FromHome("ステージ", "日本巡礼編");
             string refused = player.Run("tap 東京", "tap 出撃", "screen");
             Assert.Equal("JapanMap", player.Screen);
             Assert.Contains("Info/Title: 出撃できません", refused);
         }
 
         [Fact]
-        public void TrialRuleOutranksAnUnlockedStage()
-        {
-            using var player = new PlayerDriver();
-            Ctx.Save.GetStageProgress("Hokkaido").IsUnlocked = true;
-            FromHome(player, "ステージ", "日本巡礼編");
-
-            string shown = player.Run("tap 北海道", "screen");
-            Assert.Contains("Info/Title: 【体験版はここまで！】", shown);
-            Assert.DoesNotContain("BattleButton", shown);
-        }
-
-        [Fact]
-        public void ClearingAStageMarksItAndUnlocksItsNeighbours()
+        public void ClearingAStageMarksItAndUnlocksItsNeighboursAndTheTrialRuleOutranksAnUnlockedOne()
         {
             using var player = new PlayerDriver();
             var tokyo = Ctx.Config.ChapterCatalog.Chapters[0].JapanStages.Find(s => s.StageID == "Tokyo");
-            Ctx.Save.MarkStageCleared("Tokyo", tokyo.NeighborStageIDs);
-            FromHome(player, "ステージ", "日本巡礼編");
+            Save.MarkStageCleared("Tokyo", tokyo.NeighborStageIDs);
+            player.FromHome("ステージ", "日本巡礼編");
 
             Assert.True(CanPress("★ 東京"));
             Assert.True(CanPress("埼玉"));
@@ -128,14 +103,16 @@ namespace Game.Tests
             Assert.False(CanPress("× 茨城"));
             Assert.Contains("Info/Body: 旅の始まりの大都会。\n攻略済み", player.Run("tap ★ 東京", "screen"));
             // Yamanashi is a neighbour outside the trial: unlocked, still the trial's end.
-            Assert.Contains("Info/Title: 【体験版はここまで！】", player.Run("tap 山梨", "screen"));
+            string yamanashi = player.Run("tap 山梨", "screen");
+            Assert.Contains("Info/Title: 【体験版はここまで！】", yamanashi);
+            Assert.DoesNotContain("BattleButton", yamanashi);
         }
 
         [Fact]
         public void EncyclopediaPagesThroughTheCharactersAndBackReturns()
         {
             using var player = new PlayerDriver();
-            string first = FromHome(player, "図鑑");
+            string first = player.FromHome("図鑑");
             Assert.Contains("Page: 1 / 2", first);
             Assert.Contains("Text: 少女騎士", first);
 
@@ -150,9 +127,9 @@ namespace Game.Tests
         public void EncyclopediaRevealsUnknownDiscoveredAndAcquiredOrDefeatedCharacters()
         {
             using var player = new PlayerDriver();
-            Ctx.Save.DiscoverCharacter("Mimic");
-            Ctx.Save.RegisterCharacterDefeated("Terun");
-            FromHome(player, "図鑑");
+            Save.DiscoverCharacter("Mimic");
+            Save.RegisterCharacterDefeated("Terun");
+            player.FromHome("図鑑");
 
             Assert.Contains("Detail/Title: ???\nCanvas/Encyclopedia/Detail/Body: \n", player.Run("tap ???", "screen"));
             Assert.Contains("Detail/Title: ミミック\nCanvas/Encyclopedia/Detail/Body: \n", player.Run("tap ミミック", "screen"));

@@ -59,7 +59,7 @@ namespace Game.Tests
             // Ticked in the view, as in the inspector.
             var view = Resources.Load<GameObject>("Screens/JapanMap").GetComponent<JapanMapScreenController>();
             typeof(JapanMapScreenController).GetField("_editPlacement", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(view, true);
-            MapScreensTests.FromHome(player, "ステージ", "日本巡礼編");
+            player.FromHome("ステージ", "日本巡礼編");
             player.Run("tap 拡大率を戻す");
 
             // Tokyo at (405, 105); the map shows at scale 0.38, so 38 px on screen are 100 on the map.

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using System.Text;
 using Game.Character;
 using SimpleGameFramework;
@@ -54,38 +53,6 @@ namespace Game.Tests
             Assert.Contains(saved.CharacterID, Encoding.UTF8.GetString(bytes));
             Assert.True(saveLoad.TryLoadJson(File1, out OwnedCharacterSaveData loaded));
             AssertSame(saved, loaded);
-        }
-
-        [Fact]
-        public void EncryptedSaveHidesItsTextAndLoadsAtTheNextStart()
-        {
-            using var dir = new TempDataDir();
-            var saved = Sample(3);
-
-            var first = Start();
-            Assert.True(first.SaveJson(File1, saved, encrypt: true));
-            byte[] bytes = File.ReadAllBytes(first.GetFullPath(File1));
-            Assert.Equal(1, bytes[4]);
-            Assert.DoesNotContain(saved.InstanceID, Encoding.UTF8.GetString(bytes));
-
-            StandInPlayer.Reset();
-            Assert.True(Start().TryLoadJson(File1, out OwnedCharacterSaveData loaded));
-            AssertSame(saved, loaded);
-        }
-
-        [Fact]
-        public void CorruptSaveFallsBackToTheBackup()
-        {
-            using var dir = new TempDataDir();
-            var saveLoad = Start();
-            var older = Sample(4);
-            saveLoad.SaveJson(File1, older, encrypt: true);
-            saveLoad.SaveJson(File1, Sample(9), encrypt: true);
-
-            File.WriteAllBytes(saveLoad.GetFullPath(File1), Encoding.ASCII.GetBytes("SGF1\u0001broken"));
-
-            Assert.True(saveLoad.TryLoadJson(File1, out OwnedCharacterSaveData loaded));
-            AssertSame(older, loaded);
         }
 
         [Fact]

@@ -1,9 +1,9 @@
 // Issue 3's Settings jobs through the player: the volume sliders kept for the next start, the あいことば panel; code normalising.
 using System.IO;
-using Game.App;
 using Game.App.Content;
 using SimpleGameFramework;
 using Xunit;
+using static Game.Tests.PlayerDriver;
 
 namespace Game.Tests
 {
@@ -11,19 +11,11 @@ namespace Game.Tests
     {
         private const string Message = "Canvas/Settings/AikotobaPanel/AikotobaMessage: ";
 
-        private static PlayerDriver AtSettings()
-        {
-            var game = new PlayerDriver();
-            game.Run("tap タップしてスタート", "tap 設定");
-            return game;
-        }
-
-        private static int Count(string itemID) => GameRuntimeContext.Instance.Save.GetItemCount(itemID);
-
         [Fact]
         public void SlidersSetTheVolumesAndTheNextStartReadsThemBack()
         {
-            using var game = AtSettings();
+            using var game = new PlayerDriver();
+            game.FromHome("設定");
 
             game.Run("slide BgmSlider 0.3", "slide SeSlider 0.4", "slide VoiceSlider 0.5");
             var sound = GameSystem.Instance.Sound;
@@ -33,7 +25,7 @@ namespace Game.Tests
             Assert.Contains("\"DiceLegion.DirectVoiceVolume\":0.5", File.ReadAllText(Path.Combine(game.DataPath, "playerprefs.json")));
 
             game.Restart();
-            game.Run("tap タップしてスタート", "tap 設定");
+            game.FromHome("設定");
 
             string screen = game.Run("screen");
             Assert.Contains("BgmSlider [Slider] = 0.3", screen);
@@ -45,24 +37,24 @@ namespace Game.Tests
         [Fact]
         public void AikotobaGivesItsRewardsOnceAndAnswersEmptyAndWrongCodes()
         {
-            using var game = AtSettings();
-            int omamori = Count("dogonjo_omamori");
+            using var game = new PlayerDriver();
+            game.FromHome("設定");
+            int omamori = Save.GetItemCount("dogonjo_omamori");
 
             Assert.Contains(Message + "入手しました：極みのエリクサー×1、リールシャッフル1×2、ど根性お守り×1",
                 game.Run("type AikotobaInput otakara", "tap 受け取る", "screen"));
-            Assert.Equal(omamori + 1, Count("dogonjo_omamori"));
+            Assert.Equal(omamori + 1, Save.GetItemCount("dogonjo_omamori"));
             Assert.Contains(Message + "このあいことばは受取済みです", game.Run("type AikotobaInput OTAKARA", "tap 受け取る", "screen"));
-            Assert.Equal(omamori + 1, Count("dogonjo_omamori"));
+            Assert.Equal(omamori + 1, Save.GetItemCount("dogonjo_omamori"));
             Assert.Contains(Message + "あいことばを入力してください", game.Run("type AikotobaInput   ", "tap 受け取る", "screen"));
             Assert.Contains(Message + "あいことばが違います", game.Run("type AikotobaInput WRONG", "tap 受け取る", "screen"));
             Assert.Contains(Message + "入手しました：クモ娘×1", game.Run("type AikotobaInput nakama", "tap 受け取る", "screen"));
 
             game.Restart();
 
-            var save = GameRuntimeContext.Instance.Save;
-            Assert.Equal(omamori + 1, Count("dogonjo_omamori"));
-            Assert.Contains(save.Current.OwnedCharacters, c => c.CharacterID == "KumoMusume");
-            Assert.True(save.HasRedeemedAikotoba("NAKAMA"));
+            Assert.Equal(omamori + 1, Save.GetItemCount("dogonjo_omamori"));
+            Assert.Contains(Save.Current.OwnedCharacters, c => c.CharacterID == "KumoMusume");
+            Assert.True(Save.HasRedeemedAikotoba("NAKAMA"));
         }
 
         [Fact]

@@ -66,7 +66,8 @@ namespace Game.Tests
             movie.clip = new VideoClip();
             movie.SetDirectAudioVolume(0, 0.8f);
 
-            game.Run("tap タップしてスタート", "tap 設定", "slide VoiceSlider 0.5", "wait 0.1");
+            game.FromHome("設定");
+            game.Run("slide VoiceSlider 0.5", "wait 0.1");
 
             Assert.Single(Object.FindObjectsOfType<Mp4VoiceVolumeRuntime>());
             Assert.Equal(0.4f, movie.GetDirectAudioVolume(0), 3);
@@ -111,7 +112,8 @@ namespace Game.Tests
         {
             using var game = new PlayerDriver();
             string[] starters = Save.OwnedCharacters.Select(c => c.InstanceID).ToArray();
-            game.Run("tap タップしてスタート", "tap 設定", "type AikotobaInput OTAKARA", "tap 受け取る");
+            game.FromHome("設定");
+            game.Run("type AikotobaInput OTAKARA", "tap 受け取る");
             byte[] bytes = File.ReadAllBytes(SlotFile(game));
             Assert.Equal("SGF1", Encoding.ASCII.GetString(bytes, 0, 4));
             Assert.Equal(1, bytes[4]);

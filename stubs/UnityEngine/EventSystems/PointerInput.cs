@@ -9,51 +9,45 @@ namespace UnityEngine.EventSystems
     {
         internal static int LastFrame = -1;
 
-        /// <summary>Pointer click (Button.onClick when interactable, or the IPointerClickHandler components). False when nothing took it.</summary>
-        public static bool Click(GameObject target) => Send<IPointerClickHandler>(target, Data(target), (h, e) => h.OnPointerClick(e));
+        /// <summary>Pointer click (Button.onClick when interactable, or the IPointerClickHandler components).</summary>
+        public static void Click(GameObject target) => Send<IPointerClickHandler>(target, Data(target), (h, e) => h.OnPointerClick(e));
 
-        public static bool Down(GameObject target) => Send<IPointerDownHandler>(target, Data(target), (h, e) => h.OnPointerDown(e));
+        public static void Down(GameObject target) => Send<IPointerDownHandler>(target, Data(target), (h, e) => h.OnPointerDown(e));
 
-        public static bool Up(GameObject target) => Send<IPointerUpHandler>(target, Data(target), (h, e) => h.OnPointerUp(e));
+        public static void Up(GameObject target) => Send<IPointerUpHandler>(target, Data(target), (h, e) => h.OnPointerUp(e));
 
         /// <summary>Begin drag, one drag step by delta, end drag.</summary>
-        public static bool Drag(GameObject target, Vector2 delta)
+        public static void Drag(GameObject target, Vector2 delta)
         {
             var e = Data(target);
-            bool any = Send<IBeginDragHandler>(target, e, (h, d) => h.OnBeginDrag(d));
+            Send<IBeginDragHandler>(target, e, (h, d) => h.OnBeginDrag(d));
             e.delta = delta;
             e.position += delta;
-            any |= Send<IDragHandler>(target, e, (h, d) => h.OnDrag(d));
-            return Send<IEndDragHandler>(target, e, (h, d) => h.OnEndDrag(d)) | any;
+            Send<IDragHandler>(target, e, (h, d) => h.OnDrag(d));
+            Send<IEndDragHandler>(target, e, (h, d) => h.OnEndDrag(d));
         }
 
-        /// <summary>Types into an InputField and ends the edit (onValueChanged, then onEndEdit). False when it can't take input.</summary>
-        public static bool Type(GameObject target, string text)
+        /// <summary>Types into an InputField that can take input.</summary>
+        public static void Type(GameObject target, string text)
         {
-            var field = target != null ? target.GetComponent<UI.InputField>() : null;
-            if (field == null || !field.IsActive() || !field.IsInteractable()) return false;
+            var field = target.GetComponent<UI.InputField>();
+            if (field == null || !field.IsActive() || !field.IsInteractable()) return;
             LastFrame = Time.frameCount;
             field.text = text;
-            field.onEndEdit.Invoke(field.text);
-            return true;
         }
 
-        public static bool Scroll(GameObject target, Vector2 scrollDelta)
+        public static void Scroll(GameObject target, Vector2 scrollDelta)
         {
             var e = Data(target);
             e.scrollDelta = scrollDelta;
-            return Send<IScrollHandler>(target, e, (h, d) => h.OnScroll(d));
+            Send<IScrollHandler>(target, e, (h, d) => h.OnScroll(d));
         }
 
-        private static PointerEventData Data(GameObject target)
-        {
-            Vector2 p = target != null ? (Vector2)target.transform.position : Vector2.zero;
-            return new PointerEventData { position = p };
-        }
+        private static PointerEventData Data(GameObject target) => new PointerEventData { position = target.transform.position };
 
-        private static bool Send<T>(GameObject target, PointerEventData e, Action<T, PointerEventData> call) where T : class
+        private static void Send<T>(GameObject target, PointerEventData e, Action<T, PointerEventData> call) where T : class
         {
-            if (target == null || !target.activeInHierarchy || Blocked(target.transform)) return false;
+            if (target == null || !target.activeInHierarchy || Blocked(target.transform)) return;
             LastFrame = Time.frameCount;
             for (Transform t = target.transform; t != null; t = t.parent)
             {
@@ -64,9 +58,8 @@ namespace UnityEngine.EventSystems
                 }
                 if (handlers.Count == 0) continue;
                 foreach (var h in handlers) call(h, e);
-                return true;
+                return;
             }
-            return false;
         }
 
         private static bool Blocked(Transform t)

@@ -6,9 +6,9 @@ namespace UnityEngine
 {
     public enum SpriteMeshType { FullRect, Tight }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter, LowerRight }
 
     public enum HorizontalWrapMode { Wrap, Overflow }
 
@@ -39,15 +39,10 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture;
         public Rect rect;
-        public Vector2 pivot;
-        public float pixelsPerUnit = 100f;
-        public Vector4 border;
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0,
-            SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default) =>
-            new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude = 0,
+            SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default) => new Sprite { rect = rect };
     }
 
     public sealed class Font : Object { }

@@ -1,12 +1,11 @@
 // Stand-in for Unity's Camera (not Unity): keeps its settings; screen/world conversion is plain orthographic math.
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     public sealed class Camera : Behaviour
     {
         public Rect rect = new Rect(0f, 0f, 1f, 1f);
-        public float orthographicSize = 5f;
         public float depth;
         public Color backgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
         public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
@@ -23,18 +22,20 @@ namespace UnityEngine
                 foreach (var c in FindObjectsOfType<Camera>())
                 {
                     if (!c.isActiveAndEnabled) continue;
-                    if (c.CompareTag("MainCamera")) return c;
+                    if (c.gameObject.tag == "MainCamera") return c;
                     if (first == null) first = c;
                 }
                 return first;
             }
         }
 
+        private const float OrthographicSize = 5f;
+
         private int pixelWidth => Mathf.Max(1, Mathf.RoundToInt(Screen.width * rect.width));
 
         private int pixelHeight => Mathf.Max(1, Mathf.RoundToInt(Screen.height * rect.height));
 
-        private float UnitsToPixels => pixelHeight / (2f * orthographicSize);
+        private float UnitsToPixels => pixelHeight / (2f * OrthographicSize);
 
         public Vector3 WorldToScreenPoint(Vector3 p)
         {

@@ -1,7 +1,7 @@
 // Stand-in for Unity's Canvas, CanvasGroup and CanvasRenderer (not Unity): they keep their values; nothing is drawn.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour

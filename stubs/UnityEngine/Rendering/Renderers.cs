@@ -1,7 +1,7 @@
 // Stand-in for Unity's renderers, particles and physics bodies (not Unity): values only; nothing is drawn or simulated.
 namespace UnityEngine
 {
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+    public enum ForceMode { Impulse }
 
     public static class Physics
     {
@@ -10,7 +10,6 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled = true;
         public int sortingOrder;
         public Material sharedMaterial;
         private Material _instance;
@@ -31,24 +30,17 @@ namespace UnityEngine
         public Sprite sprite;
     }
 
-    /// <summary>Plays for its duration from first use when playOnAwake, then stops unless it loops.</summary>
+    /// <summary>Alive for its duration from first use.</summary>
     public sealed class ParticleSystem : Component
     {
         public float duration = 5f;
-        public bool loop;
-        public bool playOnAwake = true;
         [System.NonSerialized] private float _startedAt = -1f;
 
-        public bool isPlaying
+        public bool IsAlive(bool withChildren)
         {
-            get
-            {
-                if (_startedAt < 0f && playOnAwake) _startedAt = Time.time;
-                return _startedAt >= 0f && (loop || Time.time - _startedAt < duration);
-            }
+            if (_startedAt < 0f) _startedAt = Time.time;
+            return Time.time - _startedAt < duration;
         }
-
-        public bool IsAlive(bool withChildren = true) => isPlaying;
     }
 
     public sealed class Rigidbody : Component
@@ -63,9 +55,9 @@ namespace UnityEngine
 
         public bool IsSleeping() => _sleeping;
 
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => _sleeping = false;
+        public void AddForce(Vector3 force, ForceMode mode) => _sleeping = false;
 
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => _sleeping = false;
+        public void AddTorque(Vector3 torque, ForceMode mode) => _sleeping = false;
     }
 
     public class Collision

@@ -16,10 +16,9 @@ namespace UnityEngine.UI
         public virtual void SetAllDirty() { }
     }
 
-
     public class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple, Sliced }
 
         public Sprite sprite;
         public Type type;

@@ -1,4 +1,4 @@
-// Stand-in for Unity's UI controls (not Unity): Button, Slider, InputField keep their values and raise their events.
+// Stand-in for Unity's UI controls (not Unity): Button, Slider, InputField keep their values and raise the events the game listens to.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -13,7 +13,7 @@ namespace UnityEngine.UI
 
     public class Selectable : UIBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint }
 
         public bool interactable = true;
         public Graphic targetGraphic;
@@ -44,7 +44,7 @@ namespace UnityEngine.UI
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
-            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable()) return;
+            if (!IsActive() || !IsInteractable()) return;
             onClick.Invoke();
         }
     }
@@ -54,9 +54,6 @@ namespace UnityEngine.UI
         [Serializable]
         public class SliderEvent : UnityEvent<float> { }
 
-        public float minValue;
-        public float maxValue = 1f;
-        public bool wholeNumbers;
         public SliderEvent onValueChanged = new SliderEvent();
         [SerializeField] private float m_Value;
 
@@ -70,38 +67,28 @@ namespace UnityEngine.UI
 
         private void Set(float input, bool notify)
         {
-            float v = Mathf.Clamp(input, Mathf.Min(minValue, maxValue), Mathf.Max(minValue, maxValue));
-            if (wholeNumbers) v = Mathf.Round(v);
+            float v = Mathf.Clamp01(input);
             if (v == m_Value) return;
             m_Value = v;
             if (notify) onValueChanged.Invoke(v);
         }
     }
 
+    /// <summary>Raises no events: the game listens to none of them.</summary>
     public class InputField : Selectable
     {
-        [Serializable]
-        public class SubmitEvent : UnityEvent<string> { }
-
-        [Serializable]
-        public class OnChangeEvent : UnityEvent<string> { }
-
         public Text textComponent;
         public Graphic placeholder;
         public int characterLimit;
-        public SubmitEvent onEndEdit = new SubmitEvent();
-        public OnChangeEvent onValueChanged = new OnChangeEvent();
         [SerializeField] private string m_Text = "";
 
         public string text
         {
             get => m_Text;
-            set => SetText(value, true);
+            set => SetTextWithoutNotify(value);
         }
 
-        public void SetTextWithoutNotify(string input) => SetText(input, false);
-
-        private void SetText(string input, bool notify)
+        public void SetTextWithoutNotify(string input)
         {
             input ??= "";
             if (characterLimit > 0 && input.Length > characterLimit) input = input.Substring(0, characterLimit);
@@ -109,7 +96,6 @@ namespace UnityEngine.UI
             m_Text = input;
             if (textComponent != null) textComponent.text = input;
             if (placeholder != null) placeholder.enabled = input.Length == 0;
-            if (notify) onValueChanged.Invoke(input);
         }
     }
 }

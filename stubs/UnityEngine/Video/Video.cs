@@ -5,19 +5,18 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Video
 {
-    public enum VideoSource { VideoClip, Url }
+    public enum VideoSource { VideoClip }
 
-    public enum VideoRenderMode { CameraFarPlane, CameraNearPlane, RenderTexture, MaterialOverride, APIOnly }
+    public enum VideoRenderMode { RenderTexture }
 
-    public enum VideoAudioOutputMode { None, AudioSource, Direct, APIOnly }
+    public enum VideoAudioOutputMode { AudioSource, Direct }
 
-    public enum VideoTimeUpdateMode { DSPTime, GameTime, UnscaledGameTime }
+    public enum VideoTimeUpdateMode { DSPTime, GameTime }
 
     /// <summary>Its values come from its Resources placeholder, e.g. {"length": 4.0, "width": 1080, "height": 1920}.</summary>
     public sealed class VideoClip : Object
     {
         public double length;
-        public double frameRate = 30.0;
         public uint width, height;
         public ushort audioTrackCount = 1;
     }
@@ -36,7 +35,6 @@ namespace UnityEngine.Video
 
         public VideoSource source;
         public VideoClip clip;
-        public string url = "";
         public bool playOnAwake = true, isLooping, waitForFirstFrame = true, skipOnDrop = true, sendFrameReadyEvents;
         public VideoRenderMode renderMode;
         public RenderTexture targetTexture;
@@ -47,12 +45,8 @@ namespace UnityEngine.Video
         [NonSerialized] private double time;
         private readonly Dictionary<ushort, AudioSource> _targets = new Dictionary<ushort, AudioSource>();
         private readonly Dictionary<ushort, float> _volumes = new Dictionary<ushort, float>();
-        [NonSerialized] private bool _preparing, _wantPlay, _begun;
+        [NonSerialized] private bool _preparing, _prepared, _wantPlay, _playing, _begun;
         [NonSerialized] private long _lastFrame = -1;
-
-        [field: NonSerialized] public bool isPrepared { get; private set; }
-
-        [field: NonSerialized] public bool isPlaying { get; private set; }
 
         public bool canSetTimeUpdateMode => true;
 
@@ -60,11 +54,11 @@ namespace UnityEngine.Video
 
         public bool canSetDirectAudioVolume => true;
 
-        private double length => source == VideoSource.VideoClip && clip != null ? clip.length : 0.0;
+        private double length => clip != null ? clip.length : 0.0;
 
-        private long frame => (long)(time * (clip != null ? clip.frameRate : 30.0));
+        private long frame => (long)(time * 30.0);
 
-        public ushort audioTrackCount => source == VideoSource.VideoClip && clip != null ? clip.audioTrackCount : (ushort)0;
+        public ushort audioTrackCount => clip != null ? clip.audioTrackCount : (ushort)0;
 
         public void SetTargetAudioSource(ushort trackIndex, AudioSource audioSource) => _targets[trackIndex] = audioSource;
 
@@ -78,7 +72,7 @@ namespace UnityEngine.Video
 
         public void Prepare()
         {
-            if (isPrepared || _preparing) return;
+            if (_prepared || _preparing) return;
             _preparing = true;
             VideoRunner.Add(this);
         }
@@ -86,20 +80,20 @@ namespace UnityEngine.Video
         public void Play()
         {
             _wantPlay = true;
-            if (isPrepared) Begin();
+            if (_prepared) Begin();
             else Prepare();
         }
 
         public void Stop()
         {
-            isPlaying = _wantPlay = _preparing = isPrepared = false;
+            _playing = _wantPlay = _preparing = _prepared = false;
             time = 0.0;
             _lastFrame = -1;
         }
 
         private void Begin()
         {
-            isPlaying = true;
+            _playing = true;
             _begun = false;
             _lastFrame = -1;
             VideoRunner.Add(this);
@@ -112,18 +106,18 @@ namespace UnityEngine.Video
             if (_preparing)
             {
                 _preparing = false;
-                if (source == VideoSource.VideoClip ? clip == null : string.IsNullOrEmpty(url))
+                if (clip == null)
                 {
                     errorReceived?.Invoke(this, "No video source.");
                     return false;
                 }
-                isPrepared = true;
+                _prepared = true;
                 prepareCompleted?.Invoke(this);
-                if (_wantPlay && !isPlaying) Begin();
-                return isPlaying;
+                if (_wantPlay && !_playing) Begin();
+                return _playing;
             }
-            if (!isPlaying) return false;
-            if (_begun) time += (timeUpdateMode == VideoTimeUpdateMode.GameTime ? Time.deltaTime : Time.unscaledDeltaTime) * playbackSpeed;
+            if (!_playing) return false;
+            if (_begun) time += Time.deltaTime * playbackSpeed;
             _begun = true;
             if (sendFrameReadyEvents && frame != _lastFrame) frameReady?.Invoke(this, _lastFrame = frame);
             if (time < length) return true;
@@ -131,10 +125,10 @@ namespace UnityEngine.Video
             if (isLooping)
             {
                 time = 0.0;
-                return isPlaying;
+                return _playing;
             }
             time = length;
-            isPlaying = _wantPlay = false;
+            _playing = _wantPlay = false;
             return false;
         }
     }

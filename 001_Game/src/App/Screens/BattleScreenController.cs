@@ -71,7 +71,6 @@ namespace Game.App.Screens
             // Pending before the view's Start, which takes it and runs the battle.
             BattleStartRequestHolder.SetPending(_request);
             _battle = Instantiate(_battleView, transform, false).GetComponent<BattleSceneController>();
-            _battle.SetItemDataDatabase(Context.StaticData.Items);
             _battle.SetBattleDifficulty(_payload.Difficulty);
             _battle.ApplyEnemyLevelsFromPlayerAverage(_request);
             _battle.ApplyEnemyDifficultyScaling(_request, _payload.Difficulty);

@@ -822,7 +822,7 @@ namespace Game.App.Screens
                 var item = Context.Save.Current.Inventory[i];
                 // Returns the first matching stack only, comparing IDs with ordinal comparison.
                 // Returns 0 when the item is missing or there is no save data.
-                if (item != null && string.Equals(item.ItemID, itemID, StringComparison.Ordinal)) return Math.Max(0, item.Count - Context.Save.GetEquippedItemCount(itemID));
+                if (item != null && string.Equals(item.ItemID, itemID, StringComparison.Ordinal)) return Context.Save.GetAvailableItemCount(itemID);
             }
             return 0;
         }
