@@ -583,7 +583,7 @@ namespace Game.Battle
         {
             BattleCharacterPlacement[] placements = unit.Team == BattleTeam.Player ? _playerPlacements : _enemyPlacements;
             // SlotIndex must be a valid index into the team's placement list, otherwise this
-            // throws ArgumentOutOfRangeException before the check below.
+            // throws IndexOutOfRangeException before the check below.
             BattleCharacterPlacement placement = placements[unit.SlotIndex];
             if (placement == null || placement.CharacterRoot == null || placement.StatusUIRoot == null)
             {

@@ -820,7 +820,7 @@ namespace Game.App.Screens
             for (int i = 0; i < Context.Save.Current.Inventory.Count; i++)
             {
                 var item = Context.Save.Current.Inventory[i];
-                // Returns the first matching stack only, comparing IDs with ordinal comparison.
+                // Once a stack matches (ordinal comparison), returns the count of copies not equipped.
                 // Returns 0 when the item is missing or there is no save data.
                 if (item != null && string.Equals(item.ItemID, itemID, StringComparison.Ordinal)) return Context.Save.GetAvailableItemCount(itemID);
             }

@@ -28,8 +28,7 @@ namespace Game.Battle.Skill
             // the two may differ.
             int revivedHp = target.Stats.Revive(reviveHp);
 
-            // The isCritical flag carries the success outcome here: it is true only when Revive
-            // reported more than zero health restored.
+            // success is true only when Revive reported more than zero health restored.
             result.Add(new SkillEffectResult(
                 type: EffectType,
                 sourceCharacter: context.User,
