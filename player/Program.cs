@@ -11,3 +11,4 @@ while (!StandInPlayer.QuitRequested && (line = Console.ReadLine()) != null && li
 {
     Player.Execute(line, Console.Out);
 }
+StandInPlayer.Quit();

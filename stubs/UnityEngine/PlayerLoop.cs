@@ -11,7 +11,7 @@ namespace UnityEngine
     {
         internal sealed class Callbacks
         {
-            public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnDisable, OnDestroy;
+            public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnDisable, OnDestroy, OnApplicationQuit;
             public int Order;
         }
 
@@ -29,7 +29,7 @@ namespace UnityEngine
             {
                 Awake = Find(type, "Awake"), OnEnable = Find(type, "OnEnable"), Start = Find(type, "Start"),
                 Update = Find(type, "Update"), LateUpdate = Find(type, "LateUpdate"), FixedUpdate = Find(type, "FixedUpdate"),
-                OnDisable = Find(type, "OnDisable"), OnDestroy = Find(type, "OnDestroy"),
+                OnDisable = Find(type, "OnDisable"), OnDestroy = Find(type, "OnDestroy"), OnApplicationQuit = Find(type, "OnApplicationQuit"),
                 Order = type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0,
             };
             return s_Callbacks[type] = cb;
@@ -215,6 +215,12 @@ namespace UnityEngine
                 MethodInfo m = pick(mb.m_Cb);
                 if (m != null && mb.m_Started && !mb.m_Destroyed && mb.isActiveAndEnabled) Call(mb, m);
             }
+        }
+
+        internal static void ApplicationQuit()
+        {
+            foreach (MonoBehaviour mb in s_Behaviours.ToArray())
+                if (!mb.m_Destroyed && mb.isActiveAndEnabled) Call(mb, mb.m_Cb.OnApplicationQuit);
         }
 
         internal static void RunStarts()

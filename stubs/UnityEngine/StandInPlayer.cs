@@ -23,6 +23,13 @@ namespace UnityEngine
 
         public static void Frame() => PlayerLoop.Frame();
 
+        /// <summary>What a Unity player does at quit: OnApplicationQuit on the active behaviours, then PlayerPrefs written.</summary>
+        public static void Quit()
+        {
+            PlayerLoop.ApplicationQuit();
+            PlayerPrefs.Save();
+        }
+
         public static void Run(float seconds)
         {
             int n = (int)Math.Ceiling(seconds / Time.Step - 1e-3);

@@ -76,6 +76,19 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void QuittingOnTheMapKeepsItsViewForTheNextStart()
+        {
+            using var player = new PlayerDriver();
+            player.FromHome("ステージ", "日本巡礼編");
+            player.Run("drag JapanMap/Map 100 -50", "key F4");
+            Assert.True(StandInPlayer.QuitRequested);
+
+            player.Restart();
+            player.FromHome("ステージ", "日本巡礼編");
+            Assert.Equal(new Vector2(100f, -50f), ((RectTransform)Player.Find("JapanMap/Map/Content").transform).anchoredPosition);
+        }
+
+        [Fact]
         public void BattleButtonOpensNoBattleWithAnEmptyFormation()
         {
             // The battle it opens with someone in the formation is BattleScreenTests' first job.

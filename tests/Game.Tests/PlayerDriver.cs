@@ -53,6 +53,7 @@ namespace Game.Tests
         /// <summary>Quits and starts again on the same data folder (the next start).</summary>
         public void Restart(string sceneView = null)
         {
+            StandInPlayer.Quit();
             StandInPlayer.Reset();
             Start(sceneView);
         }
