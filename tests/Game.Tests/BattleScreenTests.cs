@@ -1,6 +1,7 @@
 // The battle screen (issue 7): from the Japan map into a battle and back, played through the player, then its rules.
 using System.Collections.Generic;
 using System.Linq;
+using Game.App.BattleIntroMovie;
 using Game.App.Content;
 using Game.Battle;
 using Game.Character;
@@ -179,6 +180,24 @@ namespace Game.Tests
             Assert.Equal("JapanMap", player.Screen);
             Assert.Contains("未攻略", player.Run("tap 東京", "screen"));
             Assert.False(CanPress("× 埼玉"));
+        }
+
+        [Fact]
+        public void TheIntroMovieOfKanagawasFoeShowsOnceAtTheVoiceVolumeAndItsSkipStartsTheBattleAtOnce()
+        {
+            using var player = Started(1);
+            Save.MarkStageCleared("Tokyo", new[] { "Kanagawa" });
+            player.FromHome("設定");
+            string movie = player.Run("slide VoiceSlider 0.5", "tap 戻る", "tap ステージ", "tap 日本巡礼編", "tap 神奈川", "tap 出撃", "wait 2", "screen");
+
+            Assert.Contains("Battle/IntroMovie/Overlay/Skip/Text: スキップ", movie);
+            Assert.Null(BattleScene);
+            Assert.Equal(0.5f, Object.FindObjectOfType<ConditionalBattleIntroMoviePlayer>().GetComponent<AudioSource>().volume);
+            player.Run("tap スキップ");
+            Assert.NotNull(BattleScene);
+            PlayToTheEnd(player, escape: true);
+            player.Run("tap 神奈川", "tap 出撃");
+            Assert.NotNull(BattleScene);
         }
 
         private sealed class CountingRepository : Game.App.Save.IGameSaveRepository
