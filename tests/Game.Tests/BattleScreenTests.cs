@@ -20,7 +20,7 @@ namespace Game.Tests
             return new PlayerDriver();
         }
 
-        /// <summary>Home, the map, a difficulty, Tokyo and 出撃, with the party at the given level.</summary>
+        /// <summary>Home, the map, a difficulty, Tokyo and 出撃 (past the intro movie), with the party at the given level.</summary>
         private static void Sortie(PlayerDriver player, string difficulty, int level = 1)
         {
             player.FromHome("ステージ", "日本巡礼編");
@@ -33,7 +33,7 @@ namespace Game.Tests
                     CharacterLevelUpCalculator.AddExperience(unit, Ctx.StaticData.Characters.GetRequiredData(unit.CharacterID), settings.GetRequiredTotalExpForLevel(next) - unit.Stats.Exp, settings);
                 }
             }
-            player.Run("tap " + difficulty, "tap 東京", "tap 出撃");
+            player.Run("tap " + difficulty, "tap 東京", "tap 出撃", "tap スキップ");
         }
 
         private static List<OwnedCharacterSaveData> Party() =>
@@ -183,12 +183,11 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheIntroMovieOfKanagawasFoeShowsOnceAtTheVoiceVolumeAndItsSkipStartsTheBattleAtOnce()
+        public void TheIntroMovieOfTokyosFoeShowsOnceAtTheVoiceVolumeAndItsSkipStartsTheBattleAtOnce()
         {
             using var player = Started(1);
-            Save.MarkStageCleared("Tokyo", new[] { "Kanagawa" });
             player.FromHome("設定");
-            string movie = player.Run("slide VoiceSlider 0.5", "tap 戻る", "tap ステージ", "tap 日本巡礼編", "tap 神奈川", "tap 出撃", "wait 2", "screen");
+            string movie = player.Run("slide VoiceSlider 0.5", "tap 戻る", "tap ステージ", "tap 日本巡礼編", "tap 東京", "tap 出撃", "wait 2", "screen");
 
             Assert.Contains("Battle/IntroMovie/Overlay/Skip/Text: スキップ", movie);
             Assert.Null(BattleScene);
@@ -196,7 +195,7 @@ namespace Game.Tests
             player.Run("tap スキップ");
             Assert.NotNull(BattleScene);
             PlayToTheEnd(player, escape: true);
-            player.Run("tap 神奈川", "tap 出撃");
+            player.Run("tap 東京", "tap 出撃");
             Assert.NotNull(BattleScene);
         }
 

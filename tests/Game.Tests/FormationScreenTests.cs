@@ -73,7 +73,7 @@ namespace Game.Tests
             Assert.Contains("Selected: 編成 1", shown);
             Assert.Contains("Text: 編成 2", shown);
             Assert.Contains("Selected: 編成 2", player.Run("tap 編成 2", "screen"));
-            player.Run("tap 出撃", "wait 1");
+            player.Run("tap 出撃", "tap スキップ", "wait 1");
 
             Assert.Equal("Battle", player.Screen);
             Assert.Equal(new[] { "Slime_Blue" }, BattleScene.Session.PlayerUnits.Select(u => u.Character.CharacterID));
