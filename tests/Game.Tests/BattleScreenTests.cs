@@ -1,6 +1,7 @@
-// The battle screen (issue 7): from the Japan map into a battle and back, played through the player, then its rules.
+// The battle screen (issue 7): from the Japan map into a battle and back, played through the player, then its rules; its intro movie (issue 13).
 using System.Collections.Generic;
 using System.Linq;
+using Game.App.BattleIntroMovie;
 using Game.App.Content;
 using Game.Battle;
 using Game.Character;
@@ -19,7 +20,7 @@ namespace Game.Tests
             return new PlayerDriver();
         }
 
-        /// <summary>Home, the map, a difficulty, Tokyo and 出撃, with the party at the given level.</summary>
+        /// <summary>Home, the map, a difficulty, Tokyo and 出撃 (past the intro movie), with the party at the given level.</summary>
         private static void Sortie(PlayerDriver player, string difficulty, int level = 1)
         {
             player.FromHome("ステージ", "日本巡礼編");
@@ -32,7 +33,7 @@ namespace Game.Tests
                     CharacterLevelUpCalculator.AddExperience(unit, Ctx.StaticData.Characters.GetRequiredData(unit.CharacterID), settings.GetRequiredTotalExpForLevel(next) - unit.Stats.Exp, settings);
                 }
             }
-            player.Run("tap " + difficulty, "tap 東京", "tap 出撃");
+            player.Run("tap " + difficulty, "tap 東京", "tap 出撃", "tap スキップ");
         }
 
         private static List<OwnedCharacterSaveData> Party() =>
@@ -179,6 +180,23 @@ namespace Game.Tests
             Assert.Equal("JapanMap", player.Screen);
             Assert.Contains("未攻略", player.Run("tap 東京", "screen"));
             Assert.False(CanPress("× 埼玉"));
+        }
+
+        [Fact]
+        public void TheIntroMovieOfTokyosFoeShowsOnceAtTheVoiceVolumeAndItsSkipStartsTheBattleAtOnce()
+        {
+            using var player = Started(1);
+            player.FromHome("設定");
+            string movie = player.Run("slide VoiceSlider 0.5", "tap 戻る", "tap ステージ", "tap 日本巡礼編", "tap 東京", "tap 出撃", "wait 2", "screen");
+
+            Assert.Contains("Battle/IntroMovie/Overlay/Skip/Text: スキップ", movie);
+            Assert.Null(BattleScene);
+            Assert.Equal(0.5f, Object.FindObjectOfType<ConditionalBattleIntroMoviePlayer>().GetComponent<AudioSource>().volume);
+            player.Run("tap スキップ");
+            Assert.NotNull(BattleScene);
+            PlayToTheEnd(player, escape: true);
+            player.Run("tap 東京", "tap 出撃");
+            Assert.NotNull(BattleScene);
         }
 
         private sealed class CountingRepository : Game.App.Save.IGameSaveRepository
