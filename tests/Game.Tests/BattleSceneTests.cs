@@ -34,10 +34,12 @@ namespace Game.Tests
         private static BattleStartRequest Request(OwnedCharacterSaveData[] players, OwnedCharacterSaveData[] enemies, int seed) =>
             new BattleStartRequest(players, enemies, Shipped.Characters, Shipped.Skills, Shipped.Traits, Shipped.Items, "Tokyo", seed, true, "東京");
 
-        /// <summary>The battle view, then BattleSceneController.StartBattle, as the battle screen starts it.</summary>
+        /// <summary>The battle view beside the game's GameSystem, then BattleSceneController.StartBattle, as the battle screen starts it.</summary>
         private static PlayerDriver Start(BattleStartRequest request, out BattleSceneController controller, Action<BattleSceneController> setup = null)
         {
             var driver = new PlayerDriver("Battle/BattleView");
+            new GameObject("GameSystem").AddComponent<SimpleGameFramework.GameSystem>();
+            driver.Run("wait 0.1");
             controller = UnityEngine.Object.FindObjectOfType<BattleSceneController>();
             setup?.Invoke(controller);
             controller.StartBattle(request);
@@ -77,6 +79,36 @@ namespace Game.Tests
             Assert.Contains("TurnUI: Turn 01", seen);
             Assert.Contains("が あらわれた！", seen);
             Assert.Contains("の出目", seen);
+            Assert.DoesNotContain("見つかりません", driver.Run("log"));
+        }
+
+        [Fact]
+        public void UnderAutoADamageLineTakesItsColourAndThePartyHpColourTurnsToCautionUnderHalf()
+        {
+            using var driver = Start(Request(new[] { Unit("GirlKnight", "ミス") }, new[] { Unit("Slime_Blue", "こうげき") }, 1), out var controller);
+            var partyHp = Player.Find("UI/PartyHp").GetComponent<UnityEngine.UI.Image>();
+            Color? damage = null;
+            driver.Run("wait 1", "tap オート");
+            Watch(driver, 120f, _ => (damage ??= UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Text>()
+                .FirstOrDefault(t => t.name == "BattleLogText(Clone)" && t.text.Contains("ダメージ！"))?.color) != null && !partyHp.color.Equals(Color.white));
+
+            Assert.Equal(new Color(1f, 0.45f, 0.45f, 1f), damage);
+            Assert.Equal(new Color(1f, 0.8f, 0f, 1f), partyHp.color);
+            Assert.InRange(controller.Session.PlayerUnits[0].Character.Data.Stats.Hp * 2, 1, controller.Session.PlayerUnits[0].Character.Data.Stats.HpMax);
+        }
+
+        [Fact]
+        public void TheReadingGuideShowsWhileTheDiceWaitAndTheRollLightsAHighlightADie()
+        {
+            using var driver = new PlayerDriver("Battle/BattleTestView");
+            BattleSceneController controller = PlayerDriver.BattleScene;
+            Watch(driver, 60f, _ => controller.IsWaitingForPlayerDiceRollInput);
+            GameObject guide = controller.transform.Find("UI/SkillSlots/SkillReference").gameObject;
+
+            Assert.True(guide.activeSelf);
+            driver.Run("wait 0.6", "click", "wait 0.1");
+            Assert.False(guide.activeSelf);
+            Assert.Equal(new[] { true, false, false, false }, new[] { 1, 2, 3, 4 }.Select(i => controller.transform.Find("FieldHighlight/Dice" + i).gameObject.activeSelf));
         }
 
         [Fact]
@@ -192,6 +224,8 @@ namespace Game.Tests
             Assert.Contains("勝利！", seen);
             Assert.Contains("スライム は スライムゼリー を落とした！", seen);
             Assert.True(dropShown);
+            Assert.Contains("[playing VictoryJingle]", seen);
+            Assert.Contains("[playing LevelUpSe]", seen);
             Assert.Contains("まおう のレベルが", seen);
             Assert.Contains("に変更した！", seen);
             Assert.Contains("仲間になりたいようだ", seen);
