@@ -1,5 +1,8 @@
-// Issue 3's Home jobs through the player: each button and Back, the trial's online message, the tutorial guide; the trial rule.
+// Issue 3's Home jobs through the player: each button and Back, the trial's online message, the tutorial guide; the trial rule;
+// the Home character's tap reaction (issue 13).
 using Game.App;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests
@@ -51,6 +54,24 @@ namespace Game.Tests
             game.Run("tap 閉じる");
             Assert.DoesNotContain("CharacterListGuide", game.Run("screen"));
             Assert.Contains("Canvas/Home/TutorialButton [button]", game.Run("screen"));
+        }
+
+        [Fact]
+        public void ATapOnTheHomeCharacterPlaysATapVoiceWithTheMouthOpenAndMovesTheHand()
+        {
+            using var game = new PlayerDriver();
+            // The startup voice (once a run) keeps taps off while it plays.
+            game.FromHome();
+            game.Run("wait 2", "tap HomeCharacter");
+
+            GameObject character = Player.Find("HomeCharacter");
+            Assert.True(character.GetComponent<AudioSource>().isPlaying);
+            Assert.EndsWith("_mouth_open", character.GetComponent<Image>().sprite.name);
+            Assert.Equal("right_hand_b", Player.Find("HomeCharacter/RightHand").GetComponent<Image>().sprite.name);
+
+            game.Run("wait 1.5");
+            Assert.False(character.GetComponent<AudioSource>().isPlaying);
+            Assert.EndsWith("_mouth_closed", character.GetComponent<Image>().sprite.name);
         }
 
         [Fact]
