@@ -1,7 +1,12 @@
-// Issue 3's Settings jobs through the player: the volume sliders kept for the next start, the あいことば panel; code normalising.
+// Issue 3's Settings jobs through the player: the volume sliders kept for the next start and reaching the mixer (issue 13),
+// the あいことば panel; code normalising.
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using Game.App.Content;
 using SimpleGameFramework;
+using UnityEngine;
+using UnityEngine.Audio;
 using Xunit;
 using static Game.Tests.PlayerDriver;
 
@@ -20,6 +25,9 @@ namespace Game.Tests
             game.Run("slide BgmSlider 0.3", "slide SeSlider 0.4", "slide VoiceSlider 0.5");
             var sound = GameSystem.Instance.Sound;
             Assert.Equal((0.3f, 0.4f, 0.5f), (sound.GetVolume(SoundType.Bgm), sound.GetVolume(SoundType.Se), sound.GetVolume(SoundType.Voice)));
+            // The stand-in's mixer keeps the value each SetFloat gives (the game reads none back).
+            var mixer = (Dictionary<string, float>)typeof(AudioMixer).GetField("_floats", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Resources.Load<AudioMixer>("GameApp/Audio/GameMixer"));
+            Assert.Equal(Mathf.Log10(0.3f) * 20f, mixer["BGMVolume"]);
             Assert.True(File.Exists(Path.Combine(game.DataPath, "Save", "Config", "Sound.dat")));
             game.Run("tap 戻る");
             Assert.Contains("\"DiceLegion.DirectVoiceVolume\":0.5", File.ReadAllText(Path.Combine(game.DataPath, "playerprefs.json")));

@@ -21,7 +21,7 @@ namespace Game.App
             // The main camera, kept at 9:16 whatever shape the window takes.
             new GameObject("Main Camera", typeof(Camera), typeof(AspectRatioLocker)).tag = "MainCamera";
             // The required components come with it; its Awake readies the save-load system.
-            new GameObject("GameSystem", typeof(GameSystem));
+            Instantiate(Resources.Load<GameObject>("GameApp/GameSystem"));
 
             GameAppConfig config = ScriptableObject.CreateInstance<GameAppConfig>();
             config.ItemCatalog = RuntimeDefaultContentFactory.CreateItemCatalog();

@@ -1,4 +1,5 @@
 // Stand-in for Unity's audio (not Unity): nothing is heard; a source plays for its clip's length in game time.
+using System.Collections.Generic;
 using UnityEngine.Audio;
 
 namespace UnityEngine
@@ -81,9 +82,15 @@ namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : Object { }
 
-    /// <summary>Every parameter counts as exposed.</summary>
+    /// <summary>Every parameter counts as exposed and keeps the value last set.</summary>
     public class AudioMixer : Object
     {
-        public bool SetFloat(string name, float value) => true;
+        private readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
+
+        public bool SetFloat(string name, float value)
+        {
+            _floats[name] = value;
+            return true;
+        }
     }
 }
