@@ -1,7 +1,9 @@
-// Owned characters and the character detail (issue 5), played through the player from the Title.
+// Owned characters and the character detail (issue 5; the list faces, issue 13), played through the player from the Title.
 using System.Linq;
 using Game.App.Content;
 using Game.Character;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 using static Game.Tests.PlayerDriver;
 
@@ -111,6 +113,10 @@ namespace Game.Tests
             player.Restart();
             Assert.True(Owned("DarkElf").IsLocked);
             player.FromHome("キャラクター");
+            // In the list the favourite shows its face, framed.
+            Transform icon = Player.Find("ダークエルフ  Lv1").transform.Find("Icon");
+            Assert.Equal("Face", icon.GetComponent<Image>().sprite.name);
+            Assert.True(icon.Find("FavoriteBorder").gameObject.activeSelf);
             player.Run("tap ダークエルフ  Lv1", "tap ★");
             Assert.False(Owned("DarkElf").IsLocked);
         }

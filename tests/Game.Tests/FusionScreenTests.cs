@@ -1,4 +1,4 @@
-// The fusion screen (issue 5): recipes, slime training, the recipe list and the long press, played through the player from the Title.
+// The fusion screen (issue 5): recipes, slime training, the recipe list and the long press (its faces, issue 13), played through the player from the Title.
 using System.Linq;
 using Game.Character;
 using Xunit;
@@ -78,6 +78,9 @@ namespace Game.Tests
             Owned("Slime_Blue").SetLocked(true);
             string shown = player.Run("tap SlotB", "tap SlotA", "tap ダークエルフ  Lv1", "tap ItemNextButton", "tap 闇の欠片 x1", "tap 合体", "screen");
             Assert.Contains("Result: お気に入り登録中のキャラクターは通常合体できません。", shown);
+            // The favourite's face is framed in its slot and in the preview.
+            Assert.NotNull(Player.Find("SlotA/Icon/FavoriteBorder"));
+            Assert.NotNull(Player.Find("PreviewMaterialAIcon/FavoriteBorder"));
             shown = player.Run("tap SlotB", "tap SlotA", "tap スライム  Lv1", "tap 少女騎士  Lv1", "tap 合体", "screen");
             Assert.Contains("Result: お気に入りのスライムは素材にできません。", shown);
             Assert.Equal(new[] { "GirlKnight", "DarkElf", "Slime_Blue" }, Save.Current.OwnedCharacters.Select(c => c.CharacterID));

@@ -1,5 +1,6 @@
-// Route select, Japan map and encyclopedia (issue 4), played through the player from the Title.
+// Route select, Japan map and encyclopedia (issue 4; its faces, issue 13), played through the player from the Title.
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 using static Game.Tests.PlayerDriver;
 
@@ -131,6 +132,8 @@ namespace Game.Tests
             Save.RegisterCharacterDefeated("Terun");
             player.FromHome("図鑑");
 
+            // Seen but not owned: the face is shown dark.
+            Assert.Equal(new Color(0.3f, 0.3f, 0.3f, 1f), Player.Find("ミミック").transform.Find("Icon").GetComponent<Image>().color);
             Assert.Contains("Detail/Title: ???\nCanvas/Encyclopedia/Detail/Body: \n", player.Run("tap ???", "screen"));
             Assert.Contains("Detail/Title: ミミック\nCanvas/Encyclopedia/Detail/Body: \n", player.Run("tap ミミック", "screen"));
             Assert.Contains("Detail/Title: テルン\nCanvas/Encyclopedia/Detail/Body: 晴れを願うてるてる坊主の子。\nドロップアイテム\n", player.Run("tap テルン", "screen"));
