@@ -13,10 +13,12 @@ namespace Game.Tests
 {
     public class BattleScreenTests
     {
+        private static int s_seed;
+
         /// <summary>The game started with the random source fixed, so the starters and every battle come out the same.</summary>
         private static PlayerDriver Started(int seed)
         {
-            Random.InitState(seed);
+            Random.InitState(s_seed = seed);
             return new PlayerDriver();
         }
 
@@ -33,6 +35,8 @@ namespace Game.Tests
                     CharacterLevelUpCalculator.AddExperience(unit, Ctx.StaticData.Characters.GetRequiredData(unit.CharacterID), settings.GetRequiredTotalExpForLevel(next) - unit.Stats.Exp, settings);
                 }
             }
+            // Fixed again here: the title call and Home's voice draw from it before the battle.
+            Random.InitState(s_seed);
             player.Run("tap " + difficulty, "tap 東京", "tap 出撃", "tap スキップ");
         }
 
