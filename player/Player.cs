@@ -98,9 +98,9 @@ public static class Player
             string text = TextOf(go, false);
             Selectable selectable = go.GetComponent<Selectable>();
             bool clickable = go.GetComponent<IPointerClickHandler>() != null;
-            if (go.GetComponent<AudioSource>() is AudioSource audio && audio.isPlaying && audio.clip != null)
+            if (go.GetComponent<AudioSource>() is AudioSource audio && StandInPlayer.Heard(audio) is AudioClip heard)
             {
-                output.WriteLine($"{PathOf(go)} [playing {audio.clip.name}]");
+                output.WriteLine($"{PathOf(go)} [playing {heard.name}]");
             }
             if (text == null && selectable == null && !clickable) continue;
             string mark = selectable != null && !selectable.IsInteractable() ? " [button: can't press]"

@@ -42,6 +42,9 @@ namespace UnityEngine
         /// <summary>The device's safe area in pixels (the screen less a notch); null: the whole screen.</summary>
         public static Rect? SafeArea { get => Screen.s_SafeArea; set => Screen.s_SafeArea = value; }
 
+        /// <summary>The clip a source is heard playing (its clip, or a one-shot), else null.</summary>
+        public static AudioClip Heard(AudioSource source) => source.Heard;
+
         /// <summary>What Debug wrote since the last call, one entry per message.</summary>
         public static string[] TakeLog() => Debug.Take();
 

@@ -20,7 +20,8 @@ namespace Game.App
         {
             // The main camera, kept at 9:16 whatever shape the window takes.
             new GameObject("Main Camera", typeof(Camera), typeof(AspectRatioLocker)).tag = "MainCamera";
-            // The required components come with it; its Awake readies the save-load system.
+            // From its view, which gives the sound system its mixer; the required components come
+            // with it, and its Awake readies the save-load system.
             Instantiate(Resources.Load<GameObject>("GameApp/GameSystem"));
 
             GameAppConfig config = ScriptableObject.CreateInstance<GameAppConfig>();

@@ -21,13 +21,18 @@ namespace UnityEngine
         public AudioMixerGroup outputAudioMixerGroup;
         [System.NonSerialized] private float _from, _offset, _oneShotEnd = -1f;
         [System.NonSerialized] private bool _playing, _paused;
+        [System.NonSerialized] private AudioClip _oneShot;
 
         private float Length => clip != null ? clip.length : 0f;
 
         private float Elapsed => _offset + (_playing && !_paused ? Time.unscaledTime - _from : 0f);
 
-        public bool isPlaying =>
-            (_playing && !_paused && (loop || Elapsed < Length)) || Time.unscaledTime < _oneShotEnd;
+        private bool ClipPlaying => _playing && !_paused && (loop || Elapsed < Length);
+
+        public bool isPlaying => ClipPlaying || Time.unscaledTime < _oneShotEnd;
+
+        /// <summary>Stand-in extra for the host: the clip heard, its own or else the last one-shot; null when silent.</summary>
+        internal AudioClip Heard => ClipPlaying ? clip : Time.unscaledTime < _oneShotEnd ? _oneShot : null;
 
         public void Play()
         {
@@ -60,7 +65,9 @@ namespace UnityEngine
 
         public void PlayOneShot(AudioClip oneShot, float volumeScale = 1f)
         {
-            if (oneShot != null) _oneShotEnd = Mathf.Max(_oneShotEnd, Time.unscaledTime + oneShot.length);
+            if (oneShot == null) return;
+            _oneShotEnd = Mathf.Max(_oneShotEnd, Time.unscaledTime + oneShot.length);
+            _oneShot = oneShot;
         }
 
         /// <summary>Plays the clip on a temporary object that is destroyed when the clip ends.</summary>
