@@ -1,10 +1,12 @@
-// The battle (issue 6): one test a job, played through the player on the battle views, then the rules it rests on.
+// The battle (issue 6; its dice background, slot and marker effects, issue 17): one test a job, played through the player on the battle views, then the rules it rests on.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Game.Battle;
 using Game.Battle.Skill;
+using Game.Battle.UI.SkillSlot;
+using Game.Battle.UI.TargetSelection;
 using Game.Character;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -98,17 +100,51 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheReadingGuideShowsWhileTheDiceWaitAndTheRollLightsAHighlightADie()
+        public void TheReadingGuideAndTheDiceBackgroundShowWhileTheDiceWaitAndTheRollLightsAHighlightADie()
         {
             using var driver = new PlayerDriver("Battle/BattleTestView");
             BattleSceneController controller = PlayerDriver.BattleScene;
             Watch(driver, 60f, _ => controller.IsWaitingForPlayerDiceRollInput);
             GameObject guide = controller.transform.Find("UI/SkillSlots/SkillReference").gameObject;
+            GameObject background = controller.transform.Find("DiceDisplay/Background").gameObject;
 
             Assert.True(guide.activeSelf);
+            Assert.True(background.activeInHierarchy);
             driver.Run("wait 0.6", "click", "wait 0.1");
             Assert.False(guide.activeSelf);
+            Assert.True(background.activeInHierarchy);
             Assert.Equal(new[] { true, false, false, false }, new[] { 1, 2, 3, 4 }.Select(i => controller.transform.Find("FieldHighlight/Dice" + i).gameObject.activeSelf));
+            // The roll lasts 0.8 s, then the roller comes back to the display and its background goes off.
+            driver.Run("wait 1");
+            Assert.Equal(background.transform.parent, controller.transform.Find("DiceDisplay/Roller").parent);
+            Assert.False(background.activeSelf);
+        }
+
+        [Fact]
+        public void SkillSlotsAndTargetMarkersPopInToFullScaleAndAPickedMarkerShrinksAway()
+        {
+            using var driver = Start(Request(new[] { Unit("GirlKnight", "こうげき") }, new[] { Unit("Mao", "ミス"), Unit("Slime_Blue", "ミス") }, 3), out var controller);
+            // Laid out in the frame the dice start to wait, the slots are still growing from zero a step later.
+            Watch(driver, 60f, _ => controller.IsWaitingForPlayerDiceRollInput);
+            var slots = UnityEngine.Object.FindObjectsOfType<BattleSkillSlotDisplayItem>();
+            Assert.Equal(6, slots.Length);
+            Assert.All(slots, s => Assert.True(s.transform.localScale.x < 1f));
+            driver.Run("wait 0.4");
+            Assert.All(slots, s => Assert.Equal(Vector3.one, s.transform.localScale));
+
+            driver.Run("wait 0.2", "click");
+            Watch(driver, 10f, s => s.Contains("ねらう"));
+            var markers = UnityEngine.Object.FindObjectsOfType<BattleTargetSelectionMarker>();
+            Assert.Equal(2, markers.Length);
+            Assert.All(markers, m => Assert.True(m.transform.localScale.x < 1f));
+            driver.Run("wait 0.4");
+            Assert.All(markers, m => Assert.Equal(Vector3.one, m.transform.localScale));
+
+            // Kept 0.15 s after the pick, then a 0.2 s hide; the manager removes them once each hide has called back.
+            driver.Run("tap ねらう", "wait 0.25");
+            Assert.All(markers, m => Assert.True(m != null && m.gameObject.activeSelf));
+            driver.Run("wait 0.2");
+            Assert.All(markers, m => Assert.True(m == null));
         }
 
         [Fact]

@@ -1,4 +1,4 @@
-// Components placed in the game's views (issue 8), and those with no place, run through the stand-in's player loop.
+// Components placed in the game's views (issues 8 and 17), and those with no place, run through the stand-in's player loop.
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -130,6 +130,34 @@ namespace Game.Tests
             // The stand-in's material keeps the values set on it (it has no GetFloat, which the game never calls).
             var floats = (Dictionary<int, float>)typeof(Material).GetField("_floats", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(image.material);
             Assert.Equal(2f, floats[Shader.PropertyToID("_AspectRatio")]);
+        }
+
+        [Fact]
+        public void RectTransformScrollBounceEffectSlidesInFromItsOffsetAndOutAgainThenDeactivates()
+        {
+            using var player = new PlayerDriver();
+            var panel = new GameObject("Modal", typeof(RectTransform));
+            var rect = (RectTransform)panel.transform;
+            rect.anchoredPosition = new Vector2(0f, 50f);
+            var effect = panel.AddComponent<RectTransformScrollBounceEffect>();
+            bool shown = false, hidden = false;
+
+            // Its rest position is taken when it wakes; the show starts 300 below it.
+            effect.PlayShow(() => shown = true);
+            Assert.Equal(new Vector2(0f, -250f), rect.anchoredPosition);
+            player.Run("wait 0.2");
+            Assert.False(shown);
+            player.Run("wait 0.3");
+            Assert.True(shown);
+            Assert.Equal(new Vector2(0f, 50f), rect.anchoredPosition);
+
+            effect.PlayHide(() => hidden = true);
+            player.Run("wait 0.2");
+            Assert.True(panel.activeSelf);
+            player.Run("wait 0.3");
+            Assert.True(hidden);
+            Assert.False(panel.activeSelf);
+            Assert.Equal(new Vector2(0f, -250f), rect.anchoredPosition);
         }
 
         [Fact]
