@@ -124,21 +124,23 @@ namespace Game.Tests
         public void SkillSlotsAndTargetMarkersPopInToFullScaleAndAPickedMarkerShrinksAway()
         {
             using var driver = Start(Request(new[] { Unit("GirlKnight", "こうげき") }, new[] { Unit("Mao", "ミス"), Unit("Slime_Blue", "ミス") }, 3), out var controller);
-            // Laid out in the frame the dice start to wait, the slots are still growing from zero a step later.
-            Watch(driver, 60f, _ => controller.IsWaitingForPlayerDiceRollInput);
-            var slots = UnityEngine.Object.FindObjectsOfType<BattleSkillSlotDisplayItem>();
-            Assert.Equal(6, slots.Length);
-            Assert.All(slots, s => Assert.True(s.transform.localScale.x < 1f));
-            driver.Run("wait 0.4");
-            Assert.All(slots, s => Assert.Equal(Vector3.one, s.transform.localScale));
+            // Shown a step ago, they are still growing from zero; the 0.35 s show ends at full scale.
+            T[] PoppedIn<T>(int count) where T : Component
+            {
+                T[] shown = UnityEngine.Object.FindObjectsOfType<T>();
+                Assert.Equal(count, shown.Length);
+                Assert.All(shown, c => Assert.True(c.transform.localScale.x < 1f));
+                driver.Run("wait 0.4");
+                Assert.All(shown, c => Assert.Equal(Vector3.one, c.transform.localScale));
+                return shown;
+            }
 
+            // The slots are laid out in the frame the dice start to wait.
+            Watch(driver, 60f, _ => controller.IsWaitingForPlayerDiceRollInput);
+            PoppedIn<BattleSkillSlotDisplayItem>(6);
             driver.Run("wait 0.2", "click");
             Watch(driver, 10f, s => s.Contains("ねらう"));
-            var markers = UnityEngine.Object.FindObjectsOfType<BattleTargetSelectionMarker>();
-            Assert.Equal(2, markers.Length);
-            Assert.All(markers, m => Assert.True(m.transform.localScale.x < 1f));
-            driver.Run("wait 0.4");
-            Assert.All(markers, m => Assert.Equal(Vector3.one, m.transform.localScale));
+            BattleTargetSelectionMarker[] markers = PoppedIn<BattleTargetSelectionMarker>(2);
 
             // Kept 0.15 s after the pick, then a 0.2 s hide; the manager removes them once each hide has called back.
             driver.Run("tap ねらう", "wait 0.25");
