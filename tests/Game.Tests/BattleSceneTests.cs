@@ -240,6 +240,18 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void UnderAutoAVictorysSkillChangeRollsItsDiceWithoutAClick()
+        {
+            using var driver = Start(Request(new[] { Unit("Mao", "こうげき", 3) }, new[] { Unit("Slime_Blue", "ミス") }, 2), out var controller,
+                c => c.SetBattleDifficulty(BattleDifficulty.Ume));
+            driver.Run("wait 1", "tap オート");
+            string seen = Watch(driver, 240f, s => s.Contains("この技に決める") || s.Contains("変化しなかった"));
+
+            Assert.Contains("の技が変化！", seen);
+            Assert.Matches("この技に決める|変化しなかった", seen);
+        }
+
+        [Fact]
         public void AVictoryLevelsUpChangesASkillRecruitsAndNamesTheDrops()
         {
             using var driver = Start(Request(new[] { Unit("Mao", "こうげき", 3) }, new[] { Unit("Slime_Blue", "ミス") }, 2), out var controller,

@@ -721,7 +721,7 @@ namespace Game.Battle
         private bool IsSkillChangeDiceRollInputPressed()
         {
             // Clicks that land on UI do not roll the dice, so that buttons can still be used.
-            return Input.GetMouseButtonDown(0) && !IsPointerOverUI();
+            return _isAutoBattleActive || (Input.GetMouseButtonDown(0) && !IsPointerOverUI());
         }
 
         private IEnumerator WaitForWorldClickTask()
