@@ -68,9 +68,9 @@ namespace Game.Battle
             if (diceScreenRect != null)
             {
                 _diceOverlayRoot.transform.SetParent(diceScreenRect, false);
-                // Copies the screen's rotation so the overlay lines up with a rotated dice screen;
+                // Resets local rotation so the overlay follows the rotation of the dice screen;
                 // scale is reset to avoid inheriting it.
-                _diceOverlayRoot.transform.localEulerAngles = diceScreenRect.localEulerAngles;
+                _diceOverlayRoot.transform.localRotation = Quaternion.identity;
                 _diceOverlayRoot.transform.localScale = Vector3.one;
             }
 
@@ -145,9 +145,11 @@ namespace Game.Battle
                     rollResult.Count);
             }
 
-            // Unlike earlier, this call has no null check, so _skillSlotDisplayManager must be set
-            // for a roll to finish.
-            _skillSlotDisplayManager.SetSkillReferenceGroupActive(false);
+            // As earlier, a missing _skillSlotDisplayManager is tolerated.
+            if (_skillSlotDisplayManager != null)
+            {
+                _skillSlotDisplayManager.SetSkillReferenceGroupActive(false);
+            }
             yield return _spineDiceRoller.PlayRandomFormDiceAnimationTurnTask(
                 rollResult,
                 _diceRotationDuration);
