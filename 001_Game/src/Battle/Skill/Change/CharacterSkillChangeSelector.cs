@@ -104,9 +104,9 @@ namespace Game.Battle.Skill.Change
                 return false;
             }
 
-            // Null IDs become empty strings, so an empty slot and a null OldSkill still compare
-            // equal.
-            string currentSkillID = saveData.GetSkillID(preview.SlotIndex) ?? "";
+            // The current ID is resolved the same way as in the preview, so an empty or unknown
+            // slot and a null OldSkill still compare equal.
+            string currentSkillID = GetSkillOrNull(saveData.GetSkillID(preview.SlotIndex))?.ID ?? "";
             string expectedOldSkillID = preview.OldSkill?.ID ?? "";
 
             // This rejects a preview when the slot changed after it was rolled, so an outdated
