@@ -1694,8 +1694,8 @@ namespace Game.Battle.Skill
         }
 
         /// <summary>
-        /// Only one charge can be waiting at a time. ConsumeHankotsushinAttackRate checks the limit
-        /// again, and a waiting charge is not used if the trait has since become unavailable.
+        /// Only one charge can be waiting at a time. ConsumeHankotsushinAttackRate does not check
+        /// the limit again, and a waiting charge is dropped if the trait has since become disabled.
         /// </summary>
         public bool TryPrepareHankotsushin(
             SkillBattleCharacter attacker)
@@ -1726,16 +1726,24 @@ namespace Game.Battle.Skill
 
         public float ConsumeHankotsushinAttackRate()
         {
-            if (!_hankotsushinReady ||
-                !TryGetActivatableTraitData(
-                    CharacterTraitType.Hankotsushin,
-                    out CharacterTraitData traitData) ||
-                traitData.AttackMultiplier <= 1f)
+            if (!_hankotsushinReady)
             {
                 return 1f;
             }
 
             _hankotsushinReady = false;
+
+            CharacterTraitData traitData =
+                Character.Data.HasTrait(CharacterTraitType.Hankotsushin)
+                ? _traitDatabase.GetData(CharacterTraitType.Hankotsushin)
+                : null;
+
+            if (traitData == null ||
+                !traitData.Enabled ||
+                traitData.AttackMultiplier <= 1f)
+            {
+                return 1f;
+            }
 
             return traitData.AttackMultiplier;
         }
