@@ -28,6 +28,7 @@ namespace Game.Battle.UI
         private Canvas? _parentCanvas;
         private RectTransform? _rectTransform;
         private int _lastHandledFrame = -1;
+        private bool _pressHandledByPolling;
 
         private void Awake()
         {
@@ -71,8 +72,13 @@ namespace Game.Battle.UI
                 point = Input.GetTouch(0).position;
             }
 
-            // Together with HandleClicked's frame check, this stops a press that both onClick and
-            // this polling see from firing twice in one frame.
+            if (wasPressed)
+            {
+                _pressHandledByPolling = false;
+            }
+
+            // Together with HandleClicked's checks, this stops a press that both onClick and
+            // this polling see from firing twice.
             if (!wasPressed || _lastHandledFrame == Time.frameCount)
             {
                 return;
@@ -87,6 +93,7 @@ namespace Game.Battle.UI
             if (IsInsideExpandedTouchArea(point, eventCamera))
             {
                 HandleClicked();
+                _pressHandledByPolling = true;
             }
         }
 
@@ -153,6 +160,8 @@ namespace Game.Battle.UI
 
         public void Hide()
         {
+            // A hidden button gets no onClick for the press that polling already handled.
+            _pressHandledByPolling = false;
             if (_root != null)
             {
                 _root.SetActive(false);
@@ -161,6 +170,12 @@ namespace Game.Battle.UI
 
         private void HandleClicked()
         {
+            if (_pressHandledByPolling)
+            {
+                _pressHandledByPolling = false;
+                return;
+            }
+
             if (_lastHandledFrame == Time.frameCount)
             {
                 return;
