@@ -197,6 +197,11 @@ namespace Game.Battle.UI.SkillSlot
         public void PlayUnselected()
         {
             KillSelectionTween();
+            if (_backgroundImage != null)
+            {
+                _backgroundImage.color = _defaultBackgroundColor;
+            }
+
             var unselectedLocalPosition = _initialLocalPosition + new Vector3(0f, 0f, _unselectedScrollLocalZ);
             if (_unselectedScrollDuration <= 0f)
             {
