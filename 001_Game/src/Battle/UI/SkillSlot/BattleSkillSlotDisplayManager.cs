@@ -208,11 +208,10 @@ namespace Game.Battle.UI.SkillSlot
         /// <summary>指定スロット以外を順番に非表示にして生成物を破棄する。</summary>
         public IEnumerator CloseSlotsTask(params int[] ignoreSlotNumbers)
         {
-            // 既に削除演出中の場合は、その完了を待つだけにする。
-            if (_closeCoroutine != null)
+            // 既に削除演出中の場合は、その完了を待ってから処理する。
+            while (_closeCoroutine != null)
             {
-                yield return _closeCoroutine;
-                yield break;
+                yield return null;
             }
 
             _closeCoroutine = StartCoroutine(CloseSlotsInternalTask(ignoreSlotNumbers));
