@@ -263,6 +263,13 @@ public sealed class BattleTestStarter : MonoBehaviour
 
         for (int index = 0; index < skillIds.Length; index++)
         {
+            if (HasAllowedSkillForSlot(characterData, index, skillIds.Length) == false)
+            {
+                throw new InvalidOperationException(
+                    "No learnable skill fits skill slot " + index + ". CharacterID: "
+                    + characterData.ID);
+            }
+
             int skillIndex =
                 UnityEngine.Random.Range(
                     0,
@@ -278,8 +285,8 @@ public sealed class BattleTestStarter : MonoBehaviour
             {
                 if (skillId.Contains("ダイス+")) // 最後の6枠ではダイス+のスキルを使わない
                 {
-                    // Re-rolls the same slot; if every learnable skill is rejected for a slot this
-                    // loop never ends.
+                    // Re-rolls the same slot; a slot that rejects every learnable skill throws
+                    // before drawing.
                     index--;
                     continue;
                 }
@@ -302,6 +309,29 @@ public sealed class BattleTestStarter : MonoBehaviour
         }
 
         return skillIds;
+    }
+    private static bool HasAllowedSkillForSlot(
+        CharacterData characterData,
+        int index,
+        int slotLength)
+    {
+        for (int i = 0; i < characterData.LearnableSkillIDs.Count; i++)
+        {
+            string skillId = characterData.LearnableSkillIDs[i];
+            if (index >= slotLength - SkillSlotCount)
+            {
+                if (skillId.Contains("ダイス+") == false
+                    && (slotLength > SkillSlotCount || skillId.Contains("ダイス-3") == false))
+                {
+                    return true;
+                }
+            }
+            else if (skillId.Contains("ダイス-3") == false)
+            {
+                return true;
+            }
+        }
+        return false;
     }
     private static CharacterPotentialRank GetRandomPotentialRank()
     {
