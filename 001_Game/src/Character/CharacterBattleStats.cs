@@ -137,6 +137,7 @@ namespace Game.Character
 
             _physicalAttack = saveStats.PhysicalAttack;
             _magicAttack = saveStats.MagicAttack;
+            _defense = saveStats.Defense;
             _speed = saveStats.Speed;
             _slotCapacity = saveStats.SlotCapacity;
 

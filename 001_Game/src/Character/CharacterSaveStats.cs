@@ -67,6 +67,7 @@ namespace Game.Character
         public int HpMax => _hpMax;
         public int PhysicalAttack => _physicalAttack;
         public int MagicAttack => _magicAttack;
+        public int Defense => _defense;
         public int Speed => _speed;
         public float HpPotentialRate => ToPotentialRate(_hpPotentialRate);
         public float PhysicalPotentialRate => ToPotentialRate(_physicalPotentialRate);
