@@ -87,22 +87,35 @@ namespace Game.Tests
         [Fact]
         public void FactoryRollsEveryStatInsideItsRanksQuarter()
         {
+            var ranges = new[] { _data.Hp, _data.PhysicalAttack, _data.MagicAttack, _data.Speed,
+                new CharacterStatRange(_data.Reel1SlotCapacityMin, _data.Reel1SlotCapacityMax) };
+            void AssertInsideItsRanksQuarter(CharacterSaveStats stats)
+            {
+                CharacterPotentialRankUtility.GetRateRange(stats.PotentialRank, out float lo, out float hi);
+                int[] values = { stats.HpMax, stats.PhysicalAttack, stats.MagicAttack, stats.Speed, stats.Reel1SlotCapacity };
+                for (int i = 0; i < ranges.Length; i++)
+                    Assert.InRange(values[i], ranges[i].Evaluate(lo), ranges[i].Evaluate(hi));
+            }
+
             foreach (CharacterPotentialRank rank in System.Enum.GetValues(typeof(CharacterPotentialRank)))
             {
-                CharacterPotentialRankUtility.GetRateRange(rank, out float lo, out float hi);
-                var ranges = new[] { _data.Hp, _data.PhysicalAttack, _data.MagicAttack, _data.Speed,
-                    new CharacterStatRange(_data.Reel1SlotCapacityMin, _data.Reel1SlotCapacityMax) };
                 for (int roll = 0; roll < 20; roll++)
                 {
                     var stats = CharacterStatsFactory.CreateSaveStats(_data, rank);
-                    int[] values = { stats.HpMax, stats.PhysicalAttack, stats.MagicAttack, stats.Speed, stats.Reel1SlotCapacity };
-                    for (int i = 0; i < ranges.Length; i++)
-                        Assert.InRange(values[i], ranges[i].Evaluate(lo), ranges[i].Evaluate(hi));
+                    AssertInsideItsRanksQuarter(stats);
                     Assert.Equal(rank, stats.PotentialRank);
                     Assert.Equal(_data.CharacterRarity, stats.CharaRarity);
                     Assert.False(stats.HasFixedPotentialRates);
                 }
             }
+
+            // A recruit and a fusion roll one rank, keep it and draw every stat from its quarter.
+            UnityEngine.Random.InitState(7);
+            var made = Enumerable.Range(0, 40).Select(i => (i % 2 == 0
+                ? CharacterStatsFactory.CreateAcquiredOwnedCharacter(_data, BattleDifficulty.Matsu)
+                : CharacterStatsFactory.CreateFusionOwnedCharacter(_data)).Stats).ToList();
+            Assert.True(made.Select(s => s.PotentialRank).Distinct().Count() > 1);
+            made.ForEach(AssertInsideItsRanksQuarter);
         }
 
         [Fact]

@@ -91,10 +91,11 @@ namespace Game.Character
 
         public static OwnedCharacterSaveData CreateAcquiredOwnedCharacter(CharacterData data, BattleDifficulty difficulty, IEnumerable<string> initialSkillIDs = null)
         {
-            int RollValue(CharacterStatRange range) => CharacterPotentialRankUtility.GetRandomValue(RollAcquiredPotentialRank(difficulty), range);
+            CharacterPotentialRank potentialRank = RollAcquiredPotentialRank(difficulty);
+            int RollValue(CharacterStatRange range) => CharacterPotentialRankUtility.GetRandomValue(potentialRank, range);
             if (data == null) throw new ArgumentNullException(nameof(data));
             return new OwnedCharacterSaveData(data.ID, new CharacterSaveStats(
-                1, 0, CharacterPotentialRank.Silver, data.CharacterRarity,
+                1, 0, potentialRank, data.CharacterRarity,
                 RollValue(data.Hp), RollValue(data.PhysicalAttack), RollValue(data.MagicAttack), RollValue(data.Speed),
                 RollValue(new CharacterStatRange(data.Reel1SlotCapacityMin, data.Reel1SlotCapacityMax)),
                 RollValue(new CharacterStatRange(data.Reel2SlotCapacityMin, data.Reel2SlotCapacityMax)),
@@ -104,10 +105,11 @@ namespace Game.Character
 
         public static OwnedCharacterSaveData CreateFusionOwnedCharacter(CharacterData data, IEnumerable<string> initialSkillIDs = null)
         {
-            int RollValue(CharacterStatRange range) => CharacterPotentialRankUtility.GetRandomValue(RollFusionPotentialRank(), range);
+            CharacterPotentialRank potentialRank = RollFusionPotentialRank();
+            int RollValue(CharacterStatRange range) => CharacterPotentialRankUtility.GetRandomValue(potentialRank, range);
             if (data == null) throw new ArgumentNullException(nameof(data));
             return new OwnedCharacterSaveData(data.ID, new CharacterSaveStats(
-                1, 0, CharacterPotentialRank.Silver, data.CharacterRarity,
+                1, 0, potentialRank, data.CharacterRarity,
                 RollValue(data.Hp), RollValue(data.PhysicalAttack), RollValue(data.MagicAttack), RollValue(data.Speed),
                 RollValue(new CharacterStatRange(data.Reel1SlotCapacityMin, data.Reel1SlotCapacityMax)),
                 RollValue(new CharacterStatRange(data.Reel2SlotCapacityMin, data.Reel2SlotCapacityMax)),
