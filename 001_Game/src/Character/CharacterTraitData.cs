@@ -179,7 +179,7 @@ namespace Game.Character
 				return result;
 			}
 
-			if (float.TryParse(value.Trim(), out result))
+			if (float.TryParse(value.Trim(), NumberStyles.Float, CultureInfo.CurrentCulture, out result))
 			{
 				return result;
 			}
