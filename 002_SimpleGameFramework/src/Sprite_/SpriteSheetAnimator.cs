@@ -12,10 +12,9 @@ namespace SimpleGameFramework.Sprite_
         /// </summary>
         [SerializeField, Min(1)] private int _columns = 4, _rows = 4;
         /// <summary>
-        /// 0 means use every cell (columns * rows). A value above that count still indexes past the
-        /// frame array.
+        /// 0 means use every cell (columns * rows). A value above that count is capped to it.
         /// </summary>
-        [SerializeField, Min(1)] private int _frameCount;
+        [SerializeField, Min(0)] private int _frameCount;
         [SerializeField] private Vector2 _pivot = new(0.5f, 0.5f);
         [SerializeField, Min(0.001f)] private float _pixelsPerUnit = 100f;
 
@@ -38,7 +37,7 @@ namespace SimpleGameFramework.Sprite_
         /// <summary>
         /// Example: 0 with a 4x4 grid gives 16; 6 gives 6.
         /// </summary>
-        private int EffectiveFrameCount => Mathf.Max(1, this._frameCount <= 0 ? this._columns * this._rows : this._frameCount);
+        private int EffectiveFrameCount => Mathf.Clamp(this._frameCount <= 0 ? this._columns * this._rows : this._frameCount, 1, Mathf.Max(1, this._columns * this._rows));
 
         private void Awake()
         {
