@@ -1,4 +1,4 @@
-// The battle (issue 6; its dice background, slot and marker effects, issue 17): one test a job, played through the player on the battle views, then the rules it rests on.
+// The battle, its dice background, slot and marker effects: one test a job, played through the player on the battle views, then the rules it rests on.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// The battle screen (issue 7): from the Japan map into a battle and back, played through the player, then its rules; its intro movie (issue 13).
+// The battle screen: from the Japan map into a battle and back, played through the player, then its rules; its intro movie.
 using System.Collections.Generic;
 using System.Linq;
 using Game.App.BattleIntroMovie;

@@ -1,4 +1,4 @@
-// Owned characters and the character detail (issue 5; the list faces, issue 13), played through the player from the Title.
+// Owned characters and the character detail with the list faces, played through the player from the Title.
 using System.Linq;
 using Game.App.Content;
 using Game.Character;

@@ -1,4 +1,4 @@
-// Team setup and formation select (issue 4), played through the player from the Title.
+// Team setup and formation select, played through the player from the Title.
 using System.Linq;
 using Game.App.Navigation;
 using Game.App.Screens;

@@ -1,4 +1,4 @@
-// The fusion screen (issue 5): recipes, slime training, the recipe list and the long press (its faces, issue 13), played through the player from the Title.
+// The fusion screen: recipes, slime training, the recipe list and the long press with its faces, played through the player from the Title.
 using System.Linq;
 using Game.Character;
 using Xunit;

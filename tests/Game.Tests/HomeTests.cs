@@ -1,5 +1,5 @@
-// Issue 3's Home jobs through the player: each button and Back, the trial's online message, the tutorial guide; the trial rule;
-// the Home character's tap reaction (issue 13).
+// Home's jobs through the player: each button and Back, the trial's online message, the tutorial guide; the trial rule;
+// the Home character's tap reaction.
 using Game.App;
 using UnityEngine;
 using UnityEngine.UI;

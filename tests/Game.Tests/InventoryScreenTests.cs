@@ -1,4 +1,4 @@
-// The inventory (issue 5): item list, kiwami elixir, reel shuffle and equipment, played through the player from the Title.
+// The inventory: item list, kiwami elixir, reel shuffle and equipment, played through the player from the Title.
 using System.Linq;
 using Game.Character;
 using Xunit;

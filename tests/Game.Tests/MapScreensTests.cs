@@ -1,4 +1,4 @@
-// Route select, Japan map and encyclopedia (issue 4; its faces, issue 13), played through the player from the Title.
+// Route select, Japan map and encyclopedia with its faces, played through the player from the Title.
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;

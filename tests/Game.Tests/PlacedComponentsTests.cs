@@ -1,4 +1,4 @@
-// Components placed in the game's views (issues 8 and 17), and those with no place, run through the stand-in's player loop.
+// Components placed in the game's views, and those with no place, run through the stand-in's player loop.
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;

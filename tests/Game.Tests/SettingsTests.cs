@@ -1,4 +1,4 @@
-// Issue 3's Settings jobs through the player: the volume sliders kept for the next start and reaching the mixer (issue 13),
+// Settings' jobs through the player: the volume sliders kept for the next start and reaching the mixer,
 // the あいことば panel; code normalising.
 using System.Collections.Generic;
 using System.IO;

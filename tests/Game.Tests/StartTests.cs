@@ -1,4 +1,4 @@
-// Issue 3's start through the player: first and next start, Title, movie voice, click sound, keys, the save file and its migration.
+// The start through the player: first and next start, Title, movie voice, click sound, keys, the save file and its migration.
 using System.IO;
 using System.Linq;
 using System.Text;
