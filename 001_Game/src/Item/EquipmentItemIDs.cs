@@ -39,10 +39,10 @@ namespace Game.Item
         public const string SekkachiClock = "sekkachi_clock";
 
         /// <summary>
-        /// この指定で追加する20個の装備ID一覧です。
+        /// セーブのVersion 5への移行で全セーブに付与する20個の装備ID一覧です。
         /// ゲーム内識別名は、マスターデータの効果IDと対応づく英語IDにしています。
         /// </summary>
-        public static readonly string[] AddedEquipment20 =
+        public static readonly string[] Version5GrantedEquipment =
         {
             ReverseClock,
             SubstituteDoll,

@@ -187,8 +187,7 @@ namespace Game.App.BattleIntroMovie
         {
             for (var i = 0; i < source.Count; i++)
             {
-                // IDs are compared case-insensitively, unlike RuleID lookups in
-                // GameStaticDataService.
+                // IDs are compared case-insensitively.
                 if (string.Equals(source[i], target, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;

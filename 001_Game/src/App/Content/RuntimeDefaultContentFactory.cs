@@ -193,8 +193,8 @@ namespace Game.App.Content
                 for (int j = 0; j < 3; j++)
                 {
                     // Rank depends only on the stage index: 0–15 are Silver, 16–34 are Gold, and
-                    // 35 and above are Diamond. With the current order Mie (index 23) is Gold and
-                    // Kochi (index 38) is Diamond.
+                    // 35 and above are Platinum. With the current order Mie (index 23) is Gold and
+                    // Kochi (index 38) is Platinum.
                     stage.Enemies.Add(new StageEnemyDefinition
                     {
                         CharacterID = EnemyCharacterIDs[(i + j) % EnemyCharacterIDs.Length],

@@ -158,9 +158,9 @@ namespace Game.App.Save
 
             if (Current.Version < 5)
             {
-                for (int i = 0; i < EquipmentItemIDs.AddedEquipment20.Length; i++)
+                for (int i = 0; i < EquipmentItemIDs.Version5GrantedEquipment.Length; i++)
                 {
-                    string itemID = EquipmentItemIDs.AddedEquipment20[i];
+                    string itemID = EquipmentItemIDs.Version5GrantedEquipment[i];
                     if (GetItemCount(itemID) <= 0)
                     {
                         AddItem(Current, itemID, 1);
@@ -386,17 +386,17 @@ namespace Game.App.Save
                 bool magicAtMax = stats.MagicAttack - growth.MagicAttack >= data.MagicAttack.Max;
                 bool speedAtMax = stats.Speed - growth.Speed >= data.Speed.Max;
                 if (!hpAtMax && !physicalAtMax && !magicAtMax && !speedAtMax) continue;
-                var hpMax = CharacterLevelUpCalculator.GetStatusRangeAtLevel(data.Hp, settings.HpGrowth, stats.Level);
-                var physMax = CharacterLevelUpCalculator.GetStatusRangeAtLevel(data.PhysicalAttack, settings.PhysicalAttackGrowth, stats.Level);
-                var magMax = CharacterLevelUpCalculator.GetStatusRangeAtLevel(data.MagicAttack, settings.MagicAttackGrowth, stats.Level);
-                var spdMax = CharacterLevelUpCalculator.GetStatusRangeAtLevel(data.Speed, settings.SpeedGrowth, stats.Level);
+                var hpRange = CharacterLevelUpCalculator.GetStatusRangeAtLevel(data.Hp, settings.HpGrowth, stats.Level);
+                var physRange = CharacterLevelUpCalculator.GetStatusRangeAtLevel(data.PhysicalAttack, settings.PhysicalAttackGrowth, stats.Level);
+                var magRange = CharacterLevelUpCalculator.GetStatusRangeAtLevel(data.MagicAttack, settings.MagicAttackGrowth, stats.Level);
+                var spdRange = CharacterLevelUpCalculator.GetStatusRangeAtLevel(data.Speed, settings.SpeedGrowth, stats.Level);
                 // Only stats with a maxed base jump to the top of the range for their level; the
                 // other stats and reel capacities keep their values.
                 stats.SetStats(
-                    hpAtMax ? hpMax.Max : stats.HpMax,
-                    physicalAtMax ? physMax.Max : stats.PhysicalAttack,
-                    magicAtMax ? magMax.Max : stats.MagicAttack,
-                    speedAtMax ? spdMax.Max : stats.Speed,
+                    hpAtMax ? hpRange.Max : stats.HpMax,
+                    physicalAtMax ? physRange.Max : stats.PhysicalAttack,
+                    magicAtMax ? magRange.Max : stats.MagicAttack,
+                    speedAtMax ? spdRange.Max : stats.Speed,
                     stats.Reel1SlotCapacity,
                     stats.Reel2SlotCapacity,
                     stats.Reel3SlotCapacity,
@@ -454,11 +454,11 @@ namespace Game.App.Save
                 if (stats == null || !string.Equals(owned.CharacterID, characterID, StringComparison.Ordinal)) continue;
                 // Only reel capacities are taken from the recalculated stats; the four main stats
                 // keep their saved values.
-                var base0 = CharacterStatsFactory.CreateSaveStats(data, stats.PotentialRank, stats.Level, stats.Exp);
+                var recalculatedStats = CharacterStatsFactory.CreateSaveStats(data, stats.PotentialRank, stats.Level, stats.Exp);
                 stats.SetStats(
                     stats.HpMax, stats.PhysicalAttack, stats.MagicAttack, stats.Speed,
-                    base0.Reel1SlotCapacity, base0.Reel2SlotCapacity,
-                    base0.Reel3SlotCapacity, base0.Reel4SlotCapacity);
+                    recalculatedStats.Reel1SlotCapacity, recalculatedStats.Reel2SlotCapacity,
+                    recalculatedStats.Reel3SlotCapacity, recalculatedStats.Reel4SlotCapacity);
             }
         }
 
@@ -574,13 +574,13 @@ namespace Game.App.Save
             if (Current?.OwnedCharacters == null || StaticData?.Characters == null) return;
 
             // The set holds every character reached by evolution or by a transforming character
-            // fusion, despite its name. Only those characters are checked.
-            var ancestorIDs = new HashSet<string>(StringComparer.Ordinal);
+            // fusion. Only those characters are checked.
+            var evolvedCharacterIDs = new HashSet<string>(StringComparer.Ordinal);
             var characters = StaticData.Characters.Datas;
             for (int i = 0; i < characters.Count; i++)
             {
                 string nextID = characters[i]?.EvolutionCharacterID;
-                if (!string.IsNullOrWhiteSpace(nextID)) ancestorIDs.Add(nextID);
+                if (!string.IsNullOrWhiteSpace(nextID)) evolvedCharacterIDs.Add(nextID);
             }
             if (StaticData.Fusions?.Datas != null)
             {
@@ -588,7 +588,7 @@ namespace Game.App.Save
                 {
                     var fusion = StaticData.Fusions.Datas[i];
                     if (fusion == null || !fusion.ResultIsCharacter) continue;
-                    if (fusion.GetTransformBase().IsValid) ancestorIDs.Add(fusion.ResultID);
+                    if (fusion.GetTransformBase().IsValid) evolvedCharacterIDs.Add(fusion.ResultID);
                 }
             }
 
@@ -597,7 +597,7 @@ namespace Game.App.Save
             {
                 var owned = Current.OwnedCharacters[i];
                 var stats = owned?.Stats;
-                if (stats == null || !ancestorIDs.Contains(owned.CharacterID)) continue;
+                if (stats == null || !evolvedCharacterIDs.Contains(owned.CharacterID)) continue;
                 var data = StaticData.Characters.GetData(owned.CharacterID);
                 if (data == null) continue;
 
@@ -640,13 +640,13 @@ namespace Game.App.Save
                 var data = owned == null ? null : StaticData.Characters.GetData(owned.CharacterID);
                 if (stats == null || data == null) continue;
                 // Growth is replayed on a temporary copy built from level 1; HP and attacks come
-                // from that copy and Speed keeps its saved value. Whether base0 picks up the
+                // from that copy and Speed keeps its saved value. Whether levelOneStats picks up the
                 // growth depends on the temporary copy holding the same stats object.
-                var base0 = CharacterStatsFactory.CreateSaveStats(data, stats.PotentialRank, 1, 0);
+                var levelOneStats = CharacterStatsFactory.CreateSaveStats(data, stats.PotentialRank, 1, 0);
                 CharacterLevelUpCalculator.ApplyGrowthThroughLevel(
-                    new OwnedCharacterSaveData(owned.CharacterID, base0, owned.SkillIDs), data, stats.Level, settings);
+                    new OwnedCharacterSaveData(owned.CharacterID, levelOneStats, owned.SkillIDs), data, stats.Level, settings);
                 stats.SetCharaRarity(data.CharacterRarity);
-                stats.SetStats(base0.HpMax, base0.PhysicalAttack, base0.MagicAttack, stats.Speed,
+                stats.SetStats(levelOneStats.HpMax, levelOneStats.PhysicalAttack, levelOneStats.MagicAttack, stats.Speed,
                     stats.Reel1SlotCapacity, stats.Reel2SlotCapacity, stats.Reel3SlotCapacity, stats.Reel4SlotCapacity);
             }
         }
@@ -708,8 +708,8 @@ namespace Game.App.Save
             if (owned == null || StaticData?.Skills == null) return 0;
             // Each reel covers six slots: reel 0 is slots 0 to 5, reel 1 is slots 6 to 11, and so
             // on. Unknown skills cost 0 and the total is capped at 100.
-            int start = reelIndex * 6;
-            int end = Math.Min(start + 6, owned.SkillCount);
+            int start = reelIndex * CharacterSkillSlotService.SlotsPerReel;
+            int end = Math.Min(start + CharacterSkillSlotService.SlotsPerReel, owned.SkillCount);
             int total = 0;
             for (int i = start; i < end; i++)
             {
@@ -717,7 +717,7 @@ namespace Game.App.Save
                 SkillData skill = StaticData.Skills.GetData(skillID);
                 if (skill != null) total += skill.Cost;
             }
-            return Mathf.Clamp(total, 0, 100);
+            return Mathf.Clamp(total, CharacterStatsConstants.SlotCapacityMin, CharacterStatsConstants.SlotCapacityMax);
         }
 
         private bool RepairOutOfRangeOwnedCharacterStats()
@@ -1219,7 +1219,7 @@ namespace Game.App.Save
 
         public bool IsCharacterUnlocked(string characterID) => IsCharacterDiscovered(characterID);
 
-        /// <summary>融合段階①では、素材を消費せずレシピの解禁だけを永続化する。</summary>
+        /// <summary>素材を消費せず、レシピの解禁だけを永続化する。</summary>
         public bool UnlockFusionRecipe(string recipeKey)
         {
             if (string.IsNullOrWhiteSpace(recipeKey)) return false;

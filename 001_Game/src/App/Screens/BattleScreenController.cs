@@ -76,7 +76,7 @@ namespace Game.App.Screens
             _battle.ApplyEnemyDifficultyScaling(_request, _payload.Difficulty);
             // The session is gone by BattleFinished, so its enemies are kept to see who fell.
             _battle.CommandResolved += _ => _enemies ??= new List<BattleUnit>(_battle.Session.EnemyUnits);
-            _battle.RecruitSlimeFinished += (accepted, characterID) => { if (accepted) _recruitedCharacterIDs.Add(characterID); };
+            _battle.RecruitCharacterFinished += (accepted, characterID) => { if (accepted) _recruitedCharacterIDs.Add(characterID); };
             _battle.BattleFinished += KeepResult;
         }
 

@@ -227,7 +227,7 @@ namespace Game.App.Screens
                 CharacterVoicePlayer.Play(
                     data.ID,
                     ResourceVoiceProvider.VoiceKind.Menu,
-                    0.6f
+                    CharacterVoicePlayer.DefaultVolume
                 );
             }
         }
@@ -771,7 +771,7 @@ namespace Game.App.Screens
             CharacterStatRange currentRange =
                 CharacterLevelUpCalculator.GetStatusRangeAtLevel(initialRange, growth, _owned.Stats.Level);
             CharacterStatRange level30Range =
-                CharacterLevelUpCalculator.GetStatusRangeAtLevel(initialRange, growth, 30);
+                CharacterLevelUpCalculator.GetStatusRangeAtLevel(initialRange, growth, CharacterStatsConstants.LevelMax);
 
             // The potential rates for all four stats are ensured together, using ranges at the
             // current level. This is needed even though only one stat is shown, because the rate
@@ -874,8 +874,8 @@ namespace Game.App.Screens
             // value as the current level.
             int lv30Low = level30Low ?? low;
             int lv30High = level30High ?? high;
-            int lv30Min = level30Value ?? value;
-            int lv30 = Mathf.Clamp(lv30Min, lv30Low, lv30High);
+            int lv30Unclamped = level30Value ?? value;
+            int lv30 = Mathf.Clamp(lv30Unclamped, lv30Low, lv30High);
             string expectedLv30 = $"{lv30}（{lv30Low}～{lv30High}）";
             string header = $"{quality}  {percent}%\n" +
                             $"Lv{displayedLevel}時 ：{value}（{expectedRange}）\n" +
@@ -1535,10 +1535,7 @@ namespace Game.App.Screens
                 SetPopupButtonLabel(button, label);
 
                 button.onClick.RemoveAllListeners();
-                // A local copy is captured for the lambda, so each button keeps its own item ID
-                // instead of sharing the loop variable.
-                string capturedItemID = itemID;
-                button.onClick.AddListener(() => EquipSelectedItem(capturedItemID));
+                button.onClick.AddListener(() => EquipSelectedItem(itemID));
                 button.interactable = isEquipped || remaining > 0;
                 button.gameObject.SetActive(true);
             }
@@ -2324,8 +2321,8 @@ namespace Game.App.Screens
             // Each reel covers six consecutive skill slots: reel 1 is slots 0–5 and reel 4 is
             // slots 18–23. Slots past the end of the list or blank IDs add nothing, and unknown
             // skills count as cost 0.
-            int start = (reelIndex - 1) * 6;
-            int end = start + 6;
+            int start = (reelIndex - 1) * CharacterSkillSlotService.SlotsPerReel;
+            int end = start + CharacterSkillSlotService.SlotsPerReel;
 
             var skills = _owned.SkillIDs;
             int cost = 0;

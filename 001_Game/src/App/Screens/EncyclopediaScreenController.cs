@@ -64,15 +64,9 @@ namespace Game.App.Screens
                 bool discovered = Context.Save.IsCharacterDiscovered(data.ID);
                 bool acquired = Context.Save.IsCharacterAcquired(data.ID);
                 bool defeated = Context.Save.IsCharacterDefeated(data.ID);
-                // Per-iteration copies keep each button's callback bound to its own character's
-                // state at build time, not to later changes in the save.
-                var capturedData = data;
-                var capturedDiscovered = discovered;
-                var capturedAcquired = acquired;
-                var capturedDefeated = defeated;
                 // Only discovered entries get a face; it is greyed while the character is neither
                 // acquired nor beaten.
-                _list.Add(discovered ? data.Name : "???", () => Show(capturedData, capturedDiscovered, capturedAcquired, capturedDefeated), true)
+                _list.Add(discovered ? data.Name : "???", () => Show(data, discovered, acquired, defeated), true)
                     .SetIcon(discovered ? ResourceSpriteProvider.CharacterFace(data.ID) : null, discovered && !acquired && !defeated);
             }
             // The page label is one-based, so page index 0 reads "1 / N".

@@ -540,9 +540,9 @@ namespace Game.App.Screens
                 int beforeLevel = slimeTarget.Stats.Level;
                 // The level is capped at 30. At the cap the preview shows "Lv30 → Lv30" and a
                 // warning message.
-                int afterLevel = Mathf.Min(30, beforeLevel + 1);
+                int afterLevel = Mathf.Min(Game.Character.CharacterStatsConstants.LevelMax, beforeLevel + 1);
                 resultLabel = $"{targetData.Name} Lv{beforeLevel} → Lv{afterLevel}";
-                SetResult(slimeTarget.Stats.Level >= 30
+                SetResult(slimeTarget.Stats.Level >= Game.Character.CharacterStatsConstants.LevelMax
                     ? "最大レベルのキャラには使えません"
                     : "スライムを使ってステータスだけレベルアップします");
             }
@@ -702,7 +702,7 @@ namespace Game.App.Screens
                 return;
             }
             int currentLevel = target.Stats.Level;
-            if (currentLevel >= 30)
+            if (currentLevel >= Game.Character.CharacterStatsConstants.LevelMax)
             {
                 SetResult("最大レベルのキャラには使えません。");
                 return;
@@ -1007,9 +1007,9 @@ namespace Game.App.Screens
             // 200-wide back button gives an x offset of (200 + 155) / 2 + 18 = 195.5.
             dst.anchoredPosition = src.anchoredPosition + new Vector2((backWidth + recipeWidth) * 0.5f + 18f, 0f);
 
-            var go2 = new GameObject("RecipeLabelTMP", typeof(RectTransform), typeof(TextMeshProUGUI));
-            go2.transform.SetParent(go.transform, false);
-            TextMeshProUGUI text = go2.GetComponent<TextMeshProUGUI>();
+            var labelObject = new GameObject("RecipeLabelTMP", typeof(RectTransform), typeof(TextMeshProUGUI));
+            labelObject.transform.SetParent(go.transform, false);
+            TextMeshProUGUI text = labelObject.GetComponent<TextMeshProUGUI>();
             text.text = "レシピ";
             text.font = GetRecipeTmpFont();
             text.fontSize = 34f;

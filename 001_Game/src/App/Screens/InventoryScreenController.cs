@@ -89,10 +89,10 @@ namespace Game.App.Screens
         /// The preview grid is 4 reels by 6 slots. A reel's skills sit at combined indexes reel * 6
         /// through reel * 6 + 5 of the character's skill list.
         /// </summary>
-        private readonly Image[] _reelPreviewColumns = new Image[4];
-        private readonly Text[] _reelPreviewHeaders = new Text[4];
-        private readonly Image[,] _reelPreviewSlotBackgrounds = new Image[4, 6];
-        private readonly Text[,] _reelPreviewSlots = new Text[4, 6];
+        private readonly Image[] _reelPreviewColumns = new Image[CharacterSkillSlotService.ReelCount];
+        private readonly Text[] _reelPreviewHeaders = new Text[CharacterSkillSlotService.ReelCount];
+        private readonly Image[,] _reelPreviewSlotBackgrounds = new Image[CharacterSkillSlotService.ReelCount, CharacterSkillSlotService.SlotsPerReel];
+        private readonly Text[,] _reelPreviewSlots = new Text[CharacterSkillSlotService.ReelCount, CharacterSkillSlotService.SlotsPerReel];
 
         /// <summary>
         /// The order of the first four values matches the potential-rate indexes 0 to 3 used in
@@ -303,7 +303,7 @@ namespace Game.App.Screens
                 return;
             }
 
-            // The page is clamped against the current item count before the slice is computed.
+            // The page is wrapped against the current item count before the slice is computed.
             // This keeps begin inside the list after items run out or after paging past either
             // end.
             _currentPage = PageUtility.WrapPage(_currentPage, items.Count, _perPage);
@@ -320,7 +320,6 @@ namespace Game.App.Screens
                 // rows.
                 if (item == null || string.IsNullOrWhiteSpace(item.ItemID)) continue;
 
-                string itemID;
                 string itemName;
                 string itemDescription;
                 Sprite itemIcon;
@@ -333,18 +332,9 @@ namespace Game.App.Screens
                 int equippedCount = Context.Save.GetEquippedItemCount(item.ItemID);
                 string equippedText = equippedCount > 0 ? $"  装備中:{equippedCount}" : "";
 
-                itemID = item.ItemID;
-                // Per-iteration copies are captured so that each row's click handler gets its own
-                // item, not the last one in the loop.
-                string capturedItemID = itemID;
-                string capturedName = itemName;
-                string capturedDescription = itemDescription;
-                Sprite capturedIcon = itemIcon;
-                bool capturedIsEquipment = isEquipment;
-
                 _list.Add(
                     $"{itemName}  x{item.Count}" + equippedText,
-                    () => SelectItem(capturedItemID, capturedName, capturedDescription, capturedIcon, capturedIsEquipment),
+                    () => SelectItem(item.ItemID, itemName, itemDescription, itemIcon, isEquipment),
                     true
                 ).SetIcon(itemIcon);
             }
@@ -502,10 +492,9 @@ namespace Game.App.Screens
                 bool canKiwami = HasKiwamiCandidate(owned, data);
                 string text = data.Name + "  " +
                               (canKiwami ? "[強化可能]" : "[全個体値が最大]");
-                OwnedCharacterSaveData captured = owned;
                 _list.Add(
                     text,
-                    () => SelectKiwamiTarget(captured),
+                    () => SelectKiwamiTarget(owned),
                     canKiwami && remaining > 0
                 ).SetIcon(
                     ResourceSpriteProvider.CharacterFace(owned.CharacterID));
@@ -563,10 +552,9 @@ namespace Game.App.Screens
                 string label = option.CanIncrease
                     ? $"{option.Name}  {option.Current} → {option.Maximum}"
                     : $"{option.Name}  {option.Current}（最大）";
-                KiwamiStatOption captured = option;
                 _list.Add(
                     label,
-                    () => ApplyKiwamiElixir(captured),
+                    () => ApplyKiwamiElixir(option),
                     option.CanIncrease);
             }
             // All eight stat options fit on one page, so the page label is fixed.
@@ -833,8 +821,7 @@ namespace Game.App.Screens
                     ? name + $"  [{_selectedReelShuffleIndex + 1}R "
                         + $"{reelCost}/{reelCapacity}]"
                     : name + "  （" + reason + "）";
-                var capturedOwned = target;
-                _list.Add(label, () => ShowReelShufflePreview(capturedOwned), usable)
+                _list.Add(label, () => ShowReelShufflePreview(target), usable)
                     .SetIcon(ResourceSpriteProvider.CharacterFace(target.CharacterID));
             }
             SetPageText($"{_currentPage + 1} / "
@@ -936,11 +923,11 @@ namespace Game.App.Screens
         private static string[] CaptureReelSkillIDs(
             OwnedCharacterSaveData owned, int reelIndex)
         {
-            if (owned == null || reelIndex < 0 || reelIndex >= 4)
+            if (owned == null || reelIndex < 0 || reelIndex >= CharacterSkillSlotService.ReelCount)
                 return null;
-            int begin = reelIndex * 6;
-            if (owned.SkillCount < begin + 6) return null;
-            string[] ids = new string[6];
+            int begin = reelIndex * CharacterSkillSlotService.SlotsPerReel;
+            if (owned.SkillCount < begin + CharacterSkillSlotService.SlotsPerReel) return null;
+            string[] ids = new string[CharacterSkillSlotService.SlotsPerReel];
             for (int i = 0; i < ids.Length; i++)
                 ids[i] = owned.GetSkillID(begin + i);
             return ids;
@@ -950,14 +937,14 @@ namespace Game.App.Screens
             OwnedCharacterSaveData owned, int reelIndex, string[] skillIDs)
         {
             if (owned == null || skillIDs == null ||
-                reelIndex < 0 || reelIndex >= 4)
+                reelIndex < 0 || reelIndex >= CharacterSkillSlotService.ReelCount)
             {
                 return;
             }
-            int begin = reelIndex * 6;
+            int begin = reelIndex * CharacterSkillSlotService.SlotsPerReel;
             // At most six IDs are written, and each only if its index exists in the character's
             // skill list, so a short array or a short list writes fewer slots.
-            int count = Math.Min(6, skillIDs.Length);
+            int count = Math.Min(CharacterSkillSlotService.SlotsPerReel, skillIDs.Length);
             for (int i = 0; i < count; i++)
             {
                 if (begin + i < owned.SkillCount)
@@ -1052,7 +1039,7 @@ namespace Game.App.Screens
             // For example, (0.975 - 0.025 - 0.03) / 4 = 0.23, so reel 2 (index 1) spans 0.265 to
             // 0.495.
             float panelWidth = (0.975f - panelLeft - gap * 3f) / 4f;
-            for (int reel = 0; reel < 4; reel++)
+            for (int reel = 0; reel < CharacterSkillSlotService.ReelCount; reel++)
             {
                 float left = panelLeft + reel * (panelWidth + gap);
                 float right = left + panelWidth;
@@ -1067,7 +1054,7 @@ namespace Game.App.Screens
                 SetPreviewRect(_reelPreviewHeaders[reel].rectTransform,
                     new Vector2(0.04f, 0.865f), new Vector2(0.96f, 0.985f));
 
-                for (int slot = 0; slot < 6; slot++)
+                for (int slot = 0; slot < CharacterSkillSlotService.SlotsPerReel; slot++)
                 {
                     // Slots step down by 0.135 and each is 0.115 tall. Slot 1 spans 0.73 to 0.845,
                     // and slot 6 spans 0.055 to 0.17, inside the column.
@@ -1165,19 +1152,19 @@ namespace Game.App.Screens
                 RestoreReelPreviewConfirmButtonRect();
             }
 
-            for (int reel = 0; reel < 4; reel++)
+            for (int reel = 0; reel < CharacterSkillSlotService.ReelCount; reel++)
             {
                 bool selected = reel == selectedReel;
                 // A reel counts as owned only if the character has all six of its skills. An
                 // unowned reel shows as locked, with a cost of 0.
-                bool owned_reel = owned.SkillCount >= (reel + 1) * 6;
+                bool isReelOwned = owned.SkillCount >= (reel + 1) * CharacterSkillSlotService.SlotsPerReel;
                 int capacity = owned.Stats.GetReelCapacity(reel);
                 // While awaiting, the selected reel's header cost comes from the plan. Every other
                 // case uses the character's current skills.
                 int cost = selected && _reelPreviewAwaitingDecision
                     && _pendingReelShufflePlan != null
                     ? GetReelPlanCost(_pendingReelShufflePlan, skills)
-                    : owned_reel
+                    : isReelOwned
                         ? ReelSkillShuffleService.GetCurrentReelCost(
                             owned, skills, reel)
                         : 0;
@@ -1190,14 +1177,14 @@ namespace Game.App.Screens
                         : new Color(0.24f, 0.25f, 0.29f, 1f);
                 if (_reelPreviewHeaders[reel] != null)
                 {
-                    _reelPreviewHeaders[reel].text = owned_reel
+                    _reelPreviewHeaders[reel].text = isReelOwned
                         ? $"{reel + 1}R\n{cost}/{capacity}"
                         : $"{reel + 1}R\n未解放";
                     _reelPreviewHeaders[reel].color = selected
                         ? Color.black : Color.white;
                 }
 
-                for (int slot = 0; slot < 6; slot++)
+                for (int slot = 0; slot < CharacterSkillSlotService.SlotsPerReel; slot++)
                 {
                     Image background = _reelPreviewSlotBackgrounds[reel, slot];
                     Text text = _reelPreviewSlots[reel, slot];
@@ -1222,7 +1209,7 @@ namespace Game.App.Screens
                     if (text == null) continue;
                     text.color = selected ? new Color(0.12f, 0.09f, 0.05f, 1f)
                         : Color.white;
-                    int combinedIndex = reel * 6 + slot;
+                    int combinedIndex = reel * CharacterSkillSlotService.SlotsPerReel + slot;
                     // Slots past the character's skill count show a dash instead of an index
                     // lookup.
                     if (combinedIndex >= owned.SkillCount)
@@ -1619,10 +1606,9 @@ namespace Game.App.Screens
                     label += "  （残りなし）";
                 }
 
-                OwnedCharacterSaveData capturedOwned = owned;
                 _list.Add(
                     label,
-                    () => ToggleEquipment(capturedOwned),
+                    () => ToggleEquipment(owned),
                     interactable
                 ).SetIcon(
                     ResourceSpriteProvider.CharacterFace(owned.CharacterID));

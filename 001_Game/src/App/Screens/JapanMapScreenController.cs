@@ -67,8 +67,8 @@ namespace Game.App.Screens
             // type, so an empty catalog would throw here.
             _chapter = (payload as JapanMapPayload)?.Chapter ?? Context.Config.ChapterCatalog.Chapters[0];
             _battle.onClick.AddListener(StartBattleDirect);
-            // Difficulty buttons clone _battle, so they must be built before any listener is added
-            // to it; the build step also clears the clones' listeners.
+            // Difficulty buttons clone _battle; the build step clears the listeners the clones copy
+            // from it.
             BuildDifficultyButtons();
             EnsureResetMapScaleButton();
             // The reset button may be null when _back is not assigned, hence the null-conditional.

@@ -35,8 +35,8 @@ public sealed class Mp4VoiceVolumeRuntime : MonoBehaviour
     {
         // Read every frame so a change to the setting applies at once; a missing key means full
         // volume.
-        float voiceVolume = PlayerPrefs.HasKey("DiceLegion.DirectVoiceVolume")
-            ? PlayerPrefs.GetFloat("DiceLegion.DirectVoiceVolume", 1.0f)
+        float voiceVolume = PlayerPrefs.HasKey(SettingsScreenController.DirectVoiceVolumePrefKey)
+            ? PlayerPrefs.GetFloat(SettingsScreenController.DirectVoiceVolumePrefKey, 1.0f)
             : 1.0f;
         ApplyToVideoPlayers(Mathf.Clamp01(voiceVolume));
     }

@@ -147,9 +147,8 @@ namespace Game.App.Screens
             var max = Math.Min(min + _perPage, characters.Count);
             for (var i = min; i < max; i++)
             {
-                var captureOwned = characters[i];
-                if (captureOwned == null) continue;
-                var capturedOwned = captureOwned;
+                var capturedOwned = characters[i];
+                if (capturedOwned == null) continue;
                 var capturedData = Context.StaticData.Characters.GetRequiredData(capturedOwned.CharacterID);
                 var item = _list.Add($"{capturedData.Name}  Lv{capturedOwned.Stats.Level}", () => SelectCharacter(capturedOwned, capturedData), true);
                 item.SetIcon(ResourceSpriteProvider.CharacterFace(capturedData.ID), false);
