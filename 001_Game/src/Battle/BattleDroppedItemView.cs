@@ -83,8 +83,7 @@ namespace Game.Battle
                 yield return null;
             }
 
-            // Snaps to the exact target, because the last frame's rate can stop short of 1 or
-            // overshoot it.
+            // Sets the exact target scale once more after the loop.
             transform.localScale = targetScale;
         }
     }

@@ -117,7 +117,7 @@ namespace Game.Battle
             bandRect.anchoredPosition = startPosition;
 
             // 二つの移動を合わせて指定秒数とするため、各移動の時間は半分にする。
-            float movementDuration = Mathf.Max(SuperPoisonDamageRate, _specialSkillFaceCutInDuration);
+            float movementDuration = Mathf.Max(0.1f, _specialSkillFaceCutInDuration);
             float halfMovementDuration = movementDuration * 0.5f;
             float elapsed = 0f;
 
@@ -359,7 +359,7 @@ namespace Game.Battle
                 CharacterLevelUpResult levelUpResult = _levelUpResults[i];
                 // Levels that did not rise still get one draw once the new level is 30 or more. A
                 // result with no level-up below level 30 is skipped entirely.
-                if(levelUpResult == null || (!levelUpResult.HasLevelUp && levelUpResult.NewLevel < 30)) continue;
+                if(levelUpResult == null || (!levelUpResult.HasLevelUp && levelUpResult.NewLevel < CharacterStatsConstants.LevelMax)) continue;
 
                 BattleUnit unit = _session.FindUnit(levelUpResult.InstanceID);
                 if (unit == null)
@@ -571,11 +571,11 @@ namespace Game.Battle
             // slot is 6, and the loop runs up to slot 12 or up to SkillCount, whichever is
             // smaller.
             int firstSlotIndex =
-                reelIndex * 6;
+                reelIndex * CharacterSkillSlotService.SlotsPerReel;
 
             int endSlotIndex =
                 Math.Min(
-                    firstSlotIndex + 6,
+                    firstSlotIndex + CharacterSkillSlotService.SlotsPerReel,
                     saveData.SkillCount
                 );
 
@@ -800,17 +800,17 @@ namespace Game.Battle
             // Each hide stage is spaced by the same interval, so the panels leave in order: the
             // turn and escape controls, the log, the dice counts, the areas, and then the
             // background.
-            yield return new WaitForSeconds(SuperPoisonDamageRate);
+            yield return new WaitForSeconds(0.1f);
             _logUIFX.PlayHide();
-            yield return new WaitForSeconds(SuperPoisonDamageRate);
+            yield return new WaitForSeconds(0.1f);
             _partyDiceCountFX.PlayHide();
             _enemiesDiceCountFX.PlayHide();
-            yield return new WaitForSeconds(SuperPoisonDamageRate);
+            yield return new WaitForSeconds(0.1f);
             _partyAreaFX.PlayHide();
             _enemiesAreaFX.PlayHide();
-            yield return new WaitForSeconds(SuperPoisonDamageRate);
+            yield return new WaitForSeconds(0.1f);
             _backgroundFX.PlayHide();
-            yield return new WaitForSeconds(SuperPoisonDamageRate);
+            yield return new WaitForSeconds(0.1f);
             // The camera moves back to its start pose only after every panel has been hidden.
             yield return _cameraPoseTransition.PlayEndToStartRoutine();
         }

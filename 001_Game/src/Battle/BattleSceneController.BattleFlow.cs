@@ -241,7 +241,7 @@ namespace Game.Battle
                 // Each candidate is asked in turn and the next prompt waits for this answer.
                 yield return ShowConfirmTask($"{characterName} が仲間になりたいようだ。\n仲間に迎える？", (result) => accept = result, "仲間にする", "見送る", icon);
 
-                RecruitSlimeFinished?.Invoke(accept, unit.Character.CharacterData.ID);
+                RecruitCharacterFinished?.Invoke(accept, unit.Character.CharacterData.ID);
                 AddBattleLog(accept ? $"{characterName} を仲間に迎えた！" : $"{characterName} を見送った。", accept ? BattleLogType.Heal : BattleLogType.System);
                 
                 yield return new WaitForSeconds(0.5f);
@@ -502,7 +502,7 @@ namespace Game.Battle
                     BattleLogUI.Instance.AddLog($"{unit.Name} が あらわれた！", BattleLogType.System);
                 }
 
-                yield return new WaitForSeconds(SuperPoisonDamageRate);
+                yield return new WaitForSeconds(0.1f);
             }
         }
 

@@ -137,7 +137,7 @@ namespace Game.Battle
             // Dice count is limited to 1–4, the same range as the unlocked skill slots in
             // ShowSkillSlots.
             BattleDiceRollResult rollResult = CreateTemporaryDiceRoll(
-                Mathf.Clamp(actor.Character.DiceCount, 1, 4));
+                Mathf.Clamp(actor.Character.DiceCount, 1, MaxBattleDiceCount));
 
             if (actor.Team == BattleTeam.Player)
             {
@@ -279,7 +279,7 @@ namespace Game.Battle
                 Mathf.Clamp(
                     actor.Character.DiceCount,
                     1,
-                    4);
+                    MaxBattleDiceCount);
 
             _skillSlotDisplayManager.ShowSkills(
                 currentSkills,
@@ -1025,7 +1025,7 @@ namespace Game.Battle
 
         /// <summary>
         /// Only the actor's own damage to the other team counts. The first such target is the one
-        /// passed on, despite the variable name. Update runs on every skill, including with false
+        /// passed on. Update runs on every skill, including with false
         /// and "" when nothing hit.
         /// </summary>
         private void TryActivateYatsugashiraRengeki(
@@ -1033,7 +1033,7 @@ namespace Game.Battle
             SkillExecutionResult result)
         {
             bool damagedOpponent = false;
-            string lastTargetInstanceID = "";
+            string firstTargetInstanceID = "";
             for (
                 int effectIndex = 0;
                 effectIndex < result.EffectResults.Count;
@@ -1048,16 +1048,16 @@ namespace Game.Battle
                     effect.Target.Team != actor.SkillCharacter.Team)
                 {
                     damagedOpponent = true;
-                    if (string.IsNullOrEmpty(lastTargetInstanceID))
+                    if (string.IsNullOrEmpty(firstTargetInstanceID))
                     {
-                        lastTargetInstanceID = effect.Target.InstanceID;
+                        firstTargetInstanceID = effect.Target.InstanceID;
                     }
                 }
             }
 
             actor.SkillCharacter.UpdateYatsugashiraRengeki(
                 damagedOpponent,
-                lastTargetInstanceID);
+                firstTargetInstanceID);
         }
 
         private void TryActivateKyuketsu(
@@ -1132,7 +1132,7 @@ namespace Game.Battle
             BattleUnit attacker,
             SkillExecutionResult result)
         {
-            bool hitOpponent = false;
+            bool anyDamageDealt = false;
 
             for (
                 int effectIndex = 0;
@@ -1145,11 +1145,11 @@ namespace Game.Battle
                     continue;
                 }
 
-                hitOpponent = true;
+                anyDamageDealt = true;
                 break;
             }
 
-            if (!hitOpponent)
+            if (!anyDamageDealt)
             {
                 return;
             }
@@ -1230,7 +1230,7 @@ namespace Game.Battle
                 BattleUnit ally = allies[index];
                 if (ally != null &&
                     !ally.IsDead &&
-                    ally.SkillCharacter.Stats.DiceCount < 4)
+                    ally.SkillCharacter.Stats.DiceCount < MaxBattleDiceCount)
                 {
                     candidates.Add(ally);
                 }
@@ -1250,7 +1250,7 @@ namespace Game.Battle
                     selected.SkillCharacter.Stats.DiceCount;
                 int remainingCapacity = Mathf.Max(
                     0,
-                    4 - previousDiceCount);
+                    MaxBattleDiceCount - previousDiceCount);
                 int appliedBonus =
                     Mathf.Min(traitData.AllyDiceBonus, remainingCapacity);
                 if (appliedBonus <= 0)

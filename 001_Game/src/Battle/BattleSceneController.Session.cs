@@ -262,10 +262,10 @@ namespace Game.Battle
         {
             // A null array fails the same way as a wrong length, and exactly three entries are
             // required for each side.
-            if (placements == null || placements.Length != 3)
+            if (placements == null || placements.Length != CharacterCountPerTeam)
             {
                 throw new InvalidOperationException(
-                    $"{fieldName} must contain exactly {3} elements.");
+                    $"{fieldName} must contain exactly {CharacterCountPerTeam} elements.");
             }
         }
 

@@ -206,13 +206,13 @@ namespace Game.Battle
                 return;
             }
 
-            IReadOnlyList<BattleUnit> claimantTeam = actor.Team == BattleTeam.Player
+            IReadOnlyList<BattleUnit> alliedTeam = actor.Team == BattleTeam.Player
                 ? _session.PlayerUnits
                 : _session.EnemyUnits;
             BattleUnit target = null;
-            for (int i = 0; i < claimantTeam.Count; i++)
+            for (int i = 0; i < alliedTeam.Count; i++)
             {
-                BattleUnit candidate = claimantTeam[i];
+                BattleUnit candidate = alliedTeam[i];
                 if (candidate == null || candidate.IsDead || candidate.SkillCharacter.Stats.IsFullHp)
                 {
                     continue;
@@ -388,7 +388,7 @@ namespace Game.Battle
 
             // Enemies are set 5 levels below the party average, within 1 to 30. For example, an
             // average of 12 gives level 7 and an average of 4 gives 1.
-            int targetEnemyLevel = Mathf.Clamp(averagePlayerLevel - 5, 1, 30);
+            int targetEnemyLevel = Mathf.Clamp(averagePlayerLevel - 5, CharacterStatsConstants.LevelMin, CharacterStatsConstants.LevelMax);
             CharacterLevelUpSettings settings = _levelUpSettings ?? new CharacterLevelUpSettings();
 
             for (int i = 0; i < request.EnemyCharacters.Count; i++)
@@ -466,7 +466,7 @@ namespace Game.Battle
                 return;
             }
 
-            targetLevel = Mathf.Clamp(targetLevel, 1, 30);
+            targetLevel = Mathf.Clamp(targetLevel, CharacterStatsConstants.LevelMin, CharacterStatsConstants.LevelMax);
 
             while (stats.Level < targetLevel)
             {
@@ -857,7 +857,7 @@ namespace Game.Battle
 
         public event Action<BattleCommand> CommandResolved;
         public event Action<BattleResult> BattleFinished;
-        public event Action<bool, string> RecruitSlimeFinished;
+        public event Action<bool, string> RecruitCharacterFinished;
         public event Action<BattleUnit, StatusAilmentType> StatusAilmentEffectRequested;
 
         public BattleSession Session => _session;

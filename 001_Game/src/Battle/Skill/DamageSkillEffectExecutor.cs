@@ -218,8 +218,8 @@ namespace Game.Battle.Skill
 			var damageToApply = damage;
 			if (damage > 0 && damage >= target.Stats.Hp)
 			{
-				// Any teammate, dead ones included, may trigger the save; the first success leaves
-				// the target at 1 HP.
+				// Every teammate is asked in list order; TryActivateShugoTenshi itself rejects dead ones
+				// and the target, and the first success leaves the target at 1 HP.
 				for (var i = 0; i < context.Characters.Count; i++)
 				{
 					var candidate = context.Characters[i];

@@ -93,7 +93,7 @@ namespace Game.Battle.Skill
             }
 
             // The ally is marked as used only after a heal that restored HP, so a heal that does
-            // nothing does not use up that ally's one turn.
+            // nothing does not use up that ally's one use.
             _mukuNaruInoriUsedTargetIDs.Add(ally.InstanceID);
 
             RegisterTraitActivation(
@@ -1896,7 +1896,7 @@ namespace Game.Battle.Skill
                 Stats.IsFullHp ||
                 !TryGetEquippedItemData(
                     Game.Item.EquipmentEffectType.HealOnMiss20Percent,
-                    out Game.Item.ItemData weaponData))
+                    out Game.Item.ItemData item))
             {
                 return 0;
             }
@@ -1914,8 +1914,8 @@ namespace Game.Battle.Skill
 
             _pendingEquipmentActivations.Enqueue(
                 new EquipmentActivation(
-                    weaponData.ID,
-                    weaponData.Name,
+                    item.ID,
+                    item.Name,
                     healedValue,
                     ""));
 
@@ -1938,7 +1938,7 @@ namespace Game.Battle.Skill
                 value >= Stats.Hp &&
                 TryGetActivatableTraitData(
                     CharacterTraitType.Kyuushiniisshou,
-                    out CharacterTraitData sevenLifeData))
+                    out CharacterTraitData kyuushiniisshouData))
             {
                 // The character is left at exactly 1 HP by dealing Hp - 1 damage. At 1 HP this
                 // deals 0, so the return value can be 0 while the trait is still counted and
@@ -1953,7 +1953,7 @@ namespace Game.Battle.Skill
                 int damageValue = Stats.TakeDamage(survivorHp);
 
                 RegisterTraitActivation(
-                    sevenLifeData,
+                    kyuushiniisshouData,
                     1,
                     InstanceID);
 

@@ -8,10 +8,10 @@ namespace Game.Battle.Skill
     public enum SkillCategory
     {
         // 列挙子名は変更しない。
-        Nothing = 0,
         /// <summary>
         /// Nothing is 0, so an unset value means no category.
         /// </summary>
+        Nothing = 0,
         Dice = 1,
         Damage = 2,
         Heal = 3,

@@ -8,10 +8,10 @@ namespace Game.Battle.Skill
     public enum SkillChargeType
     {
         // 列挙子名は変更しない。
-        Attack = 0,
         /// <summary>
         /// Attack is 0 and is the default charge target.
         /// </summary>
+        Attack = 0,
         Heal = 1,
     }
 }

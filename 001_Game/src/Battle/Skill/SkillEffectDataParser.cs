@@ -110,7 +110,7 @@ namespace Game.Battle.Skill
                     throw new FormatException("StatusAilment type cannot be None. SkillID: " + skillID + ", Command: " + command);
                 }
                 // "30%" or "30 ％" gives 30. Values outside 1 to 100, and a bare "%", are rejected.
-                int sustentationRate = ParsePercent(skillID, command, parameters[1]);
+                int successRatePercent = ParsePercent(skillID, command, parameters[1]);
                 int duration = ParseInt(skillID, command, parameters[2]);
                 // ParseInt accepts a sign, so zero and negative durations are caught here.
                 if (duration <= 0)
@@ -120,7 +120,7 @@ namespace Game.Battle.Skill
                         + ", Command: " + command + ", Value: " + parameters[2]);
                 }
 
-                return new StatusAilmentSkillEffectData(ailmentType, sustentationRate, duration);
+                return new StatusAilmentSkillEffectData(ailmentType, successRatePercent, duration);
             }
 
             throw new FormatException("Unknown skill effect command. SkillID: " + skillID + ", Command: " + command);

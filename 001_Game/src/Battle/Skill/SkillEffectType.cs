@@ -7,10 +7,10 @@ namespace Game.Battle.Skill
     public enum SkillEffectType
     {
         // 列挙子名は変更しない。
-        None = 0,
         /// <summary>
         /// None is 0, meaning no effect type has been set.
         /// </summary>
+        None = 0,
         ModifyDice = 1,
         Damage = 2,
         Heal = 3,

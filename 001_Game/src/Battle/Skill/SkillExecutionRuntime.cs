@@ -134,7 +134,7 @@ namespace Game.Battle.Skill
             if (defender == null || attacker == null)
                 return false;
 
-            // 同一スキルの複数ターゲットでも、かばう判定は1回だけ行う。
+            // 同一スキルの複数ターゲットでも、身代わり人形の判定は1回だけ行う。
             string key = defender.InstanceID + "|" + attacker.InstanceID;
             return _substituteDollCheckedKeys.Add(key);
         }

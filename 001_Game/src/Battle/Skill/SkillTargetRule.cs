@@ -7,10 +7,10 @@ namespace Game.Battle.Skill
     public enum SkillTargetRule
     {
         // 列挙子名は変更しない。
-        None = 0,
         /// <summary>
         /// None means the skill has no targets at all, which is not the same as Random.
         /// </summary>
+        None = 0,
         Single = 1,
         All = 2,
         Random = 3,

@@ -6,10 +6,10 @@ namespace Game.Battle.Skill
     public enum SkillTargetState
     {
         // 列挙子名は変更しない。
-        Alive = 0,
         /// <summary>
         /// Alive is 0, so living targets are the default.
         /// </summary>
+        Alive = 0,
         Dead = 1,
         Any = 2,
     }

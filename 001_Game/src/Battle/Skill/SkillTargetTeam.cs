@@ -7,10 +7,10 @@ namespace Game.Battle.Skill
     public enum SkillTargetTeam
     {
         // 列挙子名は変更しない。
-        None = 0,
         /// <summary>
         /// None is used only by skills that have no targets.
         /// </summary>
+        None = 0,
         Self = 1,
         Ally = 2,
         Enemy = 3,

@@ -114,9 +114,9 @@ namespace Game.Battle.Skill
             // Sleep is blocked only after the pot check fails. The dice gained go to the team of
             // the character that blocked it.
             if (data.AilmentType == StatusAilmentType.Sleep &&
-                ailmentTarget.TryActivateSleeplessPillow(out int accumulatedDice))
+                ailmentTarget.TryActivateSleeplessPillow(out int diceGain))
             {
-                context.AddAccumulatedDice(ailmentTarget.Team, accumulatedDice);
+                context.AddAccumulatedDice(ailmentTarget.Team, diceGain);
 
                 result.Add(
                     new SkillEffectResult(

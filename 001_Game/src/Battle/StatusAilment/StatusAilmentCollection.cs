@@ -37,7 +37,7 @@ namespace Game.Battle.StatusAilment
         }
 
         /// <summary>
-        /// 状態異常を付与する。同種が既にあれば残り時間を上書きして延長し、
+        /// 状態異常を付与する。同種が既にあれば残りターンを上書きし（短くなることもある）、
         /// 毒なら排他対象の反対毒を除去する。
         /// </summary>
         public StatusAilmentState Apply(StatusAilmentType type, int durationTurns, string sourceInstanceID = "")

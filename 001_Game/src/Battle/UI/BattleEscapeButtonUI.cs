@@ -434,7 +434,7 @@ namespace Game.Battle.UI
 
             // Clearing the callback leaves the component attached, so a later bind only has to
             // call Initialize again.
-            button.GetComponent<BattleEscapePointerClickForwarder>()?.Initialize((Action?)null);
+            button.GetComponent<BattleEscapePointerClickForwarder>()?.Initialize(null);
         }
 
         public static BattleEscapeButtonUI CreateRuntime(Transform? battleRoot)

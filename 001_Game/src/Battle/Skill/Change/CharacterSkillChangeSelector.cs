@@ -207,17 +207,17 @@ namespace Game.Battle.Skill.Change
 
                 // This is the reel total after the swap. For example, total 10, old skill cost 3
                 // and new skill cost 5 give 12.
-                int beforeCost =
+                int nextReelCost =
                     currentTotalCost - oldSkillCost + newSkill.Cost;
 
                 bool staysWithinCapacity =
-                    beforeCost <= capacity;
+                    nextReelCost <= capacity;
 
                 // On a reel already over capacity, a swap that does not raise the total is still
                 // allowed. For example, capacity 10, current total 12, new total 11 is accepted.
                 bool reducesCostExceed =
                     currentTotalCost > capacity &&
-                    beforeCost <= currentTotalCost;
+                    nextReelCost <= currentTotalCost;
 
                 if (!staysWithinCapacity && !reducesCostExceed)
                     continue;

@@ -191,7 +191,7 @@ namespace Game.Battle.UI.BattleLogUI
             // 新規ログを親配下の先頭へ移動する。
             log.transform.SetAsFirstSibling();
 
-            // ログ側のTMP設定を2行用にする
+            // ログ側のText設定を2行用にする
             log.ConfigureTwoLineLayout(_lineHeight);
 
             log.Initialize(
@@ -246,7 +246,7 @@ namespace Game.Battle.UI.BattleLogUI
         }
 
         /// <summary>
-        /// TMP_Text上のホイールでもバトルログをスクロールする。
+        /// ログのText上のホイールでもバトルログをスクロールする。
         /// </summary>
         public void OnScroll(PointerEventData eventData)
         {
@@ -514,13 +514,7 @@ namespace Game.Battle.UI.BattleLogUI
                     )
                 );
 
-            int visibleLineCount =
-                Mathf.Min(
-                    inspectorLimit,
-                    layoutLineCount
-                );
-
-            return visibleLineCount;
+            return Mathf.Min(inspectorLimit, layoutLineCount);
         }
 
         /// <summary>

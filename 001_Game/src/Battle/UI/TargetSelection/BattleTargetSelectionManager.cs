@@ -84,11 +84,9 @@ namespace Game.Battle.UI.TargetSelection
                 yield break;
             }
 
-            // Taken before the wait because the close step resets _selectedTarget to null.
-            var selectedTarget = _selectedTarget;
             // The caller gets the choice at once, while the markers stay on screen for
             // _selectedDisplaySeconds.
-            completed?.Invoke(selectedTarget);
+            completed?.Invoke(_selectedTarget);
 
             if (_selectedDisplaySeconds > 0f)
             {
