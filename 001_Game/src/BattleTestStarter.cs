@@ -13,7 +13,7 @@ using System.Collections.Generic;
 public sealed class BattleTestStarter : MonoBehaviour
 {
     private const int CharacterCountPerTeam = 3;
-    private const int SkillSlotCount = 6;
+    private const int SkillSlotCount = CharacterStats.SlotsPerReel;
     /// <summary>
     /// Built once at type load; throws if no rank stays after filtering.
     /// </summary>
@@ -44,15 +44,12 @@ public sealed class BattleTestStarter : MonoBehaviour
                 fileLoader,
                 "Data/Character");
         DataTables.Register(characterDataTable);
-        // These Get results are unused here.
-        var a = DataTables.Get<CharacterDataTable>();
 
         SkillDataTable skillDataTable =
     ExcelTableLoader.LoadFromPath<SkillDataTable>(
         fileLoader,
         "Data/Skill");
         DataTables.Register(skillDataTable);
-        var s = DataTables.Get<SkillDataTable>();
 
         CharacterTraitDataTable traitTable =
                 ExcelTableLoader.LoadFromPath<CharacterTraitDataTable>(
@@ -69,7 +66,6 @@ public sealed class BattleTestStarter : MonoBehaviour
 
         MapDataTable_Japan mapDataTable_Japan = ExcelTableLoader.LoadFromPath<MapDataTable_Japan>(fileLoader, "Data/Map/Japan");
         DataTables.Register(mapDataTable_Japan);
-        var b = DataTables.Get<MapDataTable_Japan>();
         // The databases wrap the same tables just registered in DataTables.
         CharacterDataDatabase characterDatabase =
             new CharacterDataDatabase(characterDataTable);

@@ -172,9 +172,8 @@ namespace SimpleGameFramework
 
         private IEnumerator PlayRoutine(Pose pose)
         {
-            // WaitForCompletion would not return if the tween were killed, for example by another
-            // Play call or by OnDisable. Callers should keep that in mind when waiting on this
-            // routine.
+            // WaitForCompletion also ends if the tween is killed, for example by another Play call
+            // or by OnDisable. Callers should keep that in mind when waiting on this routine.
             var tween = Play(pose);
 
             // A null tween means the pose was missing, or the move was done instantly because

@@ -34,7 +34,7 @@ namespace Game.Character
 
         //リール
         [SerializeField]
-        private int _baseDiceCount = 1;
+        private int _baseDiceCount = CharacterStatsConstants.DefaultDiceCount;
         [SerializeField]
         private int _diceModifier;
         [SerializeField]
@@ -143,7 +143,7 @@ namespace Game.Character
 
             // Battle-only modifiers go back to neutral (rates 1, percents 0), so a reused instance
             // carries nothing over from the previous battle.
-            _baseDiceCount = 1;
+            _baseDiceCount = CharacterStatsConstants.DefaultDiceCount;
             _diceModifier = 0;
             _isDiceLockedToRarityMaximum = false;
 
@@ -328,8 +328,8 @@ namespace Game.Character
         }
 
         /// <summary>
-        /// After locking, AddDiceModifier and ResetDiceModifier do nothing. Nothing shown here
-        /// clears the lock except Reset.
+        /// After locking, AddDiceModifier and ResetDiceModifier do nothing. Only Reset, or
+        /// CopyFormFrom from an unlocked source, clears the lock.
         /// </summary>
         public void LockDiceToRarityMaximum()
         {
@@ -345,7 +345,7 @@ namespace Game.Character
 
             // The base count accepts 0, so a character can end with no dice when the modifier is
             // also 0.
-            _baseDiceCount = Mathf.Clamp(value, 0, 99);
+            _baseDiceCount = Mathf.Clamp(value, CharacterStatsConstants.DiceCountMin, CharacterStatsConstants.DiceCountMax);
 
             NotifyDiceCountChanged(oldDiceCount);
         }
@@ -383,12 +383,12 @@ namespace Game.Character
 
         private int GetRarityMaximumDiceCount()
         {
-            return Mathf.Clamp((int)_charaRarity + 1, 0, 99);
+            return Mathf.Clamp((int)_charaRarity + 1, CharacterStatsConstants.DiceCountMin, CharacterStatsConstants.DiceCountMax);
         }
 
         public int GetModifiedDiceCount(int baseDiceCount)
         {
-            return Mathf.Clamp(baseDiceCount + _diceModifier, 0, 99);
+            return Mathf.Clamp(baseDiceCount + _diceModifier, CharacterStatsConstants.DiceCountMin, CharacterStatsConstants.DiceCountMax);
         }
 
         public void MultiplyNextAttackRate(float rate)
@@ -451,8 +451,7 @@ namespace Game.Character
 
         /// <summary>
         /// 戦闘中のみ有効な素早さ低下。
-        /// バフ最大倍率以上には追加しない、という要件では
-        /// maxPenaltyPercent に SpeedUpLimitPercent を渡す。
+        /// 低下率の合計は maxPenaltyPercent（0～100）で頭打ちになる。
         /// </summary>
         public int AddBattleSpeedPenaltyPercent(
             int penaltyPercent,
@@ -603,7 +602,7 @@ namespace Game.Character
 
         private static int ClampStatus(int value)
         {
-            return Mathf.Clamp(value, 0, 999);
+            return Mathf.Clamp(value, CharacterStatsConstants.StatusMin, CharacterStatsConstants.StatusMax);
         }
     }
 }

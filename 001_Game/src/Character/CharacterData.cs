@@ -232,7 +232,7 @@ namespace Game.Character
 
             _traits = ParseTraitList(row.GetString(CharacterDataColumn.TraitIDs, ""));
 
-            // ユーザー指定のシスコン加算。
+            // Tenki はシートの特性欄に無くても常にシスコン特性を持たせる。
             if (string.Equals(ID, "Tenki", StringComparison.Ordinal))
             {
                 // The Contains check keeps the trait list free of duplicates, matching
@@ -486,8 +486,7 @@ namespace Game.Character
                     continue;
 
                 CharacterTraitType traitType = CharacterTraitTypeUtility.Parse(text);
-                // Unknown trait names parse to None and are silently skipped. Duplicates are
-                // dropped.
+                // An unknown trait name throws FormatException from Parse. Duplicates are dropped.
                 if (traitType == CharacterTraitType.None)
                     continue;
 

@@ -18,8 +18,8 @@ namespace Game.Character
         /// Levels run from 1 to 30 inclusive. Every level argument in this class is clamped to this
         /// range before use.
         /// </summary>
-        private const int MinLevel = 1;
-        private const int MaxLevel = 30;
+        private const int MinLevel = CharacterStatsConstants.LevelMin;
+        private const int MaxLevel = CharacterStatsConstants.LevelMax;
 
         /// <summary>
         /// Adds experience to one owned character and raises the level by at most one, up to Lv30.

@@ -34,7 +34,7 @@ namespace Game.Character
         /// </summary>
         public int GetRequiredTotalExpForLevel(int level)
         {
-            int steps = Mathf.Clamp(level, 1, 30) - 1;
+            int steps = Mathf.Clamp(level, CharacterStatsConstants.LevelMin, CharacterStatsConstants.LevelMax) - 1;
             return _baseRequiredExp * steps * (steps + 1) / 2;
         }
     }

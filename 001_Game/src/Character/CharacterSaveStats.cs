@@ -145,7 +145,7 @@ namespace Game.Character
             int beforeLevel = _level;
             // Level is held to 1..30. LevelChanged fires only when the clamped value actually
             // differs, so a value clamped back to the same level raises nothing.
-            _level = Mathf.Clamp(level, 1, 30);
+            _level = Mathf.Clamp(level, CharacterStatsConstants.LevelMin, CharacterStatsConstants.LevelMax);
             if (beforeLevel == _level) return;
             LevelChanged?.Invoke(beforeLevel, _level);
         }
@@ -221,14 +221,14 @@ namespace Game.Character
 
             // HP has a floor of 1, while the other stats may be 0. Every stat is capped at 999 and
             // each reel at 100.
-            _hpMax = Mathf.Clamp(hpMax, 1, 999);
+            _hpMax = Mathf.Clamp(hpMax, CharacterStatsConstants.HpMin, CharacterStatsConstants.HpMax);
             _physicalAttack = ClampStatus(physicalAttack);
             _magicAttack = ClampStatus(magicAttack);
             _speed = ClampStatus(speed);
-            _reel1SlotCapacity = Mathf.Clamp(reel1SlotCapacity, 0, 100);
-            _reel2SlotCapacity = Mathf.Clamp(reel2SlotCapacity, 0, 100);
-            _reel3SlotCapacity = Mathf.Clamp(reel3SlotCapacity, 0, 100);
-            _reel4SlotCapacity = Mathf.Clamp(reel4SlotCapacity, 0, 100);
+            _reel1SlotCapacity = Mathf.Clamp(reel1SlotCapacity, CharacterStatsConstants.SlotCapacityMin, CharacterStatsConstants.SlotCapacityMax);
+            _reel2SlotCapacity = Mathf.Clamp(reel2SlotCapacity, CharacterStatsConstants.SlotCapacityMin, CharacterStatsConstants.SlotCapacityMax);
+            _reel3SlotCapacity = Mathf.Clamp(reel3SlotCapacity, CharacterStatsConstants.SlotCapacityMin, CharacterStatsConstants.SlotCapacityMax);
+            _reel4SlotCapacity = Mathf.Clamp(reel4SlotCapacity, CharacterStatsConstants.SlotCapacityMin, CharacterStatsConstants.SlotCapacityMax);
 
             // StatsChanged fires once per call and only if some value changed after clamping.
             if (
@@ -249,7 +249,7 @@ namespace Game.Character
 
         private static int ClampStatus(int value)
         {
-            return Mathf.Clamp(value, 0, 999);
+            return Mathf.Clamp(value, CharacterStatsConstants.StatusMin, CharacterStatsConstants.StatusMax);
         }
 
         /// <summary>

@@ -36,8 +36,8 @@ namespace Game.Item
         /// <summary>
         /// Reel r covers skill indices r*6 to r*6+5; for example, reel 2 covers 12 to 17.
         /// </summary>
-        public const int SlotsPerReel = 6;
-        public const int ReelCount = 4;
+        public const int SlotsPerReel = CharacterStats.SlotsPerReel;
+        public const int ReelCount = CharacterStats.ReelCount;
 
         public static bool CanShuffle(
             OwnedCharacterSaveData owned,

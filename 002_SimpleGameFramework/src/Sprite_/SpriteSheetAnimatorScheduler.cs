@@ -21,7 +21,7 @@ namespace SimpleGameFramework.Sprite_
             get
             {
                 // Every access after shutdown returns null, so callers must check for null;
-                // OnEnable at 560 does not.
+                // SpriteSheetAnimator.OnEnable does not.
                 if (s_disabled) return null;
                 if (_instance != null) return _instance;
 

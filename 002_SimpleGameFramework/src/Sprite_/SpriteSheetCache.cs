@@ -81,9 +81,8 @@ namespace SimpleGameFramework.Sprite_
                     var x = c * fw;
                     // Tightメッシュでスプライトを生成
                     var rect = new Rect(x, y, fw, fh);
-                    var spr = Sprite.Create(texture, rect, pivot, ppu,
-                                           0, SpriteMeshType.Tight);
-                    sprites[idx++] = spr;
+                    sprites[idx++] = Sprite.Create(texture, rect, pivot, ppu,
+                                                   0, SpriteMeshType.Tight);
                 }
             }
             return sprites;
