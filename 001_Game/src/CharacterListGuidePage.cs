@@ -203,10 +203,10 @@ public sealed class CharacterListGuidePage : MonoBehaviour
         scrollRect.horizontal = zoomed;
         scrollRect.vertical = true;
 
-        // Leaving zoom resets any sideways offset left from panning.
+        // Leaving zoom resets any sideways offset left from panning and keeps the vertical one.
         if (!zoomed)
         {
-            content.anchoredPosition = Vector2.zero;
+            content.anchoredPosition = new Vector2(0f, content.anchoredPosition.y);
             scrollRect.horizontalNormalizedPosition = 0.5f;
         }
 

@@ -61,6 +61,10 @@ namespace Game.Tests
             Assert.Contains("TraitPopupNameTMP: HP の個体値", shown);
             Assert.Matches($"TraitPopupDescriptionTMP: (BRONZE|SILVER|GOLD|PLATINUM)  \\d+%\nLv1時 ：{slime.Stats.HpMax}（60～90）\nLv30時：", shown);
 
+            // The first tap opens the trait the row names; the next moves on.
+            shown = player.Run("tap 閉じる", "tap TraitNameText", "screen");
+            Assert.Contains($"TraitNameText [button]: {traits[0]} (1/{traits.Length})", shown);
+            Assert.Contains("TraitPopupNameTMP: " + traits[0], shown);
             shown = player.Run("tap 閉じる", "tap TraitNameText", "screen");
             Assert.Contains($"TraitNameText [button]: {traits[1]} (2/{traits.Length})", shown);
             Assert.Contains("TraitPopupNameTMP: " + traits[1], shown);

@@ -1,4 +1,4 @@
-// The fusion screen: recipes, slime training, the recipe list and the long press with its faces, played through the player from the Title.
+// The fusion screen: recipes, slime training, the recipe list and the long press with its faces and a release from it, played through the player from the Title.
 using System.Linq;
 using Game.Character;
 using Xunit;
@@ -116,6 +116,21 @@ namespace Game.Tests
             Assert.Equal((1, 1, 4), (Save.GetItemCount("slime_jelly"), Save.GetItemCount("magic_stone"), Save.Current.OwnedCharacters.Count));
             player.Run("tap 戻る");
             Assert.Equal("Home", player.Screen);
+        }
+
+        [Fact]
+        public void ACharacterReleasedFromItsDetailLeavesItsSlotAndIsNoMaterial()
+        {
+            using var player = new PlayerDriver();
+            player.FromHome("設定");
+            player.Run("type AikotobaInput NAKAMA", "tap 受け取る", "tap 戻る", "tap 合成");
+            player.Run("tap クモ娘  Lv1", "tap スライム  Lv1", "press Canvas/Fusion/SlotA", "wait 1", "tap 逃がす", "tap ReleaseYes");
+
+            string shown = player.Run("tap 戻る", "screen");
+            Assert.Contains("SlotA/Name: スライム  Lv1\n", shown);
+            Assert.Contains("SlotB/Name: 未選択\n", shown);
+            Assert.Contains("Result: 素材を2つ選択してください。", player.Run("tap 合体", "screen"));
+            Assert.Equal(new[] { "GirlKnight", "DarkElf", "Slime_Blue" }, Save.Current.OwnedCharacters.Select(c => c.CharacterID));
         }
     }
 }

@@ -1,4 +1,4 @@
-// Home's jobs through the player: each button and Back, the trial's online message, the tutorial guide; the trial rule;
+// Home's jobs through the player: each button and Back, the trial's online message, the tutorial guide and its zoom; the trial rule;
 // the Home character's tap reaction.
 using Game.App;
 using UnityEngine;
@@ -72,6 +72,33 @@ namespace Game.Tests
             game.Run("wait 1.5");
             Assert.False(character.GetComponent<AudioSource>().isPlaying);
             Assert.EndsWith("_mouth_closed", character.GetComponent<Image>().sprite.name);
+        }
+
+        [Fact]
+        public void LeavingHomeMidVoiceLetsTheHomeCharacterReactOnReturn()
+        {
+            using var player = new PlayerDriver();
+            player.FromHome();
+            player.Run("wait 2", "tap HomeCharacter", "wait 0.5", "tap 図鑑", "tap 戻る");
+
+            GameObject character = Player.Find("HomeCharacter");
+            Assert.EndsWith("_mouth_closed", character.GetComponent<Image>().sprite.name);
+            player.Run("tap HomeCharacter");
+            Assert.True(character.GetComponent<AudioSource>().isPlaying);
+            Assert.EndsWith("_mouth_open", character.GetComponent<Image>().sprite.name);
+        }
+
+        [Fact]
+        public void LeavingTheGuidesZoomKeepsItsVerticalPosition()
+        {
+            using var player = new PlayerDriver();
+            player.FromHome("チュートリアル");
+            player.Run("wait 0.1", "tap GuideImage");
+            var content = (RectTransform)Player.Find("CharacterListGuideScroll/Viewport/Content").transform;
+            content.anchoredPosition = new Vector2(-40f, 300f);
+
+            player.Run("tap GuideImage");
+            Assert.Equal(new Vector2(0f, 300f), content.anchoredPosition);
         }
 
         [Fact]

@@ -73,6 +73,7 @@ namespace Game.App.Screens
         private readonly List<string> _traitPopupNames = new List<string>();
         private readonly List<string> _traitPopupDescriptions = new List<string>();
         private int _traitPopupIndex = -1;
+        private bool _traitPopupOpened;
         private TextAppearanceSnapshot _initialPopupNameAppearance;
         private TextAppearanceSnapshot _initialPopupDescAppearance;
         private TextAppearanceSnapshot _initialPopupCloseAppearance;
@@ -2219,6 +2220,7 @@ namespace Game.App.Screens
             _traitPopupNames.Clear();
             _traitPopupDescriptions.Clear();
             _traitPopupIndex = -1;
+            _traitPopupOpened = false;
 
             IReadOnlyList<Game.Character.CharacterTraitType> traits = data?.Traits;
             if (traits != null)
@@ -2292,10 +2294,9 @@ namespace Game.App.Screens
                 return;
             }
 
-            // Each click moves to the next trait and wraps around, and the popup then shows that
-            // trait. Starting from index 0, the first click shows the second trait when there are
-            // two or more.
-            if (_traitPopupNames.Count > 1)
+            // The first click after the row is shown opens the trait the row names; each later
+            // click moves to the next trait and wraps around, and the popup then shows that trait.
+            if (_traitPopupOpened && _traitPopupNames.Count > 1)
             {
                 _traitPopupIndex = (_traitPopupIndex + 1) % _traitPopupNames.Count;
             }
@@ -2303,6 +2304,7 @@ namespace Game.App.Screens
             {
                 _traitPopupIndex = 0;
             }
+            _traitPopupOpened = true;
 
             UpdateTraitNameLabel();
             OpenSkillPopup(

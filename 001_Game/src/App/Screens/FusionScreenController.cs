@@ -301,6 +301,10 @@ namespace Game.App.Screens
                 });
             }
 
+            // A slotted character that is no longer owned (released from its detail) is dropped
+            // too, so the slots hold no stale entries either.
+            if (_slotB.IsValid && _slotB.Material.IsCharacter && !Context.Save.Current.OwnedCharacters.Contains(_slotB.Owned)) RemoveOne(_slotB);
+            if (_slotA.IsValid && _slotA.Material.IsCharacter && !Context.Save.Current.OwnedCharacters.Contains(_slotA.Owned)) RemoveOne(_slotA);
             RenderCharacters();
             RenderItems();
             RefreshSelection();

@@ -47,6 +47,12 @@ namespace Game.App.Screens
         {
             PlayStartupVoiceOnce();
         }
+        private void OnDisable()
+        {
+            // Deactivation stops SpeakTask, so its end is applied here: mouth closed, taps taken.
+            ApplyBody(mouthOpen: false);
+            _busy = false;
+        }
         /// <summary>
         /// 起動ごとに1回だけ、キャラクターの起動ボイスをランダムで再生する。
         /// </summary>
