@@ -229,6 +229,30 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void EscapeCantBeOpenedWhileTheRollLocksIt()
+        {
+            using var driver = Start(Request(new[] { Unit("GirlKnight") }, new[] { Unit("Slime_Blue", "ミス") }, 1), out var controller);
+            Watch(driver, 60f, _ => controller.IsWaitingForPlayerDiceRollInput);
+            driver.Run("wait 0.6", "click", "wait 0.3");
+
+            Assert.False(PlayerDriver.CanPress("Button_Escape"));
+            Assert.DoesNotContain("CancelEscape", driver.Run("tap Button_Escape", "screen"));
+        }
+
+        [Fact]
+        public void MittsukubiTurnsASingleTargetAttackOnEveryEnemyWhenItsRollSucceeds()
+        {
+            using var driver = Start(Request(new[] { Unit("KumoMusume", "こうげき") }, new[] { Unit("Mao", "ミス"), Unit("Mao", "ミス") }, 1), out var controller);
+            var commands = new List<BattleCommand>();
+            controller.CommandResolved += c => { if (c.ActorInstanceID == controller.Session.PlayerUnits[0].InstanceID) commands.Add(c); };
+            string seen = "";
+            for (int turn = 0; turn < 8 && !commands.Any(c => c.ForceAllEnemyTargets); turn++) seen += PlayTurn(driver, controller);
+
+            Assert.Contains("クモ娘 のワザが相手全体攻撃になった！", seen);
+            Assert.Contains(commands, c => c.ForceAllEnemyTargets && c.SkillID == "こうげき");
+        }
+
+        [Fact]
         public void TheAutoButtonPlaysThePlayersTurns()
         {
             using var driver = Start(Request(new[] { Unit("GirlKnight") }, new[] { Unit("Mao", "ミス") }, 1), out var controller);
@@ -283,6 +307,35 @@ namespace Game.Tests
             Assert.Equal(BattleOutcome.PlayerVictory, result.Outcome);
             Assert.Equal(20, result.ExperienceReward);
             Assert.Contains("slime_jelly", result.DroppedItemIDs);
+        }
+
+        [Fact]
+        public void AfterATransformationTheLogNamesTheOriginalAndTheBattlesEndLevelsAndReskillsItFromItsOwnData()
+        {
+            var table = Shipped.Load<CharacterDataTable>("Data/Character");
+            int row = table.Rows.ToList().FindIndex(r => r.GetString(CharacterDataColumn.ID) == "KumoMusume");
+            var characters = new CharacterDataDatabase(new CharacterDataTable(Shipped.WithCell(table, row, CharacterDataColumn.TraitIDs, "eight_legged_transformation")));
+            OwnedCharacterSaveData kumo = Unit("KumoMusume", "ミス");
+            var request = new BattleStartRequest(new[] { kumo, Unit("Mao", "こうげき", 3) }, new[] { Unit("Slime_Blue", "カミナリ") },
+                characters, Shipped.Skills, Shipped.Traits, Shipped.Items, "Tokyo", 1, true, "東京");
+            using var driver = Start(request, out var controller, c => c.SetBattleDifficulty(BattleDifficulty.Ume));
+            controller.Session.PlayerUnits[0].SkillCharacter.TakeDamage(kumo.Stats.HpMax - 1);
+            BattleResult result = null;
+            controller.BattleFinished += r => result = r;
+            string seen = "";
+            for (int step = 0; step < 40 && result == null; step++)
+            {
+                seen += PlayTurn(driver, controller) + Watch(driver, 3f);
+                if (driver.Run("screen").Contains("この技に決める")) seen += driver.Run("tap この技に決める") + Watch(driver, 2f);
+                driver.Run("click");
+            }
+
+            Assert.Contains("クモ娘 は まおう に変身し、HP 100 で復活した！", seen);
+            Assert.Contains("クモ娘 のレベルが", seen);
+            Assert.DoesNotContain("技の変更に失敗", seen);
+            Assert.Equal("KumoMusume", kumo.CharacterID);
+            Assert.Contains(kumo.SkillIDs, id => id != "ミス");
+            Assert.All(kumo.SkillIDs, id => Assert.Contains(id, characters.GetRequiredData("KumoMusume").LearnableSkillIDs.Append("ミス")));
         }
 
         [Fact]

@@ -235,7 +235,7 @@ namespace Game.Battle
                 BattleUnit unit = _session.PlayerUnits[i];
                 // Every player unit receives the same difficulty-adjusted experience, and its save
                 // data is updated here.
-                CharacterLevelUpResult result = CharacterLevelUpCalculator.AddExperience(unit.Character.SaveData, unit.Character.CharacterData, acquiredExperience, settings);
+                CharacterLevelUpResult result = CharacterLevelUpCalculator.AddExperience(unit.Character.SaveData, GetOwnCharacterData(unit), acquiredExperience, settings);
                 _levelUpResults.Add(result);
             }
 
@@ -425,7 +425,7 @@ namespace Game.Battle
 
             // This is only a preview, and save data is not changed here. The change is written
             // only through TryApplySkillChange after the player confirms.
-            CharacterSkillChangeResult changeResult = _characterSkillChangeSelector.PreviewSkillChange(saveData, unit.Character.CharacterData, slotIndex, settings, _battleDifficulty);
+            CharacterSkillChangeResult changeResult = _characterSkillChangeSelector.PreviewSkillChange(saveData, GetOwnCharacterData(unit), slotIndex, settings, _battleDifficulty);
             if (!string.IsNullOrEmpty(changeResult.ErrorMessage))
             {
                 Debug.Log(changeResult.ErrorMessage);
@@ -447,7 +447,7 @@ namespace Game.Battle
                 if (isConfirmed)
                 {
                     string errorMessage;
-                    if (_characterSkillChangeSelector.TryApplySkillChange(saveData, unit.Character.CharacterData, changeResult, out errorMessage))
+                    if (_characterSkillChangeSelector.TryApplySkillChange(saveData, GetOwnCharacterData(unit), changeResult, out errorMessage))
                     {
                         AddBattleLog(changeResult.NewSkillName + " に変更した！", BattleLogUI.BattleLogType.GetNew);
                     }
@@ -522,7 +522,7 @@ namespace Game.Battle
                 CreateSkillChangeConfirmMessage(changeResult, saveData);
 
             Sprite faceSprite = unit == null || unit.Character == null
-                ?null : ResourceSpriteProvider.CharacterFace(unit.Character.CharacterID);
+                ?null : ResourceSpriteProvider.CharacterFace(unit.Character.SaveData.CharacterID);
 
             // The finally block destroys the confirm UI even if this coroutine is stopped while it
             // waits for the decision. Without it, the instance would stay on screen.
@@ -757,8 +757,15 @@ namespace Game.Battle
                 return;
             }
 
-            _skillSlotDisplayManager.ShowSkills(CreateOwnedSkillList(unit), diceCount);
+            _skillSlotDisplayManager.ShowSkills(CreateOwnedSkillList(unit, unit.Character.SaveData.SkillIDs), diceCount);
         }
+
+        /// <summary>
+        /// The unit's own data, from its save: after 8本足の大変化, unit.Character.CharacterData is
+        /// the copied character's until the battle ends.
+        /// </summary>
+        private CharacterData GetOwnCharacterData(BattleUnit unit) =>
+            _request.CharacterDatabase.GetRequiredData(unit.Character.SaveData.CharacterID);
 
         private static int GetSkillChangeDiceCount(OwnedCharacterSaveData saveData)
         {

@@ -289,8 +289,9 @@ namespace Game.Battle
         /// <summary>
         /// Returns one entry per SkillIDs slot so indices match dice totals. Turn overrides take
         /// priority, and blank or unknown IDs stay as null placeholders rather than being removed.
+        /// The skills are the unit's battle skills unless <paramref name="skillIDs"/> names others.
         /// </summary>
-        private List<SkillData> CreateOwnedSkillList(BattleUnit actor)
+        private List<SkillData> CreateOwnedSkillList(BattleUnit actor, IReadOnlyList<string> skillIDs = null)
         {
             var result = new List<SkillData>();
 
@@ -299,7 +300,7 @@ namespace Game.Battle
                 return result;
             }
 
-            IReadOnlyList<string> skillIDs =
+            skillIDs ??=
                 actor.Character.Data.SkillIDs;
 
             for (

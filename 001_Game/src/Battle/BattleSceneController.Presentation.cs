@@ -129,8 +129,8 @@ namespace Game.Battle
                                 // its next defeat has to be processed as new.
                                 _handledDeathInstanceIDs.Remove(unit.InstanceID);
                                 // The name shown on the status panel changes with the
-                                // transformation, so it is refreshed before the log line uses the
-                                // new name.
+                                // transformation, so it is refreshed; the log line names the
+                                // original, which unit.Name no longer does.
                                 unit.Character.StatusUI?.RefreshName();
 
                                 BattleUnit transformationEnemy = _session.FindUnit(activation.TargetInstanceID);
@@ -139,7 +139,7 @@ namespace Game.Battle
                                 string enemyName = transformationEnemy == null ? unit.Name : transformationEnemy.Name;
 
                                 AddBattleLog(
-                                    $"{unit.Name} は {enemyName} に変身し、HP {activation.Value} で復活した！",
+                                    $"{GetOwnCharacterData(unit).Name} は {enemyName} に変身し、HP {activation.Value} で復活した！",
                                     UI.BattleLogUI.BattleLogType.Heal);
 
                                 SpawnPointFX(

@@ -1834,8 +1834,8 @@ namespace Game.Battle.Skill
         }
 
         /// <summary>
-        /// Only enemy-targeted damage skills that are neither All nor Single qualify, and only
-        /// while the character is not confused.
+        /// Only enemy-targeted damage skills that are not already All (Single or Random) qualify,
+        /// and only while the character is not confused.
         /// </summary>
         private bool CanActivateMittsukubi(
             SkillData skill)
@@ -1848,8 +1848,6 @@ namespace Game.Battle.Skill
                 SkillTargetTeam.Enemy &&
                 skill.TargetRule !=
                 SkillTargetRule.All &&
-                skill.TargetRule !=
-                SkillTargetRule.Single &&
                 skill.HasEffect(
                     SkillEffectType.Damage);
         }

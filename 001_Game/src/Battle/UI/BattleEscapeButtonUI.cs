@@ -122,9 +122,10 @@ namespace Game.Battle.UI
         private void OpenConfirm()
         {
             EnsureRuntimeConfirmOverlay();
-            // This guard makes a second trigger in the same frame harmless. Update polling,
-            // onClick and the pointer forwarder can all fire for a single press.
-            if (IsConfirmOpen)
+            // This guard makes a second trigger in the same frame harmless, and a button that
+            // can't be pressed opens nothing. Update polling, onClick and the pointer forwarder
+            // can all fire for a single press.
+            if (IsConfirmOpen || (_openButton != null && !_openButton.interactable))
             {
                 return;
             }
